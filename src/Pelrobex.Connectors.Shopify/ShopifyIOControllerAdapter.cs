@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Pelrobex.Data.Transform;
+using Pelrobex.Data.Transform.Lookup;
+using Pelrobex.JobDefinition;
+using Pelrobex.Resources;
+using Pelrobex.Utils;
+using Pelrobex.Utils.DTO;
+using Pelrobex.Utils.Entities;
+using Pelrobex.Utils.Xml;
+using TransformTypes = Pelrobex.Resources.TransformTypes;
+using eERPUpdateOperation = Pelrobex.Resources.eERPUpdateOperation;
+
+namespace Pelrobex.Connectors.Shopify
+{
+	/********************************************************************************************************************
+	 * ShopifyIOControllerAdapter
+	 * --------------------------
+	 * Used to write data to Shopify or retrieve data from Shopify. When writing data, the adapter does not require
+	 * any further options. When reading data however, the directive OrderStatus is used to restrict the order retrieval
+	 * to only those with a certain order status value. If this is not set, the 'unshipped' status is used. The possible
+	 * values are:
+	 *
+	 * any:      Order statuses will not be taken into account
+	 * open:     Only pending orders will be retrieved
+	 * close:    Orders close if they are cancelled, refunded or finished
+	 * unshipped:Orders that are not yet fulfilled and not cancelled (default).
+	 * ******************************************************************************************************************/
+	public class ShopifyIOControllerAdapter : IOControllerAdapter
+	{
+		private const string INSERT_URL_OPTION = "url";
+		private const string DEFAULT_ORDER_STATUS = "unshipped";
+		private const int DEFAULT_TIMESPAN_SECONDS = 30;
+		private const string PAGE_FMT = "&page={0}";
+
+		// Update directives for the connector - used to replicate the default update behaviour of the Xero connector
+		//
+		private const string UPDATE_URL_OPTION = "updateurl";
+		private const string UPDATE_FIELD_OPTION = "updatefield";
+		private const string UPDATE_QUERY_OPTION = "updatequeryurl";
+		private const string UPDATE_QUERY_PATH_OPTION = "updatequerypath";
+		private const string RETURN_PATH_FLD_ATTRIB = "returnpath";
+
+		private ShopifyClient _client;
+		private bool _testMode;
+		private string _transactionId;
+		private SystemConnectorDTO _system;
+		private string _importId;
+		private string _orderStatus;
+		private string _timeSpan;
+		private int _dataPosition;
+		private string _eofTest;
+		private List<string> _retrievedData;
+		private eERPUpdateOperation _updateOp;
+		private string _insertUrl;
+		private string _updateUrl;
+		private string _updateField;
+		private string _updateQueryPath;
+		private string _updateQuery;
+
+		public ShopifyIOControllerAdapter(TransformDefinition tfmDef, PropertyHelper controller, bool testMode, SystemConnectorDTO system) :
+			base(tfmDef, controller)
+		{
+			_tfmDef = tfmDef;
+			_testMode = testMode;
+			_system = system;
+			Trace.Initialise(_system);
+			_client = new ShopifyClient(_system, _testMode);
+			_transactionId = tfmDef.TopRecordDefinition.RecordId;
+
+			if (_tfmDef.TransformType == TransformTypes.ReadAndTransform)
+			{
+				SetReaderOptions();
+				RetrieveData();
+			}
+			else SetWriteOptions();
+		}
+
+		private void SetWriteOptions()
+		{
+			_insertUrl = _tfmDef.Options.GetProperty( INSERT_URL_OPTION );
+			_updateOp = (eERPUpdateOperation) _tfmDef.Options.GetProperty<int>(GlobalResources.SYS_CONNECT_UPDATE_OP_OPT);
+			if ((_updateOp & eERPUpdateOperation.UpdateIfMatched) == eERPUpdateOperation.UpdateIfMatched)
+			{
+				_updateUrl = _tfmDef.Options.GetProperty(UPDATE_URL_OPTION);
+				_updateField = _tfmDef.Options.GetProperty(UPDATE_FIELD_OPTION);
+				_updateQuery = _tfmDef.Options.GetProperty(UPDATE_QUERY_OPTION);
+				_updateQueryPath = _tfmDef.Options.GetProperty(UPDATE_QUERY_PATH_OPTION);
+			}
+		}
+
+		internal void SetReaderOptions()
+		{
+			_importId = _tfmDef.Options.GetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT);
+			_eofTest = _tfmDef.Options.GetProperty( "emptyresult" );
+
+			switch(_importId)
+			{
+				case "Orders":
+				case "Fulfillments":
+					_orderStatus = _tfmDef.Options.GetProperty<string> ( "OrderStatus" );
+					if ( string.IsNullOrEmpty( _orderStatus )) _orderStatus = DEFAULT_ORDER_STATUS;
+					break;
+				
+				case "Variants":
+					// Nothing else to set - variants have no time span or lookup to track.
+					return;
+				
+				default:
+					throw new NotSupportedException ( string.Format( ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, _importId ) );
+			}
+
+			if (_testMode)
+			{
+				_timeSpan = _tfmDef.Options.GetProperty<string>("TimeSpan");
+				if ( string.IsNullOrEmpty( _timeSpan ) ) throw new ArgumentException(ShopifyRsrc.EXCEPTION_TIMESPAN_REQUIRED);
+			}
+			else
+			{
+				LookupHelper.CreateLookup(_tfmDef);
+			}
+		}
+
+		public override string CharacterEncoding
+		{
+			get { return System.Text.Encoding.UTF8.WebName; }
+			set { base.CharacterEncoding = value; }
+		}
+
+		public override void BeginTransaction()
+		{
+			throw new NotSupportedException();
+		}
+
+		public override void Commit()
+		{
+			throw new NotSupportedException();
+		}
+
+		public override List<string> ControllerFields
+		{
+			get { return new List<string>(); }
+		}
+
+		public override bool EOF
+		{
+			get { return _retrievedData.Count <= _dataPosition; }
+		}
+
+		public override byte[] FetchNextBinaryData()
+		{
+			throw new NotSupportedException();
+		}
+
+		public override string FetchNextTextData()
+		{
+			return _retrievedData[_dataPosition++];
+		}
+
+		public override string GetField(string field)
+		{
+			return string.Empty;
+		}
+
+		public override bool IsValidController()
+		{
+			return true;
+		}
+
+		public override bool Monitor
+		{
+			get { throw new NotSupportedException(); }
+			set { throw new NotSupportedException(); }
+		}
+
+		public override void ResetController()
+		{
+			if ( _testMode ) RetrieveData();
+			_dataPosition = 0;
+		}
+
+		public override void SetOption(string option, object value)
+		{
+		}
+
+		public override bool SupportsMonitor
+		{
+			get { return false; }
+		}
+
+		public override byte[] WriteDataSet(byte[] data, Transaction transaction)
+		{
+			throw new NotSupportedException();
+		}
+
+		/*****************************************************************************************************
+		 * WriteDataSet
+		 * -----------
+		 * When writing data to Shopify, updates can be implemented in one of two ways. Firstly, if an update
+		 * url has been specified. The data will be sent to that endpoint - otherwise the update Url will be
+		 * transformed and used of create a new record.
+		 * 
+		 * If an update url hasn't been set, a create url is provided. Data that is transmitted to Shopify is
+		 * returned with a number of Shopify properties that should be copied onto the transaction. This is
+		 * done using the field attribute returnpath - returning property values from Shopify.
+		 * ***************************************************************************************************/
+		public override string WriteDataSet(string text, Transaction transaction)
+		{
+			string result = string.Empty;
+			Trace.Write(text, "WriteDataSet");
+
+			if ((_updateOp & eERPUpdateOperation.UpdateIfMatched) == eERPUpdateOperation.UpdateIfMatched)
+			{
+				result = transaction.GetValueNullReturn(_updateField) as string;
+				if (string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(_updateQuery))
+				{
+					object lookupRslt = Lookup(_updateQuery, _updateQueryPath, transaction);
+					result = lookupRslt != null ? lookupRslt.ToString() : string.Empty;
+				}
+
+				if (!string.IsNullOrEmpty(result))
+				{
+					transaction.SetFieldValue(_updateField, result, true);
+					string url = TransformTaskListGenerator.TransformString(_updateUrl, transaction);
+					string json = _client.Update(url, text);
+					ReplayValuesOntoTransaction(json, transaction);
+					return json;
+				}
+			}
+
+			if ((_updateOp & eERPUpdateOperation.CreateNew) == eERPUpdateOperation.CreateNew)
+			{
+				string url = TransformTaskListGenerator.TransformString(_insertUrl, transaction);
+				string json = _client.Create(url, text);
+				ReplayValuesOntoTransaction(json, transaction);
+				return json;
+			}
+
+			return string.Empty;
+		}
+
+		public override R WriteDataSet<R, W>(W stream, Transaction transaction)
+		{
+			throw new NotSupportedException();
+		}
+
+		private void ReplayValuesOntoTransaction( string data, Transaction transaction )
+		{
+			var doc = JSONConverter.ConvertJSON(data);
+
+			foreach (TransformRecordField recFld in transaction.Definition)
+			{
+				if (recFld.Attributes.HasAttribute(RETURN_PATH_FLD_ATTRIB))
+				{
+					XmlNode node = doc.SelectSingleNode(recFld.Attributes.AttributeByName(RETURN_PATH_FLD_ATTRIB));
+					if (node != null)
+					{
+						transaction.SetFieldValue(recFld.Name, XmlHelper.GetNodeValue(node), true);
+					}
+				}
+			}
+		}
+
+		private void RetrieveData()
+		{
+			int pageNumber = 0;
+			bool finished = false;
+			string jsonResult = string.Empty;
+			_retrievedData = new List<string>();
+
+			DateTime utcNow = DateTime.UtcNow;
+
+			do
+			{
+				string page = string.Format( PAGE_FMT, ++pageNumber );
+				string url = _tfmDef.Options.GetProperty( INSERT_URL_OPTION ) + page;
+
+				switch (_importId)
+				{
+					case "Orders":
+						DateTime ordTime = DateTime.MinValue;
+						if (_testMode)
+						{
+							ordTime = utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan));
+						}
+
+						else
+						{
+							string timeStr = LookupHelper.ReadLookup(_tfmDef);
+							if (!string.IsNullOrWhiteSpace(timeStr)) ordTime = Converter.ConvertTo<DateTime>(timeStr);
+						}
+
+						url = string.Format(url, ordTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+						break;
+
+					case "Fulfillments":
+						if (_testMode)
+						{
+							var fulTime = utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan));
+							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+						}
+						else
+						{
+							string timeStr = LookupHelper.ReadLookup(_tfmDef);
+							DateTime fulTime = DateTime.MinValue;
+							if (!string.IsNullOrWhiteSpace(timeStr)) fulTime = Converter.ConvertTo<DateTime>(timeStr);
+							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+						}
+						break;
+
+					case  "Variants":
+						// Nothing additional (no time argument to track)
+						break;
+
+					default:
+						throw new NotSupportedException( string.Format( ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, _importId ) );
+				}
+
+				jsonResult = _client.ProcessPullRequest( url);
+				Trace.Write("Returned JSON - " + jsonResult, "RetrieveData");
+
+				finished = jsonResult == _eofTest;
+				if (!finished) _retrievedData.Add(jsonResult);
+			}
+			while (!finished);
+
+			// Update the lookup at this point if we are in production mode
+			//
+			if (!_testMode && _importId != "Variants")
+			{
+				LookupHelper.UpdateLookup(_tfmDef, utcNow);
+			}
+		}
+
+		private object Lookup(string url, string returnPath, Transaction transaction)
+		{
+			var lookup = CreateEntity(GetUrl(url), returnPath);
+			return new WebserviceLookup().Lookup(lookup, transaction, string.Empty);
+		}
+
+		private string GetUrl(string path)
+		{
+			return string.Format("https://{0}.myshopify.com{1}", _system.Company, path);
+		}
+
+		private WebserviceLookupEntity CreateEntity(string url, string returnPath)
+		{
+			var entity = new WebserviceLookupEntity
+			{
+				ContentType = HttpContentType.Json,
+				QueryUrl = url, 
+				ReturnPath = returnPath,
+				WebserviceBehaviour = GetWebserviceBehaviour()
+			};
+
+			return entity;
+		}
+
+		private Pelrobex.Utils.Entities.WebserviceBehaviour GetWebserviceBehaviour()
+		{
+			var behaviour = new WebserviceBehaviour
+			{
+				AuthenticationObject = GetHttpAuthorisation(),
+				AuthenticationType = HttpAuthenticationType.Basic, 
+				Trace = true
+			};
+
+			return behaviour;
+		}
+
+		private Pelrobex.Utils.Entities.BasicHttpAuth GetHttpAuthorisation()
+		{
+			var authObj = new BasicHttpAuth
+			{
+				UserId = _system.UserId,
+				Password = Encryption.EncryptString(_system.Password)
+			};
+
+			return authObj;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  public enum AuthTokenType
+  {
+    UserPassword,
+    AccessToken,
+    ClientCredentials
+  }
+}

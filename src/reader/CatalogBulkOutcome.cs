@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum CatalogBulkOutcome { Pending, Applied, Failed, NotSent }
+}

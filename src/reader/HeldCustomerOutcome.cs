@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum HeldCustomerOutcome { Pending, Applied, Failed, NotSent }
+}

@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum HeldLocationOutcome { Pending, Applied, Failed, NotSent }
+}

@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum HeldOrderOutcome { Pending, Applied, Failed, NotSent }
+}

@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum HeldProductOutcome { Pending, Written, Failed, NotSent }
+}

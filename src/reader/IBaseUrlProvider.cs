@@ -1,0 +1,7 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  public interface IBaseUrlProvider
+  {
+    string Url { get; }
+  }
+}

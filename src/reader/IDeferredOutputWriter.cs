@@ -1,0 +1,8 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal interface IDeferredOutputWriter
+  {
+    void Complete();
+    void Abandon();
+  }
+}

@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum InventoryRowOutcome { Pending, Applied, Failed, NotSent }
+}

@@ -1,0 +1,4 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum PriceEntryOutcome { Pending, Applied, Failed, NotSent }
+}

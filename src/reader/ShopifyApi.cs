@@ -1,0 +1,8 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  public enum ShopifyApi
+  {
+    Rest,
+    GraphQL,
+  }
+}

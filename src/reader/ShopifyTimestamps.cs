@@ -1,0 +1,9 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  public enum ShopifyTimestamps
+  {
+    MachineLocal,
+    ShopLocal,
+    Utc,
+  }
+}

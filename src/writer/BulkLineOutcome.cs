@@ -1,0 +1,10 @@
+namespace Pelrobex.Connectors.Shopify
+{
+  internal enum BulkLineOutcome
+  {
+    NotSent,
+    Applied,
+    Rejected,
+    Unknown,
+  }
+}
