@@ -1,5 +1,9 @@
+using System.Text;
+using System.Xml;
 using Pelrobex.Data.Transform;
+using Pelrobex.Data.Transform.Webservices;
 using Pelrobex.Utils.DTO;
+using Pelrobex.Utils.Xml;
 
 namespace Pelrobex.Connectors.Shopify
 {
@@ -12,6 +16,29 @@ namespace Pelrobex.Connectors.Shopify
 	public class Lookup : Pelrobex.Data.Transform.ICustomLookup
 	{
 		private ShopifyClient _client;
+		private HttpConnection _connection;
+		private IBaseUrlProvider _urlProvider;
+
+		public Lookup()
+		{
+		}
+
+		public Lookup(HttpConnection connection, IBaseUrlProvider urlProvider)
+		{
+			_connection = connection;
+			_urlProvider = urlProvider;
+		}
+
+		// GET the path from the shop and return the value at the return path (an XPath over the answer)
+		//
+		public object ShopifyLookup(SystemConnectorDTO system, string path, string returnPath, Transaction transaction)
+		{
+			Trace.Write(path, "ShopifyLookup");
+			var behaviour = ShopifyIOControllerAdapter.GetWebserviceBehaviour(system, _urlProvider);
+			string json = _connection.Get(path, behaviour, Encoding.UTF8.WebName, null, transaction?.TransactionId).Value;
+			XmlNode node = JSONConverter.ConvertJSON(json).SelectSingleNode(returnPath);
+			return node == null ? null : XmlHelper.GetNodeValue(node);
+		}
 
 		string[] ICustomLookup.Lookup(SystemConnectorDTO system, ref string[] select, string from, string where, string value, bool required)
 		{

@@ -13,6 +13,7 @@ namespace Pelrobex.Connectors.Shopify
 	{
 		const string CONNECTOR_NAME = "Shopify";
 		const string CONNECTOR_BITMAP = "Shopify.bmp";
+		internal const string API_OPTION = "API";
 
 		private SystemConnectorDTO _connectorSettings;
 		private string _currentImportId;
@@ -27,6 +28,10 @@ namespace Pelrobex.Connectors.Shopify
 			}
 		}
 
+		// The API the imports are written through (the transform option API): GraphQL imports unless it is rest or legacy
+		//
+		public string Api { get; set; }
+
 		public SystemConnectorDTO ConnectorSettings
 		{
 			get { return _connectorSettings; }
@@ -40,7 +45,8 @@ namespace Pelrobex.Connectors.Shopify
 					// reply from the meta data document. Where required, Shopify doesn't return data so we don't 
 					// need to implement a reply handler to recognise records: https://help.shopify.com/manual/orders/fulfillment.
 					//
-					var metaDocument = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("PushMetaData.xml", GetType().Assembly));
+					string document = ShopifyReaderOptions.Api(Api) == ShopifyApi.Rest ? "PushMetaData.xml" : GraphQLConstants.GRAPH_QL_PUSH_META;
+					var metaDocument = new MetaDataDocument(ResourceHelper.GetEmbeddedResource(document, GetType().Assembly));
 					foreach (SystemImport systemImport in metaDocument)
 					{
 						foreach ( RecordAttributes recAttrs in systemImport.Records )

@@ -175,7 +175,7 @@ namespace Pelrobex.Connectors.Shopify
 
 		private string GetUrl( string path )
 		{
-			return string.Format("https://{0}.myshopify.com{1}", _system.Company, path);
+			return new BaseUrlProvider(_system).Url + path;
 		}
 	}
 }

@@ -3,13 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using MediatR;
+using Pelrobex.Connectors.Common;
+using Pelrobex.Data.Model.WebBehaviours;
 using Pelrobex.Data.Transform;
 using Pelrobex.Data.Transform.Lookup;
+using Pelrobex.Data.Transform.Webservices;
 using Pelrobex.JobDefinition;
 using Pelrobex.Resources;
+using Pelrobex.Scripting.Eval.VbScript;
 using Pelrobex.Utils;
 using Pelrobex.Utils.DTO;
 using Pelrobex.Utils.Entities;
+using Pelrobex.Utils.FileSystem.Model;
+using Pelrobex.Utils.Services;
 using Pelrobex.Utils.Xml;
 using TransformTypes = Pelrobex.Resources.TransformTypes;
 using eERPUpdateOperation = Pelrobex.Resources.eERPUpdateOperation;
@@ -44,6 +51,12 @@ namespace Pelrobex.Connectors.Shopify
 		private const string UPDATE_QUERY_PATH_OPTION = "updatequerypath";
 		private const string RETURN_PATH_FLD_ATTRIB = "returnpath";
 
+		// GraphQL (Admin API) endpoint, relative to the shop's base url
+		//
+		private const string GRAPHQL_URL = "/admin/api/2026-10/graphql.json";
+		private const string JSON_CONTENT_TYPE = "application/json";
+		private const string API_OPTION = "API";
+
 		private ShopifyClient _client;
 		private bool _testMode;
 		private string _transactionId;
@@ -60,6 +73,12 @@ namespace Pelrobex.Connectors.Shopify
 		private string _updateField;
 		private string _updateQueryPath;
 		private string _updateQuery;
+		private IBaseUrlProvider _urlProvider;
+		private ITransformAuditController _auditController;
+		private IVbScriptEvaluatorFactory _vbScriptFactory;
+		private IMediator _mediator;
+		private IConnectorSettingsManager _connectorSettingsManager;
+		private IFileSystem _fileSystem;
 
 		public ShopifyIOControllerAdapter(TransformDefinition tfmDef, PropertyHelper controller, bool testMode, SystemConnectorDTO system) :
 			base(tfmDef, controller)
@@ -70,6 +89,10 @@ namespace Pelrobex.Connectors.Shopify
 			Trace.Initialise(_system);
 			_client = new ShopifyClient(_system, _testMode);
 			_transactionId = tfmDef.TopRecordDefinition.RecordId;
+			_auditController = new AuditProxy();
+			InitialiseWebservice(new HttpConnection(_auditController, null, HandlerFactoryFactory.Create(null, _auditController,
+				new ConfigurationServices(new Pelrobex.Utils.FileSystem.Windows.FileSystem(), new Pelrobex.Utils.Windows.Implementation.WindowsConfigurationProvider()))),
+				new BaseUrlProvider(system));
 
 			if (_tfmDef.TransformType == TransformTypes.ReadAndTransform)
 			{
@@ -77,6 +100,80 @@ namespace Pelrobex.Connectors.Shopify
 				RetrieveData();
 			}
 			else SetWriteOptions();
+		}
+
+		/*****************************************************************************************************
+		 * The GraphQL adapter: writes and reads through the shop's GraphQL endpoint on the given connection.
+		 * ***************************************************************************************************/
+		public ShopifyIOControllerAdapter(TransformDefinition tfmDef, bool designMode, SystemConnectorDTO system, ITransformAuditController auditController,
+			IVbScriptEvaluatorFactory vbScriptFactory, IMediator mediator, HttpConnection connection, IBaseUrlProvider urlProvider,
+			IConnectorSettingsManager connectorSettingsManager, IFileSystem fileSystem = null) :
+			base(tfmDef, null)
+		{
+			_tfmDef = tfmDef;
+			_testMode = designMode;
+			_system = system;
+			Trace.Initialise(_system);
+			_client = new ShopifyClient(_system, _testMode);
+			_transactionId = tfmDef.TopRecordDefinition.RecordId;
+			_auditController = auditController;
+			_vbScriptFactory = vbScriptFactory;
+			_mediator = mediator;
+			_connectorSettingsManager = connectorSettingsManager;
+			_fileSystem = fileSystem;
+			InitialiseWebservice(connection, urlProvider);
+			SetWriteOptions();
+		}
+
+		private void InitialiseWebservice(HttpConnection connection, IBaseUrlProvider urlProvider)
+		{
+			_urlProvider = urlProvider;
+			HttpConnection = connection;
+			WebserviceBehaviour = GetWebserviceBehaviour(_system, urlProvider);
+			PagingHandler = PagingFactory.Get(WebserviceBehaviour);
+			Url = GRAPHQL_URL;
+		}
+
+		public static WebBehaviourDto GetWebserviceBehaviour(SystemConnectorDTO system, IBaseUrlProvider urlProvider)
+		{
+			return new WebBehaviourDto
+			{
+				BaseUrl = urlProvider.Url,
+				Headers = new Dictionary<string, string> { { ShopifyConstants.AUTHORISATION_TOKEN_NAME, system.Password } }
+			};
+		}
+
+		internal GraphQLIOController CreateGraphQLController(TransformDefinition tfmDef, GraphQLReaderOptions options)
+		{
+			return new GraphQLIOController(tfmDef, _testMode, _system, _auditController, _vbScriptFactory, _mediator, HttpConnection, options,
+				_urlProvider, _connectorSettingsManager, _fileSystem);
+		}
+
+		public ShopifyIOControllerAdapter Copy(TransformDefinition tfmDef)
+		{
+			return new ShopifyIOControllerAdapter(tfmDef, _testMode, _system, _auditController, _vbScriptFactory, _mediator, HttpConnection,
+				_urlProvider, _connectorSettingsManager, _fileSystem);
+		}
+
+		// POST a GraphQL request body ({query, variables}) to the shop; the answer text is returned as it is, errors included
+		//
+		public string PostGraphQL(string body)
+		{
+			Trace.Write(body, "PostGraphQL");
+			return ShopifyGraphQLThrottle.Execute(() => HttpConnection.Write(GRAPHQL_URL, WebserviceBehaviour, HttpVerb.POST, body,
+				CharacterEncoding, JSON_CONTENT_TYPE, JSON_CONTENT_TYPE, null, _tfmDef.TransformId), GRAPHQL_URL).Value;
+		}
+
+		// Staged uploads and bulk results live in storage outside the shop: no Shopify credentials are sent
+		//
+		public void PostToStorage(string url, string body, string contentType)
+		{
+			HttpConnection.Write(url, new WebBehaviourDto(), HttpVerb.POST, body, CharacterEncoding, contentType, null, null, _tfmDef.TransformId);
+		}
+
+		public string GetFromStorage(string url)
+		{
+			return HttpConnection.Get(url, new WebBehaviourDto(), CharacterEncoding, null, _tfmDef.TransformId).Value;
 		}
 
 		private void SetWriteOptions()
@@ -212,6 +309,13 @@ namespace Pelrobex.Connectors.Shopify
 			string result = string.Empty;
 			Trace.Write(text, "WriteDataSet");
 
+			if (ShopifyReaderOptions.Api(_tfmDef.Options.GetProperty<string>(API_OPTION)) == ShopifyApi.GraphQL)
+			{
+				string response = PostGraphQL(text);
+				if (transaction != null) ReplayValuesOntoTransaction(response, transaction);
+				return response;
+			}
+
 			if ((_updateOp & eERPUpdateOperation.UpdateIfMatched) == eERPUpdateOperation.UpdateIfMatched)
 			{
 				result = transaction.GetValueNullReturn(_updateField) as string;
@@ -343,7 +447,7 @@ namespace Pelrobex.Connectors.Shopify
 
 		private string GetUrl(string path)
 		{
-			return string.Format("https://{0}.myshopify.com{1}", _system.Company, path);
+			return _urlProvider.Url + path;
 		}
 
 		private WebserviceLookupEntity CreateEntity(string url, string returnPath)

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Pelrobex.Connectors.Shopify.Bundle;
 using Pelrobex.Data.Model.WebBehaviours;
 using Pelrobex.Data.Transform;
 using Pelrobex.Data.Transform.Webservices;

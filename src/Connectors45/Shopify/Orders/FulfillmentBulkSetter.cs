@@ -157,7 +157,7 @@ namespace Pelrobex.Connectors.Shopify {
       if (failure == null) {
         FulfillmentWriter.WriteBack(fulfillment.Record, id);
         fulfillment.Apply();
-      } else if (failure.Outcome == BulkLineOutcome.NotApplied && id == null) {
+      } else if (failure.Outcome == BulkLineOutcome.NotSent && id == null) {
         fulfillment.NotSend(failure.Message);
       } else {
         // Whatever was created is still written back before the failure is recorded.

@@ -454,7 +454,7 @@ namespace Pelrobex.Connectors.Shopify
         #region Graphql Transform & Reader related methods
         private TransformDefinition CreatePublicationTransform(string importId)
         {
-            JobDefinition jobDef = new JobDefinition();
+            JobDefinition.JobDefinition jobDef = new JobDefinition.JobDefinition();
             jobDef.JobId = importId;
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
 
@@ -500,7 +500,7 @@ namespace Pelrobex.Connectors.Shopify
 
         private TransformDefinition CreateTransformForPricelist(string importId)
         {
-            JobDefinition jobDef = new JobDefinition();
+            JobDefinition.JobDefinition jobDef = new JobDefinition.JobDefinition();
             jobDef.JobId = importId;
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
 
@@ -625,7 +625,7 @@ namespace Pelrobex.Connectors.Shopify
 
         private TransformDefinition CreateTransformForQuery(string importId)
         {
-            JobDefinition jobDef = new JobDefinition();
+            JobDefinition.JobDefinition jobDef = new JobDefinition.JobDefinition();
             jobDef.JobId = importId;
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
             tfmDef.TransformId = _tfmDef.TransformId;
