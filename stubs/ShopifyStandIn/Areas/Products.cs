@@ -1,10 +1,151 @@
 // Stand-in for the Shopify Admin API, written from what the connector sends: the Products root fields.
+// productSet creates or replaces a product (its variants: listed ones with an id are updated, the others created, the
+// missing ones dropped), product/products read them (variants paged), productVariantsBulkCreate/Update add or change
+// variants, metafieldsSet sets metafields on any owner, publications lists the sales channels and publishablePublish
+// publishes a product to them.
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
 namespace ShopifyStandIn
 {
     public static class ProductsResolvers
     {
         public static void Register(ShopifyServer server)
         {
+            var g = server.GraphQL;
+            var store = server.Store;
+
+            g.Query("product", c => store.Get(c.Str("id")) is JObject p && ShopifyStore.TypeOf(p["id"]) == "Product" ? p : null);
+            g.Query("products", c => c.List("Product"));
+            g.Query("productVariant", c => store.Get(c.Str("id")) is JObject v && ShopifyStore.TypeOf(v["id"]) == "ProductVariant" ? v : null);
+
+            g.Mutation("productSet", c =>
+            {
+                var ue = c.UserErrors();
+                var input = c.Obj("input") ?? new JObject();
+                var id = (string)UserErrors.At(c.Args, "identifier", "id") ?? (string)input["id"];
+                JObject product = null;
+                if (id != null && (product = store.Get(id)) == null || product != null && ShopifyStore.TypeOf(product["id"]) != "Product")
+                    ue.Add("Product does not exist", "PRODUCT_DOES_NOT_EXIST", "identifier", "id");
+                if (product == null) ue.Required(c.Args, "input", "title");
+                var variants = input["variants"] as JArray;
+                for (int i = 0; variants != null && i < variants.Count; i++)
+                    if (!Json.IsBlank(variants[i]["id"]) && !(product?["variants"] is JArray own && own.Any(v => Json.SameId(v["id"], variants[i]["id"]))))
+                        ue.Add("Product variant does not exist", "PRODUCT_VARIANT_DOES_NOT_EXIST", "input", "variants", i.ToString(), "id");
+                if (ue.Any) return ue.Payload(new JObject { ["product"] = null });
+
+                var changes = (JObject)input.DeepClone();
+                changes.Remove("id"); changes.Remove("variants"); changes.Remove("metafields"); changes.Remove("productOptions");
+                if (product == null) product = store.Add("Product", changes);
+                else { store.Update((string)product["id"], changes); }
+                if (input["productOptions"] is JArray options) product["options"] = Options(options);
+                if (variants != null)
+                {
+                    var old = product["variants"] as JArray ?? new JArray();
+                    var list = new JArray();
+                    foreach (JObject v in variants.OfType<JObject>())
+                    {
+                        var current = Json.IsBlank(v["id"]) ? null : old.OfType<JObject>().First(o => Json.SameId(o["id"], v["id"]));
+                        list.Add(Variant(store, current, v));
+                    }
+                    product["variants"] = list;
+                }
+                else if (!(product["variants"] is JArray))
+                    product["variants"] = new JArray(Variant(store, null, new JObject()));
+                SetMetafields(store, product, input["metafields"] as JArray);
+                store.Reindex(product);
+                return ue.Payload(new JObject { ["product"] = product, ["productSetOperation"] = null });
+            });
+
+            g.Field("Metafield", "owner", c => store.Get((string)c.Parent["ownerGid"]));
+            g.Mutation("metafieldsSet", c =>
+            {
+                var ue = c.UserErrors();
+                var input = c.Arr("metafields") ?? new JArray();
+                var owners = input.Select((m, i) =>
+                {
+                    var owner = ue.Existing(m, null, "ownerId");
+                    ue.Required(m, "key"); ue.Required(m, "value");
+                    foreach (var e in ue.List.OfType<JObject>().Where(e => e["elementIndex"] == null))
+                    {
+                        e["elementIndex"] = i;
+                        e["field"] = new JArray(new JToken[] { "metafields", i.ToString() }.Concat(e["field"] as JArray ?? new JArray()));
+                    }
+                    return owner;
+                }).ToList();
+                if (ue.Any) return ue.Payload(new JObject { ["metafields"] = null });
+                var set = new JArray(input.Select((m, i) => SetMetafields(store, owners[i], new JArray(m.DeepClone()))));
+                owners.Distinct().ToList().ForEach(store.Reindex);
+                return ue.Payload(new JObject { ["metafields"] = set });
+            });
+
+            g.Mutation("productVariantsBulkUpdate", c => Variants(c, false));
+            g.Mutation("productVariantsBulkCreate", c => Variants(c, true));
+        }
+
+        // productVariantsBulkCreate/Update: every variant is checked first; nothing is changed when one is refused.
+        static JToken Variants(FieldContext c, bool create)
+        {
+            var ue = c.UserErrors();
+            var product = ue.Existing(c.Args, "Product", "productId");
+            var variants = c.Arr("variants") ?? new JArray();
+            var own = product?["variants"] as JArray ?? new JArray();
+            for (int i = 0; product != null && i < variants.Count; i++)
+                if (!create && (Json.IsBlank(variants[i]["id"]) || !own.Any(v => Json.SameId(v["id"], variants[i]["id"]))))
+                    ue.Add("Product variant does not exist", "PRODUCT_VARIANT_DOES_NOT_EXIST", "variants", i.ToString(), "id");
+            if (ue.Any) return ue.Payload(new JObject { ["product"] = null, ["productVariants"] = null });
+            var written = new JArray();
+            foreach (JObject v in variants.OfType<JObject>())
+            {
+                var current = create ? null : own.OfType<JObject>().First(o => Json.SameId(o["id"], v["id"]));
+                var variant = Variant(c.Store, current, v);
+                if (current == null) own.Add(variant);
+                written.Add(variant);
+            }
+            product["variants"] = own;
+            c.Store.Reindex(product);
+            return ue.Payload(new JObject { ["product"] = product, ["productVariants"] = written });
+        }
+
+        // A new variant (with its inventory item) or the stored one changed by the input.
+        static JObject Variant(ShopifyStore store, JObject current, JObject input)
+        {
+            var v = current ?? new JObject { ["id"] = store.NewId("ProductVariant"), ["inventoryItem"] = new JObject { ["id"] = store.NewId("InventoryItem") } };
+            var changes = (JObject)input.DeepClone();
+            changes.Remove("id"); changes.Remove("metafields"); changes.Remove("inventoryQuantities");
+            if (changes["inventoryItem"] is JObject item) { changes.Remove("inventoryItem"); ShopifyStore.Merge((JObject)v["inventoryItem"], item); }
+            if (changes["optionValues"] is JArray values)
+                changes["selectedOptions"] = new JArray(values.Select(o => new JObject { ["name"] = o["optionName"], ["value"] = o["name"] }));
+            ShopifyStore.Merge(v, changes);
+            if (v["title"] == null || changes["optionValues"] != null)
+                v["title"] = v["selectedOptions"] is JArray so && so.Count > 0 ? string.Join(" / ", so.Select(o => (string)o["value"])) : "Default Title";
+            SetMetafields(store, v, input["metafields"] as JArray);
+            return v;
+        }
+
+        static JArray Options(JArray options) => new JArray(options.OfType<JObject>().Select((o, i) => new JObject
+        {
+            ["name"] = o["name"],
+            ["position"] = o["position"] ?? i + 1,
+            ["values"] = new JArray((o["values"] as JArray ?? new JArray()).Select(x => x["name"]))
+        }));
+
+        // Metafields kept on their owner by namespace and key (a new one gets an id).
+        internal static JObject SetMetafields(ShopifyStore store, JObject owner, JArray metafields)
+        {
+            JObject last = null;
+            if (metafields == null) return null;
+            var list = owner["metafields"] as JArray ?? (JArray)(owner["metafields"] = new JArray());
+            foreach (var m in metafields.OfType<JObject>())
+            {
+                var ns = (string)m["namespace"] ?? "custom";
+                last = list.OfType<JObject>().FirstOrDefault(x => (string)x["namespace"] == ns && (string)x["key"] == (string)m["key"]);
+                if (last == null) list.Add(last = new JObject { ["id"] = store.NewId("Metafield"), ["namespace"] = ns, ["key"] = m["key"] });
+                last["value"] = m["value"];
+                last["type"] = m["type"] ?? last["type"] ?? "single_line_text_field";
+                last["ownerGid"] = owner["id"];
+            }
+            return last;
         }
     }
 }
