@@ -78,6 +78,29 @@ namespace Pelrobex.Connectors.Shopify.Tests
             }
         }
 
+        // The three jobs with use_bulk_operations=true: the same results, over bulk operations (the fulfillment orders
+        // read by a bulk query), refusals reported per record.
+        [Fact]
+        public void BulkModeJobsGiveTheSameResults()
+        {
+            using (var s = Seeded())
+            {
+                string output = s.Run(Job("push-fulfillments-bulk")) + s.Run(Job("push-transactions-bulk")) + s.Run(Job("push-order-cancels-bulk"));
+
+                Assert.Contains("Fulfillment: id=2, order_id=1002, message=two parcels", output);
+                Assert.Contains("error: Fulfillment: ShopifyBulk: Line item 999 of Shopify order 1001 has nothing left to fulfil.", output);
+                Assert.Contains("Transaction: id=6, order_id=1004, kind=void, amount=10.00, parent_id=4, status=success", output);
+                Assert.Contains("Transaction: id=8, order_id=1002, kind=refund, amount=15.00, parent_id=2, note=damaged", output);
+                Assert.Contains("error: Transaction: ShopifyBulk: Shopify order 1003 has no authorization left to capture.", output);
+                Assert.Matches("OrderCancel: order_id=1006, email=false, cancelled_at=20", output);
+                Assert.Equal(8, output.Split('\n').Count(l => l.StartsWith("inserted:")));
+                Assert.Equal(2, Order(s, 1002)["fulfillments"].Count());
+                Assert.NotNull(Order(s, 1005)["cancelledAt"]);
+                // 1 bulk query and 1 mutation for fulfillments, one mutation per kind for transactions, 1 for cancels
+                Assert.True(long.Parse(s.Server.Store.NewId("BulkOperation").Split('/').Last()) > 7);
+            }
+        }
+
         // Planning per fulfillment order: a location restricts the fulfillment orders, a line asking more than is left
         // there is refused, a record without lines fulfils what is left, and then nothing is left.
         [Fact]
