@@ -33,7 +33,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
             .FirstOrDefault(l => (string)l["inventoryItemId"] == "gid://shopify/InventoryItem/" + item && (string)l["locationId"] == "gid://shopify/Location/" + location)?
             .SelectToken("quantities[?(@.name == 'available')].quantity");
 
-        List<JObject> Metafields(string owner) => _shop.Server.Store.All("Metafield").Where(m => (string)m.SelectToken("owner.id") == owner).ToList();
+        List<JObject> Metafields(string owner) => _shop.Server.Store.All("Metafield").Where(m => (string)m["ownerId"] == owner).ToList();
 
         [Fact]
         public void InventoryQuantitiesJobSetsTheQuantitiesAndRefusesARowWithoutCompareQuantity()
@@ -69,6 +69,20 @@ namespace Pelrobex.Connectors.Shopify.Tests
         }
 
         [Fact]
+        public void InventoryQuantitiesInBulkModeSetsTheQuantitiesAndRefusesARowWithoutLocation()
+        {
+            string output = _shop.Run(Job("InventoryQuantities",
+                Record("InventoryQuantity", "'inventory_item_id': '11', 'location_id': '1', 'quantity': '8', 'compare_quantity': '5', 'use_bulk_operations': 'true'"),
+                Record("InventoryQuantity", "'inventory_item_id': '12', 'location_id': '2', 'quantity': '3', 'ignore_compare_quantity': 'true', 'use_bulk_operations': 'true'"),
+                Record("InventoryQuantity", "'inventory_item_id': '12', 'quantity': '4', 'ignore_compare_quantity': 'true', 'use_bulk_operations': 'true'")).Replace("'push',", "'push', 'testMode': false,"));
+
+            Assert.Equal(8, Available(11, 1));
+            Assert.Equal(3, Available(12, 2));
+            Assert.Contains("error: InventoryQuantity: ShopifyBulk: " + ShopifyRsrc.BULK_INVENTORY_ROW_INCOMPLETE, output);
+            Assert.Equal(2, output.Split('\n').Count(line => line.StartsWith("updated: InventoryQuantity")));
+        }
+
+        [Fact]
         public void InventoryRowErrorsGoToTheRowTheirFieldNames()
         {
             var errors = InventoryRowErrors.Of(JArray.Parse(@"[{ 'field': ['input', 'quantities', '1', 'quantity'], 'message': 'bad' },
@@ -95,12 +109,25 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Equal(2, output.Split('\n').Count(line => line.StartsWith("inserted: Metafield")));
         }
 
+        [Fact]
+        public void MetafieldsInBulkModeWriteTheMetafieldsReadTheirIdsAndReportUnknownOwners()
+        {
+            string output = _shop.Run(Job("Metafields",
+                Record("Metafield", "'owner_id': '7', 'owner_type': 'Product', 'key': 'material', 'value': 'wool', 'type': 'single_line_text_field', 'use_bulk_operations': 'true'"),
+                Record("Metafield", "'owner_id': '5', 'owner_type': 'Customer', 'key': 'tier', 'value': 'gold', 'type': 'single_line_text_field', 'use_bulk_operations': 'true'"),
+                Record("Metafield", "'owner_id': '99', 'owner_type': 'Customer', 'key': 'tier', 'value': 'gold', 'type': 'single_line_text_field', 'use_bulk_operations': 'true'")).Replace("'push',", "'push', 'testMode': false,"));
+
+            Assert.Equal("wool", (string)Metafields("gid://shopify/Product/7").Single()["value"]);
+            Assert.Contains("Metafield: id=" + ((string)Metafields("gid://shopify/Customer/5").Single()["id"]).Split('/').Last() + ", owner_id=5", output);
+            Assert.Contains("error: Metafield: ShopifyBulk: " + string.Format(ShopifyRsrc.METAFIELD_WRITE_ERROR, "custom", "tier", "gid://shopify/Customer/99", "Customer does not exist"), output);
+        }
+
         [Theory]
         [InlineData("ProductMeta", "ProductMetafield", "product_id", "gid://shopify/Product/7", "gid://shopify/Product/99")]
         [InlineData("CustomerMeta", "CustomerMetafield", "customer_id", "gid://shopify/Customer/5", "gid://shopify/Customer/99")]
         public void OwnerImportsWriteInTheirDefaultNamespaceDeleteBlankValuesAndReportUnknownOwners(string import, string record, string ownerField, string owner, string unknown)
         {
-            _shop.Server.Store.Add("Metafield", JObject.Parse("{ 'namespace': 'custom', 'key': 'old', 'value': 'x', 'type': 'single_line_text_field', 'owner': { 'id': '" + owner + "' } }"));
+            _shop.Server.Store.Add("Metafield", JObject.Parse("{ 'namespace': 'custom', 'key': 'old', 'value': 'x', 'type': 'single_line_text_field', 'ownerId': '" + owner + "' }"));
 
             string output = _shop.Run(Job(import,
                 Record(record, "'" + ownerField + "': '" + owner.Split('/').Last() + "', 'key': 'bin', 'value': 'A-12', 'value_type': 'single_line_text_field'"),

@@ -3,7 +3,7 @@
 // inventorySetQuantities(input:) @idempotent(key:): sets the named quantity (available / on_hand) of stored InventoryItems
 // at stored Locations, kept as InventoryLevel objects {inventoryItemId, locationId, quantities:[{name, quantity}]}
 // (REST: inventory_levels.json?inventory_item_id=n). All or nothing; a key seen before answers its first answer again.
-// metafieldsSet / metafieldsDelete(metafields:): Metafield objects {namespace, key, value, type, owner:{id}} (REST:
+// metafieldsSet / metafieldsDelete(metafields:): Metafield objects {namespace, key, value, type, ownerId} (REST:
 // metafields.json?metafield[owner_id]=n); all or nothing, userErrors carry field ["metafields","i",...] and elementIndex.
 // BundleWriter's REST metafield paths are served by the generic REST (RestApi.cs).
 using System.Collections.Generic;
@@ -57,7 +57,7 @@ namespace ShopifyStandIn
                         quantities.OfType<JObject>().FirstOrDefault(q => (string)q["name"] == name)?.Remove();
                         quantities.Add(new JObject { ["name"] = name, ["quantity"] = after });
                         level["updatedAt"] = c.Store.Now;
-                        changes.Add(new JObject { ["name"] = name, ["delta"] = delta, ["quantityAfterChange"] = after, ["item"] = new JObject { ["id"] = rows[i]["inventoryItemId"] }, ["location"] = new JObject { ["id"] = rows[i]["locationId"] } });
+                        changes.Add(new JObject { ["name"] = name, ["delta"] = delta, ["quantityAfterChange"] = after, ["inventoryItemId"] = rows[i]["inventoryItemId"], ["locationId"] = rows[i]["locationId"] });
                     }
                     group = c.Store.Add("InventoryAdjustmentGroup", new JObject { ["reason"] = c.Args["input"]["reason"], ["referenceDocumentUri"] = c.Args["input"]["referenceDocumentUri"], ["changes"] = changes });
                 }
@@ -86,11 +86,13 @@ namespace ShopifyStandIn
                     for (var i = 0; i < inputs.Count; i++)
                     {
                         var input = (JObject)inputs[i];
-                        var metafield = new JObject { ["namespace"] = input["namespace"] ?? "custom", ["key"] = input["key"], ["value"] = input["value"], ["type"] = input["type"] ?? found[i]?["type"], ["owner"] = new JObject { ["id"] = input["ownerId"] } };
+                        var metafield = new JObject { ["namespace"] = input["namespace"] ?? "custom", ["key"] = input["key"], ["value"] = input["value"], ["type"] = input["type"] ?? found[i]?["type"], ["ownerId"] = input["ownerId"] };
                         saved.Add(found[i] == null ? c.Store.Add("Metafield", metafield) : c.Store.Update((string)found[i]["id"], metafield));
                     }
                 return ElementIndexes(ue.Payload(new JObject { ["metafields"] = ue.Any ? null : saved }));
             });
+
+            g.Field("Metafield", "owner", c => c.Store.Get((string)c.Parent["ownerId"]));
 
             g.Mutation("metafieldsDelete", c =>
             {
@@ -128,7 +130,7 @@ namespace ShopifyStandIn
             Json.Int((level?["quantities"] as JArray)?.OfType<JObject>().FirstOrDefault(q => (string)q["name"] == name)?["quantity"]) ?? 0;
 
         static JObject Metafield(ShopifyStore store, JToken input) =>
-            store.All("Metafield").FirstOrDefault(m => (string)Json.Get(m, "owner.id") == (string)input["ownerId"]
+            store.All("Metafield").FirstOrDefault(m => (string)m["ownerId"] == (string)input["ownerId"]
                 && (string)m["namespace"] == ((string)input["namespace"] ?? "custom") && (string)m["key"] == (string)input["key"]);
 
         // Each userError names the metafield it is about by its index too.
