@@ -37,6 +37,8 @@ namespace Pelrobex.Connectors.Shopify
             _webBehaviour = ShopifyIOControllerAdapter.GetWebserviceBehaviour(system, new BaseUrlProvider(system));
         }
 
+        public int RecordCount => 0;
+
         public void InitClass(TransformDefinition tfmDefinition, IOControllerAdapter ioController, List<string> transactionExportSequence, WriteRecordCache writeCache, ITransformAuditController auditController)
         {
             _tfmDef = tfmDefinition;
