@@ -298,7 +298,7 @@ namespace Pelrobex.Connectors.Shopify
             JObject variables = new JObject(new JProperty("id", orderGid));
             JObject response = Post(BEGIN_IMPORT_ID, variables, transaction, ex => BeginError(orderGid, transaction, ex));
 
-            JToken calculatedOrder = response.SelectToken("data.orderEditBegin.calculatedOrder");
+            JToken calculatedOrder = response.SelectToken("data.orderEditBegin.calculatedOrder") as JObject;
             string calculatedOrderId = calculatedOrder == null ? null : (string)calculatedOrder["id"];
 
             if (string.IsNullOrEmpty(calculatedOrderId))
