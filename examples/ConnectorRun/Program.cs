@@ -131,7 +131,7 @@ namespace ConnectorRun
 
             var factory = new TransactionFactory(tfm, null);
             XmlNode root = null;
-            foreach (JObject record in (JArray)job["records"]) root = AddTransaction(factory, tfm, record).Data.ParentNode;
+            foreach (JObject record in (JArray)job["records"]) root = AddTransaction(factory, tfm, record).Data.OwnerDocument.DocumentElement;
 
             var audit = new AuditProxy();
             var interop = new PushDataInterop();

@@ -3,7 +3,7 @@
 // TransformWrite, which drives an IOutputWriter over the input transactions.
 //
 // Transactions are XML:
-//   <Transactions>                      any root element
+//   <Transactions>                      any root element (a batch holds each top transaction in a <__top__>)
 //     <T id="Product">                  a transaction; id = its record id
 //       <F n="title">Shirt</F>          a set field (text value); <F n="x" nil="true"/> is set to null
 //       <T id="Variants">...</T>        child transactions
@@ -149,8 +149,10 @@ namespace Pelrobex.Data.Transform
             if (_levels.Count > 1) _levels.Pop();
         }
 
+        internal const string Top = "__top__";
+
         internal static List<XmlElement> Children(XmlNode node, string recordId) =>
-            node.ChildNodes.OfType<XmlElement>()
+            node.ChildNodes.OfType<XmlElement>().SelectMany(e => e.Name == Top ? e.ChildNodes.OfType<XmlElement>() : new[] { e })
                 .Where(e => e.Name == Transaction.T && (recordId == null || e.GetAttribute("id") == recordId)).ToList();
     }
 
@@ -176,6 +178,7 @@ namespace Pelrobex.Data.Transform
             XmlNode parent = doc.DocumentElement;
             if (!newDocument && recDef.Parent != null && _lastOfRecord.TryGetValue(recDef.Parent, out XmlElement parentElement))
                 parent = parentElement;
+            else if (!newDocument) parent = parent.AppendChild(doc.CreateElement(TransactionIterator.Top)); // a top transaction's own __top__, as the platform gives writers
             parent.AppendChild(element);
             if (!newDocument) _lastOfRecord[recDef] = element;
             return new Transaction(element, _tfmDef);
