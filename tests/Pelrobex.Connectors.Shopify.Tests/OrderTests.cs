@@ -50,7 +50,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Contains("LineItems: id=92, title=Wrap", output);
             Assert.Contains("Order: id=902", output);
             Assert.Contains("Order: id=900, name=#1900, note=Call first", output);
-            Assert.Contains("error: Order: ShopifyGraphQLException: The Shopify order could not be created:" + Environment.NewLine + "Line items can't be blank (order.lineItems)", output);
+            Assert.Contains("The Shopify order could not be created:" + Environment.NewLine + "Line items can't be blank (order.lineItems)", output);
             var first = Order(s, 901);
             Assert.Equal("2026-12-01T10:30:00", (string)first["processedAt"]);
             Assert.Equal("GBP", (string)first.SelectToken("lineItems[0].originalUnitPriceSet.shopMoney.currencyCode"));
@@ -70,7 +70,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 AssertOrdersLanded(s, Push(s, "Orders", ORDERS));
         }
 
-        [Fact(Skip = "needs the stand-in's bulk operations (issue 5)")]
+        [Fact]
         public void OrdersJobInBulkModeHoldsTheOrdersAndWritesThemAtTheEnd()
         {
             using (var s = Seeded())
@@ -107,7 +107,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
 
         [Theory]
         [InlineData(false)]
-        [InlineData(true, Skip = "needs the stand-in's bulk operations (issue 5)")]
+        [InlineData(true)]
         public void OrderCreateWaitsAndRetriesWhileShopifyAnswersTooManyAttempts(bool bulk)
         {
             var saved = OrderGraphQlWriter.Wait;

@@ -1,10 +1,9 @@
 // Stand-in for the Shopify Admin API, written from what the connector sends: the OrdersEdits root fields.
 // orderCreate/orderUpdate/order(id) (OrderGraphQlWriter, OrderBulkSetter), the order edit session (OrderEditWriter:
-// orderEditBegin, orderEditAdd*, orderEditCommit) and, when no other area has it, a plain metafieldsSet.
+// orderEditBegin, orderEditAdd*, orderEditCommit); the order's metafields go through metafieldsSet (Products.cs).
 // References to other objects are kept as ids (customerId, variantId, originalOrderId), so the store's index of
 // nested gids keeps pointing at the real objects; field resolvers turn them back into objects.
 // RateLimit(server, n): the next n orderCreate calls answer the userError "Too many attempts" (as Shopify does).
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -215,45 +214,12 @@ namespace ShopifyStandIn
                 foreach (JObject sl in ((JArray)calc["shippingLines"]).OfType<JObject>())
                     shipping.Add(new JObject { ["title"] = sl["title"], ["priceSet"] = sl["priceSet"] });
                 if (!Json.IsBlank(c["staffNote"])) order["staffNote"] = c["staffNote"];
-                order["updatedAt"] = c.Store.Now;
+                order["updated_at"] = c.Store.Now;
                 Totals(order);
                 c.Store.Remove((string)calc["id"]);
                 c.Store.Reindex(order);
                 return ue.Payload(new JObject { ["order"] = order });
             });
-
-            if (!g.Has("metafieldsSet", true))
-                g.Mutation("metafieldsSet", c =>
-                {
-                    var ue = c.UserErrors();
-                    var inputs = c.Arr("metafields") ?? new JArray();
-                    var owners = new List<JObject>();
-                    for (var i = 0; i < inputs.Count; i++)
-                    {
-                        var n = ue.List.Count;
-                        owners.Add(ue.Existing(inputs, null, i.ToString(), "ownerId"));
-                        ue.Required(inputs, i.ToString(), "key");
-                        ue.Required(inputs, i.ToString(), "value");
-                        foreach (JObject e in ue.List.Skip(n)) { e["field"] = new JArray(new JArray("metafields").Concat(e["field"])); e["elementIndex"] = i; }
-                    }
-                    if (ue.Any) return ue.Payload(new JObject { ["metafields"] = new JArray() });
-                    var written = new JArray();
-                    for (var i = 0; i < inputs.Count; i++)
-                    {
-                        var input = (JObject)inputs[i];
-                        var ns = (string)input["namespace"] ?? "custom";
-                        var list = owners[i]["metafields"] as JArray ?? (JArray)(owners[i]["metafields"] = new JArray());
-                        var mf = list.OfType<JObject>().FirstOrDefault(m => (string)m["namespace"] == ns && (string)m["key"] == (string)input["key"]);
-                        if (mf == null) list.Add(mf = new JObject { ["id"] = c.Store.NewId("Metafield"), ["namespace"] = ns, ["key"] = input["key"] });
-                        mf["type"] = input["type"] ?? mf["type"] ?? "single_line_text_field";
-                        mf["value"] = input["value"];
-                        c.Store.Reindex(owners[i]);
-                        var answer = (JObject)mf.DeepClone();
-                        answer["owner"] = new JObject { ["id"] = owners[i]["id"] };
-                        written.Add(answer);
-                    }
-                    return ue.Payload(new JObject { ["metafields"] = written });
-                });
         }
 
         // Adds a line built by make to the calculated order named by the id argument.
