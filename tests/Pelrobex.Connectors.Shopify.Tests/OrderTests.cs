@@ -28,6 +28,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
         }
 
         static JObject Order(StandIn s, int n) => s.Server.Store.Get("gid://shopify/Order/" + n);
+        static string Metafield(StandIn s, int n, string key) => (string)s.Server.Store.All("Metafield")
+            .FirstOrDefault(m => (string)m["ownerId"] == "gid://shopify/Order/" + n && (string)m["key"] == key)?["value"];
 
         const string ORDERS =
             @"{ 'record': 'Order', 'fields': { 'email': 'bob@example.com', 'Customer_id': '5', 'processed_at': '2026-12-01T10:30:00', 'financial_status': 'paid' },
@@ -56,9 +58,9 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Equal("GBP", (string)first.SelectToken("lineItems[0].originalUnitPriceSet.shopMoney.currencyCode"));
             Assert.Equal("VAT", (string)first.SelectToken("lineItems[0].taxLines[0].title"));
             Assert.Equal("SALE", (string)first.SelectToken("transactions[0].kind"));
-            Assert.Equal("SO-1", (string)first.SelectToken("metafields[?(@.key == 'ref')].value"));
+            Assert.Equal("SO-1", Metafield(s, 901, "ref"));
             Assert.Equal("EUR", (string)Order(s, 902).SelectToken("lineItems[0].originalUnitPriceSet.shopMoney.currencyCode"));
-            Assert.Equal("SO-2", (string)Order(s, 902).SelectToken("metafields[0].value"));
+            Assert.Equal("SO-2", Metafield(s, 902, "ref"));
             Assert.Equal("Call first", (string)Order(s, 900)["note"]);
             Assert.Null(Order(s, 903));
         }

@@ -21,8 +21,6 @@ namespace ShopifyStandIn
         {
             var g = server.GraphQL;
 
-            // order(id:) - the writers read an order's fulfillment orders, transactions and cancelledAt (issue 8 may register it too)
-            g.Query("order", c => c.Store.Get(c.Str("id")) is JObject o && ShopifyStore.TypeOf(o["id"]) == "Order" ? o : null);
             g.Query("job", c =>
             {
                 var job = c.Store.Get(c.Str("id"));
