@@ -104,8 +104,22 @@ namespace ConnectorRun
                     }
                     break;
 
+                case "payments":
+                    var pay = (JObject)job["payments"];
+                    string[] payFields = pay["fields"].ToObject<string[]>();
+                    var payTfm = PaymentReader.CreateTransform(payFields, import ?? "Payments");
+                    var payments = new PaymentReader((string)pay["status"] ?? "", (string)pay["kind"] ?? "", payFields, payTfm, new ShopifyIOControllerAdapter(payTfm, null, testMode, system));
+                    foreach (string orderId in pay["orders"].ToObject<string[]>())
+                    {
+                        var payValues = new object[payFields.Length];
+                        try { payments.GetValues(orderId, payValues); }
+                        catch (Exception e) { output.WriteLine(orderId + ": error: " + e.Message); continue; }
+                        output.WriteLine(orderId + ": " + string.Join(", ", payFields.Select((f, i) => f + "=" + payValues[i])));
+                    }
+                    break;
+
                 default:
-                    throw new ArgumentException("direction must be meta, push, pull, lookup or graphqllookup");
+                    throw new ArgumentException("direction must be meta, push, pull, lookup, graphqllookup or payments");
             }
         }
 

@@ -22,6 +22,10 @@ namespace Pelrobex.Connectors.Shopify
         // Connector FileName
         private const string CONNECTOR_BITMAP = "Shopify.bmp";
 
+        // The reader options ShopifyReaderOptions resolves
+        private const string RDR_OPT_API = "API";
+        private const string RDR_OPT_TIMESTAMPS = "Timestamps";
+
         private SystemConnectorDTO _connectorSettings = null;
 
         private MetaDataDocument _metaDocument = null;
@@ -155,6 +159,8 @@ namespace Pelrobex.Connectors.Shopify
 
             ro.Add(new ReaderOption(ShopifyConstants.RDR_OPT_ORD_STATUS, ShopifyRsrc.RDR_OPT_ORD_STATUS_NAME));
             ro.Add(new ReaderOption(ShopifyConstants.RDR_OPT_READ_TIMESPAN, ShopifyRsrc.READER_OPTION_TIMESPAN_NAME));
+            ro.Add(new ReaderOption(RDR_OPT_API, ShopifyReaderOptions.ApiValues));
+            ro.Add(new ReaderOption(RDR_OPT_TIMESTAMPS, ShopifyReaderOptions.TimestampValues));
             return ro;
         }
 
@@ -166,6 +172,11 @@ namespace Pelrobex.Connectors.Shopify
         /// <param name="optionValues">The option values.</param>
         public void ValidateSettings(TransformDefinition transformDefinition, IList<ReaderOption> options, string[] optionValues)
         {
+            for (int i = 0; i < options.Count; i++)
+            {
+                if (options[i].Name == RDR_OPT_API) ShopifyReaderOptions.Api(optionValues[i]);
+                if (options[i].Name == RDR_OPT_TIMESTAMPS) ShopifyReaderOptions.Timestamps(optionValues[i]);
+            }
         }
 
         #endregion

@@ -64,6 +64,7 @@ namespace Pelrobex.Connectors.Shopify
 		private string _importId;
 		private string _orderStatus;
 		private string _timeSpan;
+		private string _payoutStatus;
 		private int _dataPosition;
 		private string _eofTest;
 		private List<string> _retrievedData;
@@ -205,6 +206,10 @@ namespace Pelrobex.Connectors.Shopify
 				case "Variants":
 					// Nothing else to set - variants have no time span or lookup to track.
 					return;
+
+				case "Payouts":
+					_payoutStatus = _tfmDef.Options.GetProperty<string>("PayoutStatus");
+					break;
 				
 				default:
 					throw new NotSupportedException ( string.Format( ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, _importId ) );
@@ -279,8 +284,18 @@ namespace Pelrobex.Connectors.Shopify
 			_dataPosition = 0;
 		}
 
+		// A read by option (PaymentReader's OrderId): the value is a variable of the transform's GraphQL query
+		//
 		public override void SetOption(string option, object value)
 		{
+			GraphQLIOController graphQL = CreateGraphQLController(_tfmDef, new GraphQLReaderOptions
+			{
+				GraphQuery = _tfmDef.Options.GetProperty("gqlmutation"),
+				Parameters = new Dictionary<string, string> { { option, Convert.ToString(value) } }
+			});
+			graphQL.ResetController(null);
+			_retrievedData = new List<string> { graphQL.FetchNextTextData() };
+			_dataPosition = 0;
 		}
 
 		public override bool SupportsMonitor
@@ -418,6 +433,15 @@ namespace Pelrobex.Connectors.Shopify
 					case  "Variants":
 						// Nothing additional (no time argument to track)
 						break;
+
+					case "Payouts":
+						// One document: the payouts issued since the time, each with its balance transactions
+						string payTime = _testMode ? null : LookupHelper.ReadLookup(_tfmDef);
+						DateTime issuedAfter = _testMode ? utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan))
+							: string.IsNullOrWhiteSpace(payTime) ? DateTime.MinValue : Converter.ConvertTo<DateTime>(payTime);
+						_retrievedData.Add(new PayoutReportBuilder(this, _tfmDef.TransformId).Build(issuedAfter, _payoutStatus));
+						if (!_testMode) LookupHelper.UpdateLookup(_tfmDef, utcNow);
+						return;
 
 					default:
 						throw new NotSupportedException( string.Format( ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, _importId ) );
