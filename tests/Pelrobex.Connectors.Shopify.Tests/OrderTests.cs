@@ -38,8 +38,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
                               { 'record': 'LineItems', 'fields': { 'title': 'Wrap', 'quantity': '1', 'price': '3' } },
                               { 'record': 'Transactions', 'fields': { 'amount': '28', 'kind': 'sale' } },
                               { 'record': 'ShippingLines', 'fields': { 'title': 'Standard', 'price': '4.95' } },
-                              { 'record': 'OrderMetafields', 'fields': { 'namespace': 'erp', 'key': 'ref', 'value': 'SO-1' } } ] },
-              { 'record': 'Order', 'fields': { 'currency': 'eur', 'metafield_1_key': 'ref', 'metafield_1_value': 'SO-2' },
+                              { 'record': 'OrderMetafields', 'fields': { 'namespace': 'erp', 'key': 'ref', 'type': 'single_line_text_field', 'value': 'SO-1' } } ] },
+              { 'record': 'Order', 'fields': { 'currency': 'eur', 'metafield_1_key': 'ref', 'metafield_1_type': 'single_line_text_field', 'metafield_1_value': 'SO-2' },
                 'children': [ { 'record': 'LineItems', 'fields': { 'title': 'Gloves', 'quantity': '3', 'price': '9.99' } } ] },
               { 'record': 'Order', 'fields': { 'email': 'nolines@example.com' } },
               { 'record': 'Order', 'fields': { 'id': '900', 'note': 'Call first' } }";

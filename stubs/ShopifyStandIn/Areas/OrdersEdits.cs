@@ -21,7 +21,6 @@ namespace ShopifyStandIn
         public static void Register(ShopifyServer server)
         {
             var g = server.GraphQL;
-            g.Query("order", c => ShopifyStore.TypeOf(c["id"]) == "Order" ? c.Store.Get(c.Str("id")) : null);
             g.Field("Order", "customer", c => Ref(c, "customerId"));
             g.Field("Order", "merchantEditable", c => Json.IsBlank(Json.Get(c.Parent, "cancelledAt")));
             g.Field("Order", "merchantEditableErrors", c => new JArray(Json.IsBlank(Json.Get(c.Parent, "cancelledAt")) ? new string[0] : new[] { "The order is cancelled." }));
