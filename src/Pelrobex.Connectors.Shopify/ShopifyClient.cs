@@ -62,8 +62,8 @@ namespace Pelrobex.Connectors.Shopify
 			{
 				Trace.Write(urlPath, "ProcessPullRequest");
 				string url = GetUrl(urlPath);
-				response = ProcessRequest(() => HttpClient.Get(url, GetAuthHeaders()), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response = ProcessRequest(() => HttpClient.Get(url, GetAuthHeaders()), url))
+					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -83,8 +83,8 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(urlPath, "Create");
 				Trace.Write(body, "Create");
 				string url = GetUrl(urlPath);
-				response = ProcessRequest(() => HttpClient.Post(url, GetAuthHeaders(), body), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response = ProcessRequest(() => HttpClient.Post(url, GetAuthHeaders(), body), url))
+					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -104,8 +104,8 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(urlPath, "Update");
 				Trace.Write(body, "Update");
 				string url = GetUrl(urlPath);
-				response = ProcessRequest(() => HttpClient.Put(url, GetAuthHeaders(), body), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response = ProcessRequest(() => HttpClient.Put(url, GetAuthHeaders(), body), url))
+					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -129,6 +129,7 @@ namespace Pelrobex.Connectors.Shopify
 				{
 					if (Ex.Response != null && ((HttpWebResponse)Ex.Response).StatusCode == (HttpStatusCode)BUCKET_OVERFLOW)
 					{
+						Ex.Response.Close();
 						new ManualResetEvent(false).WaitOne(2000);
 						bucketOverflowCount++;
 					}
@@ -145,8 +146,8 @@ namespace Pelrobex.Connectors.Shopify
 			string responseStr = string.Empty;
 			if (Ex.Response != null)
 			{
-				var sr = new StreamReader(Ex.Response.GetResponseStream());
-				responseStr = sr.ReadToEnd();
+				using (var sr = new StreamReader(Ex.Response.GetResponseStream()))
+					responseStr = sr.ReadToEnd();
 			}
 			return new ShopifyException(string.Format(ShopifyRsrc.EXCEPTION_FMT, Ex.Status, Ex.Message, responseStr), Ex);
 		}

@@ -4,6 +4,7 @@
 // Generic REST over the store, for any resource:
 //   GET  /admin/api/<v>/<res>.json[?page=N&limit=L&filters]  list (page N, 1-based; past the end an empty list)
 //   GET  /admin/api/<v>/<res>/count.json                     {"count": n}
+//   GET  /admin/api/<v>/<res>/search.json?query=field:value  {"<res>": [...]} the objects the search query matches
 //   POST /admin/api/<v>/<res>.json  {"<singular>": {...}}    create -> 201 {"<singular>": {... "id": n}}
 //   GET|PUT|DELETE /admin/api/<v>/<res>/<id>.json            one object (PUT merges {"<singular>": {...}})
 //   GET|POST /admin/api/<v>/<parent>/<id>/<child>.json       children: items of the parent's own list <child>, plus
@@ -79,6 +80,7 @@ public sealed class RestApi
                 break;
             case 2:
                 if (seg[1] == "count" && method == "GET") return Count(Filter(Store.All(TypeFor(seg[0])), seg[0], req.Query));
+                if (seg[1] == "search" && method == "GET") return Ok(200, new JObject { [seg[0]] = new JArray(SearchQuery.Filter(Store.All(TypeFor(seg[0])), req.Query["query"]).Select(o => View(o))) });
                 return Item(seg[0], Find(seg[0], seg[1]), req);
             case 3:
             case 4:

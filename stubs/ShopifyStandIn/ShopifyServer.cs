@@ -74,6 +74,8 @@ public sealed class ShopifyServer : IDisposable
     public string ShopName { get; }
     public int Port { get; private set; }
     public string BaseUrl => "http://127.0.0.1:" + Port;
+    /// The next n requests to the shop are refused with 429 (Shopify's rate limit), e.g. for a client's retry.
+    public int TooManyRequests { get; set; }
     /// Receives one line per request when set (the command line sets it with --verbose).
     public Action<string> Log { get; set; }
 
@@ -188,6 +190,7 @@ public sealed class ShopifyServer : IDisposable
                     if ((method == null || method == req.Method) && req.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                         return auth && !Authorized(req) ? Unauthorized() : handler(req);
                 if (!Authorized(req)) return Unauthorized();
+                if (TooManyRequests > 0) { TooManyRequests--; return Reply.Json(429, new JObject { ["errors"] = "Exceeded 2 calls per second for api client. Reduce request rates to resume uninterrupted service." }); }
                 if (GraphQLPath.IsMatch(req.Path)) return GraphQLRequest(req);
                 if (req.Path.StartsWith("/admin/", StringComparison.OrdinalIgnoreCase)) return Rest.Handle(req);
                 return Reply.Json(404, new JObject { ["errors"] = "Not Found" });
