@@ -357,12 +357,12 @@ namespace Pelrobex.Connectors.Shopify
 
 		/// <summary>
 		/// Fails a record whose keys the update operation does not allow: a
-		/// customer id where inserts are not allowed, or no GID and no email
-		/// where updates are not allowed.
+		/// customer id where updates are not allowed, or no GID and no email
+		/// where inserts are not allowed.
 		/// </summary>
 		internal static void CheckKeys(CustomerRecord record, eERPUpdateOperation updateOperation)
 		{
-			if (!Allows(updateOperation, eERPUpdateOperation.INSERT) && record.CustomerId != null)
+			if (!Allows(updateOperation, eERPUpdateOperation.UPDATE) && record.CustomerId != null)
 			{
 				throw new ShopifyException(
 					string.Format(ShopifyRsrc.CUSTOMER_INSERT_NOT_ALLOWED, record.CustomerId)
@@ -370,7 +370,7 @@ namespace Pelrobex.Connectors.Shopify
 			}
 
 			if (
-				!Allows(updateOperation, eERPUpdateOperation.UPDATE) &&
+				!Allows(updateOperation, eERPUpdateOperation.INSERT) &&
 				record.CustomerGid == null &&
 				record.Email == null
 			)
@@ -381,7 +381,7 @@ namespace Pelrobex.Connectors.Shopify
 
 		/// <summary>
 		/// Which identifier customerSet matches the customer on: none where
-		/// inserts are not allowed, else the customer's GID, else its email -
+		/// updates are not allowed, else the customer's GID, else its email -
 		/// looked up first where the update operation needs the customer to
 		/// exist.
 		/// </summary>
@@ -393,7 +393,7 @@ namespace Pelrobex.Connectors.Shopify
 		{
 			CheckKeys(record, updateOperation);
 
-			if (!Allows(updateOperation, eERPUpdateOperation.INSERT))
+			if (!Allows(updateOperation, eERPUpdateOperation.UPDATE))
 			{
 				return null;
 			}
@@ -443,10 +443,10 @@ namespace Pelrobex.Connectors.Shopify
 			);
 		}
 
-		/// <summary>Email lookup only where updates are not allowed and only the email identifies the customer.</summary>
+		/// <summary>Email lookup only where inserts are not allowed and only the email identifies the customer.</summary>
 		internal static bool NeedsEmailCheck(CustomerRecord record, eERPUpdateOperation updateOperation)
 		{
-			return !Allows(updateOperation, eERPUpdateOperation.UPDATE)
+			return !Allows(updateOperation, eERPUpdateOperation.INSERT)
 				&& record.CustomerGid == null
 				&& record.Email != null;
 		}
