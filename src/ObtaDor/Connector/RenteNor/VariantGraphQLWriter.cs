@@ -118,6 +118,7 @@ namespace Pelrobex.Connectors.Shopify
                     outVal = false;
                 var prop = new JProperty(fieldModel.Property.Name, outVal);
                 JSONHelper.InsertNode(fieldNode as JContainer, prop, mergeAction);
+                return;
             }
 
             
