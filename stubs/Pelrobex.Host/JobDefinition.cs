@@ -47,7 +47,7 @@ namespace Pelrobex.JobDefinition
 
     // What TransposeSystemImport copies. The stand-in always adds the import's missing records (with their
     // attributes), the import's options the transform has not set, and the import's field type/attributes onto
-    // the fields the transform has; TgtMapFromSrc_CreateFields, CreateFieldDefinitions and Fields (and All) also create the fields it lacks.
+    // the fields the transform has; TgtMapFromSrc_CreateFields and Fields (and All) also create the fields it lacks; CreateFieldDefinitions only the records (CompanyWriter creates its fields itself).
     [Flags]
     public enum TranspositionOptions
     {
@@ -134,7 +134,7 @@ namespace Pelrobex.JobDefinition
             foreach (KeyValuePair<string, string> option in systemImport.Options)
                 if (!Options.Has(option.Key)) Options.SetProperty(option.Key, option.Value);
 
-            bool createFields = (options & (TranspositionOptions.TgtMapFromSrc_CreateFields | TranspositionOptions.CreateFieldDefinitions | TranspositionOptions.Fields)) != 0;
+            bool createFields = (options & (TranspositionOptions.TgtMapFromSrc_CreateFields | TranspositionOptions.Fields)) != 0;
             foreach (RecordAttributes source in systemImport.Records)
             {
                 TransformRecordDefinition record = RecordDefById(source.Id)
