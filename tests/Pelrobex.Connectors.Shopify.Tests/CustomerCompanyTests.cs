@@ -43,7 +43,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Equal(new[] { "1 High St", "2 Mill Rd" }, ann["addresses"].Select(a => (string)a["address1"]));
                 Assert.Equal("SUBSCRIBED", (string)ann.SelectToken("defaultEmailAddress.marketingState"));
                 Assert.Equal("INVITED", (string)ann["state"]);
-                Assert.Equal("gold", (string)ann.SelectToken("metafields[0].value"));
+                Assert.Equal("gold", (string)standIn.Server.Store.All("Metafield").Single(m => (string)m["ownerId"] == "gid://shopify/Customer/1")["value"]);
                 Assert.Equal(new[] { "a", "b" }, standIn.Server.Store.Get("gid://shopify/Customer/2")["tags"].Select(t => (string)t));
             }
         }

@@ -107,11 +107,11 @@ namespace Pelrobex.Connectors.Shopify.Tests
             }
 
             var system = new SystemConnectorDTO { SystemId = "1", Company = "demo", Password = "x", ConnectionString = Encryption.EncryptString("TRACE=false") };
-            var tfm = new JobDefinition.JobDefinition { JobId = "Payouts" }.CreateTransform(null, new CustomReaderSetup());
+            var tfm = new JobDefinition.JobDefinition { JobId = "Customers" }.CreateTransform(null, new CustomReaderSetup());
             tfm.TransposeSystemImport(new PullMetaExtender { ConnectorSettings = system }.MetaDataDocument["Variants"], TranspositionOptions.TgtMapFromSrc_CreateFields);
-            tfm.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, "Payouts");
+            tfm.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, "Customers");
             var refused = Assert.Throws<NotSupportedException>(() => new ShopifyIOControllerAdapter(tfm, null, true, system));
-            Assert.Equal(string.Format(ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, "Payouts"), refused.Message);
+            Assert.Equal(string.Format(ShopifyRsrc.READER_IMPORT_NOT_SUPPORTED, "Customers"), refused.Message);
         }
 
         [Fact]
