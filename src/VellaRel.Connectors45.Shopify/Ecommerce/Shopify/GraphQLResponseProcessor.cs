@@ -81,7 +81,7 @@ namespace Pelrobex.Connectors.Shopify
 
                 var fieldNode = (JArray)node["field"];
 
-                string itemIndexStr = fieldNode[2].ToString();
+                string itemIndexStr = fieldNode?.Count > 3 ? fieldNode[2].ToString() : null;
 
                 bool isValid = int.TryParse(itemIndexStr, out int itemIndex);
                 if (!isValid)
