@@ -635,7 +635,7 @@ namespace Pelrobex.Connectors.Shopify
 
             SystemImport systemImport = sysimport[importId];
 
-            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.RecordAttributes | TranspositionOptions.TransformAttributes);
+            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.TgtMapFromSrc_CreateFields | TranspositionOptions.RecordAttributes | TranspositionOptions.TransformAttributes);
             tfmDef.TransformType = TransformTypes.Connector;
 
             return tfmDef;
