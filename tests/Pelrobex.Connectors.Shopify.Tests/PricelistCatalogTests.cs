@@ -10,11 +10,13 @@ namespace Pelrobex.Connectors.Shopify.Tests
     public class PricelistCatalogTests
     {
         private const string SEED = @"{
-            'Product': [ { 'id': 1, 'title': 'Hat', 'variants': [ { 'id': 'gid://shopify/ProductVariant/11' }, { 'id': 'gid://shopify/ProductVariant/12' } ] } ],
+            'Product': [ { 'id': 1, 'title': 'Hat', 'variants': [ { 'id': 'gid://shopify/ProductVariant/11' }, { 'id': 'gid://shopify/ProductVariant/12' }, { 'id': 'gid://shopify/ProductVariant/13' } ] } ],
             'CompanyLocation': [ { 'id': 1 }, { 'id': 2 }, { 'id': 3 } ],
             'PriceList': [ { 'id': 5, 'name': 'Trade', 'currency': 'GBP', 'prices': [
                 { '__typename': 'PriceListPrice', 'variantId': 'gid://shopify/ProductVariant/11', 'originType': 'FIXED', 'price': { 'amount': '30.00' },
-                  'quantityPriceBreaks': [ { 'id': 'gid://shopify/QuantityPriceBreak/1', 'minimumQuantity': 5, 'price': { 'amount': '29.00' } } ] } ] } ],
+                  'quantityPriceBreaks': [ { 'id': 'gid://shopify/QuantityPriceBreak/1', 'minimumQuantity': 5, 'price': { 'amount': '29.00' } } ] },
+                { '__typename': 'PriceListPrice', 'variantId': 'gid://shopify/ProductVariant/13', 'originType': 'FIXED', 'price': { 'amount': '40.00' },
+                  'quantityPriceBreaks': [ { 'id': 'gid://shopify/QuantityPriceBreak/2', 'minimumQuantity': 5, 'price': { 'amount': '39.00' } } ] } ] } ],
             'CompanyLocationCatalog': [ { 'id': 7, 'title': 'Trade', 'status': 'ACTIVE', 'priceListId': 'gid://shopify/PriceList/5', 'companyLocationIds': [ 'gid://shopify/CompanyLocation/3' ] } ]
         }";
 
@@ -40,12 +42,12 @@ namespace Pelrobex.Connectors.Shopify.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void PricesJobCreatesTheCatalogAndAddsPricesRefusingAnUnknownVariant(bool bulk)
+        public void PricesJobInSyncCreatesTheCatalogAndReplacesPricesRefusingAnUnknownVariant(bool bulk)
         {
             using (var s = Start())
             {
-                string output = s.Run(Job("Pricelists", "UPDATE", "[ " + NEW_CATALOG_HEADER + Price("11", "9.50") + ", " + Price("12", "9.75") + " ] }, " +
-                    "{ 'record': 'Pricelists', 'fields': { 'PriceListId': '5' }, 'children': [ " + Price("11", "8.00") + ", " + Price("999", "1.00") + ", " + Price("12", "8.25") + " ] } ]", bulk));
+                string output = s.Run(Job("Pricelists", "Sync", "[ " + NEW_CATALOG_HEADER + Price("11", "9.50") + ", " + Price("12", "9.75") + " ] }, " +
+                    "{ 'record': 'Pricelists', 'fields': { 'PriceListId': 'gid://shopify/PriceList/5' }, 'children': [ " + Price("11", "8.00") + ", " + Price("999", "1.00") + ", " + Price("12", "8.25") + " ] } ]", bulk));
 
                 JObject catalog = s.Server.Store.All("CompanyLocationCatalog").Single(c => (string)c["title"] == "Wholesale");
                 JObject created = s.Server.Store.Get((string)catalog["priceListId"]);
@@ -71,14 +73,14 @@ namespace Pelrobex.Connectors.Shopify.Tests
 
                 Assert.Single(s.Server.Store.All("PriceList"));
                 Assert.Equal("gid://shopify/PriceList/5", (string)s.Server.Store.All("CompanyLocationCatalog").Single()["priceListId"]);
-                Assert.Equal(new Dictionary<string, string> { ["gid://shopify/ProductVariant/11"] = "6.00", ["gid://shopify/ProductVariant/12"] = "7.00" }, Prices(s, "gid://shopify/PriceList/5"));
+                Assert.Equal(new Dictionary<string, string> { ["gid://shopify/ProductVariant/11"] = "6.00", ["gid://shopify/ProductVariant/12"] = "7.00", ["gid://shopify/ProductVariant/13"] = "40.00" }, Prices(s, "gid://shopify/PriceList/5"));
             }
         }
 
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void QtyBreaksJobInSyncReplacesAVariantsBreaksRefusingAVariantWithoutAFixedPrice(bool bulk)
+        public void QtyBreaksJobInSyncReplacesTheBreaksRefusingAVariantWithoutAFixedPrice(bool bulk)
         {
             using (var s = Start())
             {
@@ -87,7 +89,9 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 string output = s.Run(Job("QtyPriceBreaks", "Sync", "[ { 'record': 'Pricelists', 'fields': { 'PriceListId': 'gid://shopify/PriceList/5' }, 'children': [ " +
                     Break("11", 10, "27.00") + ", " + Break("12", 10, "7.00") + ", " + Break("11", 50, "25.00") + " ] } ]", bulk));
 
-                var breaks = ((JArray)s.Server.Store.Get("gid://shopify/PriceList/5")["prices"]).Single()["quantityPriceBreaks"];
+                var prices = ((JArray)s.Server.Store.Get("gid://shopify/PriceList/5")["prices"]).ToDictionary(p => (string)p["variantId"]);
+                Assert.Null(prices["gid://shopify/ProductVariant/13"]["quantityPriceBreaks"]);
+                var breaks = prices["gid://shopify/ProductVariant/11"]["quantityPriceBreaks"];
                 Assert.Equal(new[] { "10=27.00", "50=25.00" }, breaks.Select(b => b["minimumQuantity"] + "=" + b["price"]["amount"]));
                 Assert.Single(output.Split('\n'), line => line.StartsWith("error: "));
                 Assert.Contains("error: QtyPriceBreakItems", output);

@@ -128,7 +128,7 @@ namespace Pelrobex.Connectors.Shopify
 
             CommitWriterForPricelist(_pricelistWriter, _pricelistHdrTransaction, "update", "Pricelist", configurationServices);
 
-            bool isTopDetailCommit = (beingComitted.TransactionId == DetailTransactionId && beingComitted.NextTransaction == null);
+            bool isTopDetailCommit = beingComitted.TransactionId == PRICELIST_HDR || (beingComitted.TransactionId == DetailTransactionId && beingComitted.NextTransaction == null);
             if (_isSync && isTopDetailCommit)
             {
                 ProcessRemoveFromPricelist(_pricelistId, _existingVariants, _pricelistHdrTransaction, configurationServices);
