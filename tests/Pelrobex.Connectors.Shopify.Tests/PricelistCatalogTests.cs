@@ -119,8 +119,10 @@ namespace Pelrobex.Connectors.Shopify.Tests
             }
         }
 
-        [Fact]
-        public void CatalogUpdateAddsOnlyInChunksOfTheOptionAndWaitsOutALockedCatalog()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CatalogUpdateAddsOnlyInChunksOfTheOptionAndWaitsOutALockedCatalog(bool bulk)
         {
             var waits = new List<TimeSpan>();
             var wait = CatalogUpdateWriter.WaitOutLock;
@@ -133,11 +135,12 @@ namespace Pelrobex.Connectors.Shopify.Tests
                     int posts = 0;
                     s.Server.Log = line => { if (line.StartsWith("POST")) posts++; };
                     s.Run(Job("CatalogUpdate", "UPDATE", "[ { 'record': 'CatalogUpdate', 'fields': { 'CatalogId': 'gid://shopify/CompanyLocationCatalog/7', 'CompanyLocationIDs': '1|2' } } ]",
-                        options: "{ 'companylocationchunksize': '1' }"));
+                        bulk, "{ 'companylocationchunksize': '1' }"));
 
                     Assert.Equal(new[] { "gid://shopify/CompanyLocation/3", "gid://shopify/CompanyLocation/1", "gid://shopify/CompanyLocation/2" }, Locations(s));
-                    Assert.Equal(new[] { CatalogUpdateWriter.LOCKED_DELAYS[0], CatalogUpdateWriter.LOCKED_DELAYS[1] }, waits);
-                    Assert.Equal(1 + 2 + 2, posts); // the read, two chunks, two locked answers resent
+                    // in bulk mode the two chunks are two lines of one operation, both answered locked and resent after one wait
+                    Assert.Equal(CatalogUpdateWriter.LOCKED_DELAYS.Take(bulk ? 1 : 2), waits);
+                    if (!bulk) Assert.Equal(1 + 2 + 2, posts); // the read, two chunks, two locked answers resent
                 }
             }
             finally
