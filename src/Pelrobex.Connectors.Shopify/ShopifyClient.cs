@@ -63,7 +63,7 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(urlPath, "ProcessPullRequest");
 				string url = GetUrl(urlPath);
 				response = ProcessRequest(() => HttpClient.Get(url, GetAuthHeaders()), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -84,7 +84,7 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(body, "Create");
 				string url = GetUrl(urlPath);
 				response = ProcessRequest(() => HttpClient.Post(url, GetAuthHeaders(), body), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -105,7 +105,7 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(body, "Update");
 				string url = GetUrl(urlPath);
 				response = ProcessRequest(() => HttpClient.Put(url, GetAuthHeaders(), body), url);
-				json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{

@@ -79,6 +79,23 @@ namespace ShopifyStandIn
                 return ue.Payload(new JObject { ["metafields"] = set });
             });
 
+            if (store.All("Publication").Count == 0)
+                foreach (var name in new[] { "Online Store", "Point of Sale" }) store.Add("Publication", new JObject { ["name"] = name });
+            g.Query("publications", c => c.Connection(store.All("Publication"), "Publication"));
+            g.Mutation("publishablePublish", c =>
+            {
+                var ue = c.UserErrors();
+                var target = ue.Existing(c.Args, null, "id");
+                var input = c.Arr("input") ?? new JArray();
+                for (int i = 0; i < input.Count; i++)
+                    if (ue.Existing(input[i], "Publication", "publicationId") == null)
+                        ue.List.Last["field"] = new JArray("input", i.ToString(), "publicationId");
+                if (ue.Any) return ue.Payload(new JObject { ["publishable"] = null });
+                var on = target["publishedOn"] as JArray ?? (JArray)(target["publishedOn"] = new JArray());
+                foreach (var p in input) if (!on.Any(x => (string)x == (string)p["publicationId"])) on.Add((string)p["publicationId"]);
+                return ue.Payload(new JObject { ["publishable"] = target });
+            });
+
             g.Mutation("productVariantsBulkUpdate", c => Variants(c, false));
             g.Mutation("productVariantsBulkCreate", c => Variants(c, true));
         }
