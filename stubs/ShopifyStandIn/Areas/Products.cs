@@ -120,6 +120,7 @@ namespace ShopifyStandIn
                 written.Add(variant);
             }
             product["variants"] = own;
+            product["updatedAt"] = c.Store.Now;
             c.Store.Reindex(product);
             return ue.Payload(new JObject { ["product"] = product, ["productVariants"] = written });
         }
