@@ -1,0 +1,115 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Pelrobex.Connectors.Shopify.Tests
+{
+    // The product jobs, each run through PushDataInterop against the stand-in with one record refused.
+    public class ProductJobTests
+    {
+        const string SEED = "{'Product': [{'id': 7, 'title': 'Hat', 'variants': [{'id': 'gid://shopify/ProductVariant/3', 'price': '10.00'}, {'id': 'gid://shopify/ProductVariant/4', 'price': '11.00'}]}]}";
+
+        static string Job(string import, string records, string extra = "") =>
+            ("{'direction': 'push', 'testMode': false, 'import': '" + import + "', 'updateOperation': 'Sync', " + extra + "'records': [" + records + "]}").Replace('\'', '"');
+
+        static JObject Product(StandIn shop, string title) => shop.Server.Store.All("Product").Single(p => (string)p["title"] == title);
+
+        [Fact]
+        public void GenericImportWritesVariantPricesByGidAndWritesBack()
+        {
+            using (var shop = new StandIn())
+            {
+                shop.Seed(SEED.Replace('\'', '"'));
+                string output = shop.Run(Job("VariantPrices",
+                    "{'record': 'Product', 'fields': {'product_id': '7'}, 'children': [{'record': 'Variants', 'fields': {'variant_id': '3', 'price': '9.50'}}]}," +
+                    "{'record': 'Product', 'fields': {'product_id': '7'}, 'children': [{'record': 'Variants', 'fields': {'variant_id': '99', 'price': '1.00'}}]}," +
+                    "{'record': 'Product', 'fields': {'product_id': '7'}, 'children': [{'record': 'Variants', 'fields': {'variant_id': '4', 'price': '12.00'}}]}"));
+
+                Assert.Equal(new[] { "9.50", "12.00" }, Product(shop, "Hat")["variants"].Select(v => (string)v["price"]));
+                Assert.Equal(2, output.Split('\n').Count(line => line.Contains("Product: product_id=7, updated_at=20")));
+                Assert.Contains("error: Product: ShopifyGraphQLException: Shopify rejected the batch", output);
+                Assert.Contains("Product variant does not exist", output);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProductsWithVariantsAndMetafields(bool bulk)
+        {
+            using (var shop = new StandIn())
+            {
+                string mode = ", 'use_bulk_operations': '" + bulk.ToString().ToLowerInvariant() + "'";
+                string output = shop.Run(Job("Products",
+                    "{'record': 'Product', 'fields': {'title': 'Cap', 'price': '5.00', 'metafield_1_key': 'material', 'metafield_1_value': 'wool'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Sock', 'variant_id': '9'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Shirt', 'option_1': 'Size'" + mode + "}, 'children': [" +
+                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00'}, 'children': [{'record': 'VariantMetafields', 'fields': {'key': 'chest', 'value': '90'}}]}," +
+                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}",
+                    bulk ? "'options': {'rewrite': 'SequentialApply'}, " : ""));
+
+                var cap = Product(shop, "Cap");
+                Assert.Equal("wool", (string)cap["metafields"][0]["value"]);
+                Assert.Equal("Default Title", (string)cap["variants"][0]["title"]);
+                var shirt = Product(shop, "Shirt");
+                Assert.Equal(new[] { "S", "M" }, shirt["options"][0]["values"].Select(v => (string)v));
+                Assert.Equal(new[] { "20.00", "21.00" }, shirt["variants"].Select(v => (string)v["price"]));
+                Assert.Equal("90", (string)shirt["variants"][0]["metafields"][0]["value"]);
+                Assert.Contains("Product: id=" + cap["id"] + ", title=Cap", output);
+                Assert.Contains("error: Product: ShopifyException: Variant ids are given but the product id is not.", output);
+                Assert.Equal(bulk ? "COMPLETED" : null, (string)shop.Server.Execute("{ currentBulkOperation(type: MUTATION) { status } }").SelectToken("data.currentBulkOperation.status"));
+            }
+        }
+
+        [Fact]
+        public void BulkProductRefusedByShopifyIsReportedOnItsRecord()
+        {
+            using (var shop = new StandIn())
+            {
+                string output = shop.Run(Job("Products",
+                    "{'record': 'Product', 'fields': {'title': 'Cap', 'use_bulk_operations': 'true'}}, {'record': 'Product', 'fields': {'title': '', 'vendor': 'X', 'use_bulk_operations': 'true'}}"));
+
+                Assert.Single(shop.Server.Store.All("Product"));
+                Assert.Contains("error: Product: ShopifyBulk: input.title: Title can't be blank", output);
+            }
+        }
+
+        [Fact]
+        public void ProductVariantsInsertAndUpdateThroughTheirSubImports()
+        {
+            using (var shop = new StandIn())
+            {
+                shop.Seed(SEED.Replace('\'', '"'));
+                string output = shop.Run(Job("ProductVariants",
+                    "{'record': 'Product', 'fields': {'title': 'Shirt'}, 'children': [{'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00', 'inventory_management': 'shopify'}}, {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}," +
+                    "{'record': 'Product', 'fields': {'id': '7', 'title': 'Hat'}, 'children': [{'record': 'Variants', 'fields': {'id': '99', 'price': '1.00'}}]}," +
+                    "{'record': 'Product', 'fields': {'id': '7', 'title': 'Top hat'}, 'children': [{'record': 'Variants', 'fields': {'id': '3', 'price': '9.50'}}]}"));
+
+                var shirt = Product(shop, "Shirt");
+                Assert.Equal(new[] { "M" }, shirt["variants"].Where(v => (string)v["price"] == "21.00").Select(v => (string)v["title"]));
+                Assert.True((bool)shirt["variants"].Single(v => (string)v["title"] == "S")["inventoryItem"]["tracked"]);
+                Assert.Equal("9.50", (string)Product(shop, "Top hat")["variants"][0]["price"]);
+                Assert.Contains("Could not update the Shopify Product Variants", output);
+                Assert.Contains("Product variant does not exist", output);
+            }
+        }
+
+        [Fact]
+        public void RestProductsArePublishedByNameAndById()
+        {
+            using (var shop = new StandIn())
+            {
+                string output = shop.Run(Job("Products",
+                    "{'record': 'Product', 'fields': {'title': 'Hat', 'publication_name': 'Online Store|Point of Sale'}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Cap', 'publication_name': 'Market Stall'}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Scarf', 'publication_id': 'gid://shopify/Publication/2'}}",
+                    "'options': {'API': 'rest'}, "));
+
+                Assert.Equal(new[] { "gid://shopify/Publication/1", "gid://shopify/Publication/2" }, Product(shop, "Hat")["publishedOn"].Select(p => (string)p));
+                Assert.Null(Product(shop, "Cap")["publishedOn"]);
+                Assert.Equal(new[] { "gid://shopify/Publication/2" }, Product(shop, "Scarf")["publishedOn"].Select(p => (string)p));
+                Assert.Contains("error: Product: ShopifyCompositeProcessingException: No Shopify publication named 'Market Stall' was found.", output);
+            }
+        }
+    }
+}
