@@ -444,7 +444,7 @@ namespace Pelrobex.Connectors.Shopify
 				["query"] = VARIANTS_UPDATE_MUTATION,
 				["variables"] = origVariables
 			};
-			string response = IoController.WriteDataSet(variablesObject2.ToString(), beingComitted);
+			string response = GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(variablesObject2.ToString(), beingComitted), beingComitted.TransactionId);
 
 			// The bulk update's response is returned in the productSet shape.
 			JToken assembled = JObject.Parse(response).SelectToken("data.productVariantsBulkUpdate.productVariants");

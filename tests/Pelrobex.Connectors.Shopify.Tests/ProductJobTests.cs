@@ -39,10 +39,13 @@ namespace Pelrobex.Connectors.Shopify.Tests
         {
             using (var shop = new StandIn())
             {
+                shop.Seed(SEED.Replace('\'', '"'));
                 string mode = ", 'use_bulk_operations': '" + bulk.ToString().ToLowerInvariant() + "'";
                 string output = shop.Run(Job("Products",
                     "{'record': 'Product', 'fields': {'title': 'Cap', 'price': '5.00', 'metafield_1_key': 'material', 'metafield_1_value': 'wool'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'title': 'Sock', 'variant_id': '9'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '99', 'price': '1.00'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '4', 'price': '12.00'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'title': 'Shirt', 'option_1': 'Size'" + mode + "}, 'children': [" +
                     "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00'}, 'children': [{'record': 'VariantMetafields', 'fields': {'key': 'chest', 'value': '90'}}]}," +
                     "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}",
@@ -57,6 +60,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Equal("90", (string)shirt["variants"][0]["metafields"][0]["value"]);
                 Assert.Contains("Product: id=" + cap["id"] + ", title=Cap", output);
                 Assert.Contains("error: Product: ShopifyException: Variant ids are given but the product id is not.", output);
+                Assert.Contains("Product variant does not exist", output);
+                Assert.Equal(new[] { "10.00", "12.00" }, Product(shop, "Hat")["variants"].Select(v => (string)v["price"]));
                 Assert.Equal(bulk ? "COMPLETED" : null, (string)shop.Server.Execute("{ currentBulkOperation(type: MUTATION) { status } }").SelectToken("data.currentBulkOperation.status"));
             }
         }
