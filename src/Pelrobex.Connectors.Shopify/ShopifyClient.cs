@@ -62,8 +62,8 @@ namespace Pelrobex.Connectors.Shopify
 			{
 				Trace.Write(urlPath, "ProcessPullRequest");
 				string url = GetUrl(urlPath);
-				using (response = ProcessRequest(() => HttpClient.Get(url, GetAuthHeaders()), url))
-					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response = ProcessRequest(() => HttpClient.Get(url, GetAuthHeaders()), url);
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -83,8 +83,8 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(urlPath, "Create");
 				Trace.Write(body, "Create");
 				string url = GetUrl(urlPath);
-				using (response = ProcessRequest(() => HttpClient.Post(url, GetAuthHeaders(), body), url))
-					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response = ProcessRequest(() => HttpClient.Post(url, GetAuthHeaders(), body), url);
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
@@ -104,8 +104,8 @@ namespace Pelrobex.Connectors.Shopify
 				Trace.Write(urlPath, "Update");
 				Trace.Write(body, "Update");
 				string url = GetUrl(urlPath);
-				using (response = ProcessRequest(() => HttpClient.Put(url, GetAuthHeaders(), body), url))
-					json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				response = ProcessRequest(() => HttpClient.Put(url, GetAuthHeaders(), body), url);
+				using (response) json = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			}
 			catch (WebException Ex)
 			{
