@@ -13,6 +13,7 @@ namespace Pelrobex.Connectors.Shopify.Tests
             ("{'direction': 'push', 'testMode': false, 'import': '" + import + "', 'updateOperation': 'Sync', " + extra + "'records': [" + records + "]}").Replace('\'', '"');
 
         static JObject Product(StandIn shop, string title) => shop.Server.Store.All("Product").Single(p => (string)p["title"] == title);
+        static string Metafield(StandIn shop, JToken owner) => (string)shop.Server.Store.All("Metafield").Single(m => (string)m["ownerId"] == (string)owner)["value"];
 
         [Fact]
         public void GenericImportWritesVariantPricesByGidAndWritesBack()
@@ -42,22 +43,22 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 shop.Seed(SEED.Replace('\'', '"'));
                 string mode = ", 'use_bulk_operations': '" + bulk.ToString().ToLowerInvariant() + "'";
                 string output = shop.Run(Job("Products",
-                    "{'record': 'Product', 'fields': {'title': 'Cap', 'price': '5.00', 'metafield_1_key': 'material', 'metafield_1_value': 'wool'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Cap', 'price': '5.00', 'metafield_1_key': 'material', 'metafield_1_type': 'single_line_text_field', 'metafield_1_value': 'wool'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'title': 'Sock', 'variant_id': '9'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '99', 'price': '1.00'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '4', 'price': '12.00'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'title': 'Shirt', 'option_1': 'Size'" + mode + "}, 'children': [" +
-                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00'}, 'children': [{'record': 'VariantMetafields', 'fields': {'key': 'chest', 'value': '90'}}]}," +
+                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00'}, 'children': [{'record': 'VariantMetafields', 'fields': {'key': 'chest', 'type': 'number_integer', 'value': '90'}}]}," +
                     "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}",
                     bulk ? "'options': {'rewrite': 'SequentialApply'}, " : ""));
 
                 var cap = Product(shop, "Cap");
-                Assert.Equal("wool", (string)cap["metafields"][0]["value"]);
+                Assert.Equal("wool", Metafield(shop, cap["id"]));
                 Assert.Equal("Default Title", (string)cap["variants"][0]["title"]);
                 var shirt = Product(shop, "Shirt");
                 Assert.Equal(new[] { "S", "M" }, shirt["options"][0]["values"].Select(v => (string)v));
                 Assert.Equal(new[] { "20.00", "21.00" }, shirt["variants"].Select(v => (string)v["price"]));
-                Assert.Equal("90", (string)shirt["variants"][0]["metafields"][0]["value"]);
+                Assert.Equal("90", Metafield(shop, shirt["variants"][0]["id"]));
                 Assert.Contains("Product: id=" + cap["id"] + ", title=Cap", output);
                 Assert.Contains("error: Product: ShopifyException: Variant ids are given but the product id is not.", output);
                 Assert.Contains("Product variant does not exist", output);

@@ -152,34 +152,6 @@ namespace ShopifyStandIn
                 payload.AddFirst(new JProperty("addresses", ue.Any ? null : addresses));
                 return payload;
             });
-
-            // ---- metafields of any owner (customers send them after customerSet); kept if another area has them ----
-            if (!g.Has("metafieldsSet", true))
-            {
-                g.Field("Metafield", "owner", c => c.Store.Get((string)c.Parent["ownerId"]));
-                g.Mutation("metafieldsSet", c =>
-                {
-                    var ue = c.UserErrors();
-                    var set = new JArray();
-                    var inputs = c.Arr("metafields") ?? new JArray();
-                    for (int i = 0; i < inputs.Count; i++)
-                    {
-                        int before = ue.List.Count;
-                        var owner = ue.Existing(inputs, null, i.ToString(), "ownerId");
-                        ue.Required(inputs, i.ToString(), "key");
-                        ue.Required(inputs, i.ToString(), "value");
-                        foreach (var e in ue.List.Skip(before)) e["elementIndex"] = i;
-                        if (ue.Any) continue;
-                        var m = (JObject)inputs[i].DeepClone();
-                        var list = (JArray)(owner["metafields"] ?? (owner["metafields"] = new JArray()));
-                        var stored = list.OfType<JObject>().FirstOrDefault(x => (string)x["namespace"] == (string)m["namespace"] && (string)x["key"] == (string)m["key"]);
-                        if (stored == null) { m.AddFirst(new JProperty("id", c.Store.NewId("Metafield"))); list.Add(stored = m); c.Store.Reindex(owner); }
-                        else ShopifyStore.Merge(stored, m);
-                        set.Add(stored);
-                    }
-                    return ue.Payload(new JObject { ["metafields"] = ue.Any ? null : set });
-                });
-            }
         }
 
         static JObject FindCustomer(ShopifyStore store, JObject identifier)

@@ -1,6 +1,6 @@
 // Stand-in for the Shopify Admin API, written from what the connector sends: the OrdersEdits root fields.
 // orderCreate/orderUpdate/order(id) (OrderGraphQlWriter, OrderBulkSetter), the order edit session (OrderEditWriter:
-// orderEditBegin, orderEditAdd*, orderEditCommit); the order's metafields go through metafieldsSet (Products.cs).
+// orderEditBegin, orderEditAdd*, orderEditCommit); the order's metafields go through metafieldsSet (InventoryMetafields.cs).
 // References to other objects are kept as ids (customerId, variantId, originalOrderId), so the store's index of
 // nested gids keeps pointing at the real objects; field resolvers turn them back into objects.
 // RateLimit(server, n): the next n orderCreate calls answer the userError "Too many attempts" (as Shopify does).

@@ -1,7 +1,7 @@
 // Stand-in for the Shopify Admin API, written from what the connector sends: the Products root fields.
 // productSet creates or replaces a product (its variants: listed ones with an id are updated, the others created, the
 // missing ones dropped), product/products read them (variants paged), productVariantsBulkCreate/Update add or change
-// variants, metafieldsSet sets metafields on any owner, publications lists the sales channels and publishablePublish
+// variants (their metafields kept as metafieldsSet keeps them), publications lists the sales channels and publishablePublish
 // publishes a product to them.
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -55,28 +55,6 @@ namespace ShopifyStandIn
                 SetMetafields(store, product, input["metafields"] as JArray);
                 store.Reindex(product);
                 return ue.Payload(new JObject { ["product"] = product, ["productSetOperation"] = null });
-            });
-
-            g.Field("Metafield", "owner", c => store.Get((string)c.Parent["ownerGid"]));
-            g.Mutation("metafieldsSet", c =>
-            {
-                var ue = c.UserErrors();
-                var input = c.Arr("metafields") ?? new JArray();
-                var owners = input.Select((m, i) =>
-                {
-                    var owner = ue.Existing(m, null, "ownerId");
-                    ue.Required(m, "key"); ue.Required(m, "value");
-                    foreach (var e in ue.List.OfType<JObject>().Where(e => e["elementIndex"] == null))
-                    {
-                        e["elementIndex"] = i;
-                        e["field"] = new JArray(new JToken[] { "metafields", i.ToString() }.Concat(e["field"] as JArray ?? new JArray()));
-                    }
-                    return owner;
-                }).ToList();
-                if (ue.Any) return ue.Payload(new JObject { ["metafields"] = null });
-                var set = new JArray(input.Select((m, i) => SetMetafields(store, owners[i], new JArray(m.DeepClone()))));
-                owners.Distinct().ToList().ForEach(store.Reindex);
-                return ue.Payload(new JObject { ["metafields"] = set });
             });
 
             if (store.All("Publication").Count == 0)
@@ -148,20 +126,17 @@ namespace ShopifyStandIn
             ["values"] = new JArray((o["values"] as JArray ?? new JArray()).Select(x => x["name"]))
         }));
 
-        // Metafields kept on their owner by namespace and key (a new one gets an id).
+        // Metafields of the owner by namespace and key, kept as the Metafield objects metafieldsSet keeps (a new one gets an id).
         internal static JObject SetMetafields(ShopifyStore store, JObject owner, JArray metafields)
         {
             JObject last = null;
             if (metafields == null) return null;
-            var list = owner["metafields"] as JArray ?? (JArray)(owner["metafields"] = new JArray());
             foreach (var m in metafields.OfType<JObject>())
             {
                 var ns = (string)m["namespace"] ?? "custom";
-                last = list.OfType<JObject>().FirstOrDefault(x => (string)x["namespace"] == ns && (string)x["key"] == (string)m["key"]);
-                if (last == null) list.Add(last = new JObject { ["id"] = store.NewId("Metafield"), ["namespace"] = ns, ["key"] = m["key"] });
-                last["value"] = m["value"];
-                last["type"] = m["type"] ?? last["type"] ?? "single_line_text_field";
-                last["ownerGid"] = owner["id"];
+                var found = store.All("Metafield").FirstOrDefault(x => (string)x["ownerId"] == (string)owner["id"] && (string)x["namespace"] == ns && (string)x["key"] == (string)m["key"]);
+                var metafield = new JObject { ["namespace"] = ns, ["key"] = m["key"], ["value"] = m["value"], ["type"] = m["type"] ?? found?["type"] ?? "single_line_text_field", ["ownerId"] = owner["id"] };
+                last = found == null ? store.Add("Metafield", metafield) : store.Update((string)found["id"], metafield);
             }
             return last;
         }
