@@ -146,8 +146,8 @@ namespace Pelrobex.Connectors.Shopify
 			string responseStr = string.Empty;
 			if (Ex.Response != null)
 			{
-				using (var sr = new StreamReader(Ex.Response.GetResponseStream()))
-					responseStr = sr.ReadToEnd();
+				var sr = new StreamReader(Ex.Response.GetResponseStream());
+				responseStr = sr.ReadToEnd();
 			}
 			return new ShopifyException(string.Format(ShopifyRsrc.EXCEPTION_FMT, Ex.Status, Ex.Message, responseStr), Ex);
 		}

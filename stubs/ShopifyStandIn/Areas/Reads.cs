@@ -19,7 +19,6 @@ namespace ShopifyStandIn
             g.Query("orders", c => c.List("Order", OrderSearch));
             g.Query("order", c => ShopifyStore.TypeOf(c["id"]) == null ? throw new GraphQLError("Invalid global id '" + c.Str("id") + "'", "argumentLiteralsIncompatible")
                 : c.Store.Get(c.Str("id")) is JObject o && ShopifyStore.TypeOf(o["id"]) == "Order" ? o : null);
-            g.Query("products", c => c.List("Product"));
             g.Query("shopifyPaymentsAccount", c => new JObject { ["__typename"] = "ShopifyPaymentsAccount", ["id"] = ShopifyStore.Gid("ShopifyPaymentsAccount", 1) });
             g.Field("ShopifyPaymentsAccount", "payouts", c => c.List("ShopifyPaymentsPayout", PayoutSearch));
             g.Field("ShopifyPaymentsAccount", "balanceTransactions", c =>
