@@ -2,11 +2,9 @@ using System;
 using System.Threading;
 using Pelrobex.Connectors.Common;
 using Pelrobex.Data.Transform;
-using Pelrobex.Data.Transform.Webservices;
 using Pelrobex.JobDefinition;
 using Pelrobex.Resources;
 using Pelrobex.Utils.DTO;
-using Pelrobex.Utils.Services;
 
 namespace Pelrobex.Connectors.Shopify
 {
@@ -49,7 +47,7 @@ namespace Pelrobex.Connectors.Shopify
 			if (rest)
 			{
 				if (importId == "Products") return new ProductWriter();
-				if (importId == "Bundles") return new BundleWriter(CreateConnection(), system);
+				if (importId == "Bundles") return new BundleWriter(ShopifyIOControllerAdapter.CreateConnection(new AuditProxy()), system);
 				return new ShopifyJsonWriter(system, transformDef, new BaseUrlProvider(system));
 			}
 
@@ -76,13 +74,6 @@ namespace Pelrobex.Connectors.Shopify
 				case "CatalogUpdate": return new CatalogUpdateWriter(bulkMode, MAX_BULK_OPERATIONS, cancellation);
 				default: return new GraphQLWriterV2(transformDef);
 			}
-		}
-
-		private static HttpConnection CreateConnection()
-		{
-			var audit = new AuditProxy();
-			var config = new ConfigurationServices(new Pelrobex.Utils.FileSystem.Windows.FileSystem(), new Pelrobex.Utils.Windows.Implementation.WindowsConfigurationProvider());
-			return new HttpConnection(audit, null, HandlerFactoryFactory.Create(null, audit, config));
 		}
 
 		public void Process()

@@ -91,9 +91,7 @@ namespace Pelrobex.Connectors.Shopify
 			_client = new ShopifyClient(_system, _testMode);
 			_transactionId = tfmDef.TopRecordDefinition.RecordId;
 			_auditController = new AuditProxy();
-			InitialiseWebservice(new HttpConnection(_auditController, null, HandlerFactoryFactory.Create(null, _auditController,
-				new ConfigurationServices(new Pelrobex.Utils.FileSystem.Windows.FileSystem(), new Pelrobex.Utils.Windows.Implementation.WindowsConfigurationProvider()))),
-				new BaseUrlProvider(system));
+			InitialiseWebservice(CreateConnection(_auditController), new BaseUrlProvider(system));
 
 			if (_tfmDef.TransformType == TransformTypes.ReadAndTransform)
 			{
@@ -124,6 +122,14 @@ namespace Pelrobex.Connectors.Shopify
 			_fileSystem = fileSystem;
 			InitialiseWebservice(connection, urlProvider);
 			SetWriteOptions();
+		}
+
+		// A connection of the connector's own, where the host hands none in
+		//
+		internal static HttpConnection CreateConnection(ITransformAuditController auditController)
+		{
+			var config = new ConfigurationServices(new Pelrobex.Utils.FileSystem.Windows.FileSystem(), new Pelrobex.Utils.Windows.Implementation.WindowsConfigurationProvider());
+			return new HttpConnection(auditController, null, HandlerFactoryFactory.Create(null, auditController, config));
 		}
 
 		private void InitialiseWebservice(HttpConnection connection, IBaseUrlProvider urlProvider)
