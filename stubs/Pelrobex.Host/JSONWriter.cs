@@ -53,6 +53,7 @@ namespace Pelrobex.Data.Transform
         private TransformDefinition _tfmDef;
         private ITransformAuditController _auditController;
         private int _recordCount;
+        private Transaction _topTransaction;
 
         protected ITransformAuditController AuditController => _auditController;
 
@@ -68,10 +69,22 @@ namespace Pelrobex.Data.Transform
                 Model(recDef.RecordId);
         }
 
-        public void BeginTransaction() => PopAndMoveToTop();
+        public void BeginTransaction()
+        {
+            _topTransaction = null;
+            PopAndMoveToTop();
+        }
 
+        // A record below the top that starts a document (the host committed at its record) is written under its
+        // top record again, as the first document of that top record had it.
         public void WriteRecord(Transaction output)
         {
+            if (output.TransactionId == _tfmDef?.TopRecordDefinition?.RecordId) _topTransaction = output;
+            else if (_outerToken.Count == 0 && _topTransaction != null)
+            {
+                WriteTransaction(_topTransaction);
+                _context.Parents.Push(_context.NestedObjectInsertPoint);
+            }
             WriteTransaction(output);
             _recordCount++;
         }

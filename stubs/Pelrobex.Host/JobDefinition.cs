@@ -47,7 +47,8 @@ namespace Pelrobex.JobDefinition
 
     // What TransposeSystemImport copies. The stand-in always adds the import's missing records (with their
     // attributes), the import's options the transform has not set, and the import's field type/attributes onto
-    // the fields the transform has; TgtMapFromSrc_CreateFields and Fields (and All) also create the fields it lacks; CreateFieldDefinitions only the records (CompanyWriter creates its fields itself).
+    // the fields the transform has; TgtMapFromSrc_CreateFields and Fields (and All) also create the fields it lacks; RecordAttributes creates
+    // the fields of the records it adds; CreateFieldDefinitions only the records (CompanyWriter creates its fields itself).
     [Flags]
     public enum TranspositionOptions
     {
@@ -137,8 +138,9 @@ namespace Pelrobex.JobDefinition
             bool createFields = (options & (TranspositionOptions.TgtMapFromSrc_CreateFields | TranspositionOptions.Fields)) != 0;
             foreach (RecordAttributes source in systemImport.Records)
             {
-                TransformRecordDefinition record = RecordDefById(source.Id)
-                    ?? AddRecord(source.Id, source.ParentId == null ? null : RecordDefById(source.ParentId));
+                TransformRecordDefinition record = RecordDefById(source.Id);
+                bool createRecordFields = createFields || (record == null && (options & TranspositionOptions.RecordAttributes) != 0);
+                record = record ?? AddRecord(source.Id, source.ParentId == null ? null : RecordDefById(source.ParentId));
                 record.Attributes.CopyAttributesOntoNode(source.Attributes, false);
 
                 foreach (FieldAttributes sourceField in source.Fields.Where(f => f != null))
@@ -146,7 +148,7 @@ namespace Pelrobex.JobDefinition
                     TransformRecordField field = record.FieldByName(sourceField.Id);
                     if (field == null)
                     {
-                        if (!createFields) continue;
+                        if (!createRecordFields) continue;
                         field = record.CreateField(sourceField.Id);
                         field.Type = sourceField.FieldType;
                     }

@@ -294,7 +294,10 @@ namespace Pelrobex.Data.Transform
 
     // Drives a writer over the input: per top transaction BeginTransaction, WriteRecord for it and for each child
     // (between MoveChild and MoveParent when the writer is hierarchical), Commit; WriteCachedRecords at the end.
-    // A committed transaction for which the writer reported nothing is reported as inserted (updated when the
+    // Where the transform's commit option names a record below the top, Commit follows each transaction of that
+    // record (after its own children) instead of the top's; a failure there that the writer did not report is
+    // reported on that transaction and the next one goes on.
+    // A top transaction for which the writer reported nothing is reported as inserted (updated when the
     // update operation is UPDATE only); a failure the writer did not report is reported as an error. With an
     // error action other than Continue the first failure ends the run (the exception is rethrown).
     public class TransformWrite
@@ -304,6 +307,7 @@ namespace Pelrobex.Data.Transform
         private TransactionIterator _iterator;
         private IOutputWriter _writer;
         private Watch _watch;
+        private string _commitRecord;
 
         public void CreateController(ITransformAuditController auditController, TransformDefinition tfmDef, TransactionIterator iterator, IOControllerAdapter ioController, IOutputWriter writer)
         {
@@ -312,6 +316,8 @@ namespace Pelrobex.Data.Transform
             _iterator = iterator;
             _writer = writer;
             _watch = new Watch(auditController);
+            _commitRecord = tfmDef.Options.GetProperty(GlobalResources.XML_ATTR_WRITER_COMMIT_OPT);
+            if (_commitRecord == tfmDef.TopRecordDefinition?.RecordId) _commitRecord = null;
             List<string> exportSequence = tfmDef.TransformRecords().Select(r => r.RecordId).ToList();
             writer.InitClass(tfmDef, ioController, exportSequence, new WriteRecordCache(), _watch);
         }
@@ -327,8 +333,8 @@ namespace Pelrobex.Data.Transform
                 {
                     _writer.BeginTransaction();
                     _writer.WriteRecord(transaction);
-                    WriteChildren(transaction);
-                    _writer.Commit(transaction, configurationServices);
+                    WriteChildren(transaction, configurationServices);
+                    if (string.IsNullOrEmpty(_commitRecord)) _writer.Commit(transaction, configurationServices);
                     if (!_watch.Reported)
                     {
                         eERPUpdateOperation op = _tfmDef.Options.GetProperty<eERPUpdateOperation>(GlobalResources.SYS_CONNECT_UPDATE_OP_OPT);
@@ -338,15 +344,14 @@ namespace Pelrobex.Data.Transform
                 }
                 catch (Exception ex)
                 {
-                    if (!_watch.ErrorReported)
-                        _auditController.OnError(_tfmDef.TransformId, new List<ErrorEntry> { new ErrorEntry { ResultCode = ex.GetType().Name, ErrorReason = ex.Message } }, transaction);
+                    ReportFailure(ex, transaction);
                     if (_tfmDef.AuditDefinition.ErrorAction != eTransformErrorAction.Continue) throw;
                 }
             }
             _writer.WriteCachedRecords();
         }
 
-        private void WriteChildren(Transaction parent)
+        private void WriteChildren(Transaction parent, ConfigurationServices configurationServices)
         {
             var hierarchical = _writer as IHierarchichalDataIterator;
             foreach (IGrouping<string, XmlElement> group in TransactionIterator.Children(parent.Data, null).GroupBy(e => e.GetAttribute("id")))
@@ -356,10 +361,31 @@ namespace Pelrobex.Data.Transform
                 {
                     var child = new Transaction(element, _tfmDef);
                     _writer.WriteRecord(child);
-                    WriteChildren(child);
+                    WriteChildren(child, configurationServices);
+                    if (group.Key == _commitRecord) CommitChild(child, configurationServices);
                 }
                 hierarchical?.MoveParent();
             }
+        }
+
+        private void CommitChild(Transaction child, ConfigurationServices configurationServices)
+        {
+            _watch.ErrorReported = false;
+            try
+            {
+                _writer.Commit(child, configurationServices);
+            }
+            catch (Exception ex) when (_tfmDef.AuditDefinition.ErrorAction == eTransformErrorAction.Continue)
+            {
+                ReportFailure(ex, child);
+            }
+        }
+
+        // Reports a failure on the transaction unless the writer reported it.
+        private void ReportFailure(Exception ex, Transaction transaction)
+        {
+            if (!_watch.ErrorReported)
+                _watch.OnError(_tfmDef.TransformId, new List<ErrorEntry> { new ErrorEntry { ResultCode = ex.GetType().Name, ErrorReason = ex.Message } }, transaction);
         }
 
         // Passes the writer's reports on and notes whether it reported anything for the current transaction.
@@ -368,7 +394,7 @@ namespace Pelrobex.Data.Transform
             private readonly ITransformAuditController _inner;
             public Watch(ITransformAuditController inner) { _inner = inner; }
             public bool Reported { get; private set; }
-            public bool ErrorReported { get; private set; }
+            public bool ErrorReported { get; set; }
             public void Reset() => Reported = ErrorReported = false;
 
             public void OnError(string transformId, List<ErrorEntry> errors, Transaction transaction)

@@ -80,19 +80,24 @@ namespace Pelrobex.Connectors.Shopify.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void QtyBreaksJobInSyncReplacesTheBreaksRefusingAVariantWithoutAFixedPrice(bool bulk)
+        public void QtyBreaksJobInSyncReplacesTheBreaksOfEachListRefusingAVariantWithoutAFixedPrice(bool bulk)
         {
             using (var s = Start())
             {
+                s.Seed("{ 'PriceList': [ { 'id': 6, 'name': 'Outlet', 'currency': 'GBP', 'prices': [ { '__typename': 'PriceListPrice', 'variantId': 'gid://shopify/ProductVariant/11', 'originType': 'FIXED', " +
+                    "'price': { 'amount': '20.00' }, 'quantityPriceBreaks': [ { 'id': 'gid://shopify/QuantityPriceBreak/3', 'minimumQuantity': 5, 'price': { 'amount': '19.00' } } ] } ] } ] }");
                 string Break(string variant, int minimum, string amount) => "{ 'record': 'QtyPriceBreakItems', 'fields': { 'QtyBreakToAddVariantId': '" + variant +
                     "', 'MinimumQuantity': '" + minimum + "', 'Price': '" + amount + "', 'Currency': 'GBP' } }";
                 string output = s.Run(Job("QtyPriceBreaks", "Sync", "[ { 'record': 'Pricelists', 'fields': { 'PriceListId': 'gid://shopify/PriceList/5' }, 'children': [ " +
-                    Break("11", 10, "27.00") + ", " + Break("12", 10, "7.00") + ", " + Break("11", 50, "25.00") + " ] } ]", bulk));
+                    Break("11", 10, "27.00") + ", " + Break("12", 10, "7.00") + ", " + Break("11", 50, "25.00") + " ] }, " +
+                    "{ 'record': 'Pricelists', 'fields': { 'PriceListId': 'gid://shopify/PriceList/6' }, 'children': [ " + Break("11", 20, "18.00") + " ] } ]", bulk));
 
                 var prices = ((JArray)s.Server.Store.Get("gid://shopify/PriceList/5")["prices"]).ToDictionary(p => (string)p["variantId"]);
                 Assert.Null(prices["gid://shopify/ProductVariant/13"]["quantityPriceBreaks"]);
                 var breaks = prices["gid://shopify/ProductVariant/11"]["quantityPriceBreaks"];
                 Assert.Equal(new[] { "10=27.00", "50=25.00" }, breaks.Select(b => b["minimumQuantity"] + "=" + b["price"]["amount"]));
+                // the second list shares variant 11: its old break goes too
+                Assert.Equal(new[] { "20=18.00" }, s.Server.Store.Get("gid://shopify/PriceList/6")["prices"][0]["quantityPriceBreaks"].Select(b => b["minimumQuantity"] + "=" + b["price"]["amount"]));
                 Assert.Single(output.Split('\n'), line => line.StartsWith("error: "));
                 Assert.Contains("error: QtyPriceBreakItems", output);
                 Assert.Contains("has no fixed price", output);

@@ -128,7 +128,7 @@ namespace Pelrobex.Connectors.Shopify
 
             CommitWriterForPricelist(_pricelistWriter, _pricelistHdrTransaction, "update", "Pricelist", configurationServices);
 
-            bool isTopDetailCommit = beingComitted.TransactionId == PRICELIST_HDR || (beingComitted.TransactionId == DetailTransactionId && beingComitted.NextTransaction == null);
+            bool isTopDetailCommit = (beingComitted.TransactionId == DetailTransactionId && beingComitted.NextTransaction == null);
             if (_isSync && isTopDetailCommit)
             {
                 ProcessRemoveFromPricelist(_pricelistId, _existingVariants, _pricelistHdrTransaction, configurationServices);
@@ -160,6 +160,7 @@ namespace Pelrobex.Connectors.Shopify
         protected virtual void WriteHeaderRecord(Transaction output)
         {
             String catalogName = String.Empty;
+            _variantsProcessedInTotal.Clear();
             _bulk = _bulkMode.IsBulk(output);
 
             // In bulk mode the batch writer holds each batch of price rows instead of sending it.
@@ -635,7 +636,7 @@ namespace Pelrobex.Connectors.Shopify
 
             SystemImport systemImport = sysimport[importId];
 
-            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.TgtMapFromSrc_CreateFields | TranspositionOptions.RecordAttributes | TranspositionOptions.TransformAttributes);
+            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.RecordAttributes | TranspositionOptions.TransformAttributes);
             tfmDef.TransformType = TransformTypes.Connector;
 
             return tfmDef;
