@@ -81,7 +81,9 @@ namespace ConnectorRun
 
                 case "pull":
                     var readTfm = CreateTransform(import, new CustomReaderSetup(), options);
-                    readTfm.TransposeSystemImport(new PullMetaExtender { ConnectorSettings = system }.MetaDataDocument[import], TranspositionOptions.TgtMapFromSrc_CreateFields);
+                    // The designer chose the import on the extender (which adds its connector fields), then built the transform from it
+                    var reads = new PullMetaExtender { ConnectorSettings = system, ImportType = import };
+                    readTfm.TransposeSystemImport(reads.MetaDataDocument[import], TranspositionOptions.TgtMapFromSrc_CreateFields);
                     var reader = new PullDataInterop();
                     reader.Initialise(readTfm, testMode, system);
                     Read(reader, reader, output);
