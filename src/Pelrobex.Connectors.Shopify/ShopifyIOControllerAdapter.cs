@@ -442,9 +442,16 @@ namespace Pelrobex.Connectors.Shopify
 
 					case "Payouts":
 						// One document: the payouts issued since the time, each with its balance transactions
-						string payTime = _testMode ? null : LookupHelper.ReadLookup(_tfmDef);
-						DateTime issuedAfter = _testMode ? utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan))
-							: string.IsNullOrWhiteSpace(payTime) ? DateTime.MinValue : Converter.ConvertTo<DateTime>(payTime);
+						DateTime issuedAfter = DateTime.MinValue;
+						if (_testMode)
+						{
+							issuedAfter = utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan));
+						}
+						else
+						{
+							string timeStr = LookupHelper.ReadLookup(_tfmDef);
+							if (!string.IsNullOrWhiteSpace(timeStr)) issuedAfter = Converter.ConvertTo<DateTime>(timeStr);
+						}
 						_retrievedData.Add(new PayoutReportBuilder(this, _tfmDef.TransformId).Build(issuedAfter, _payoutStatus));
 						if (!_testMode) LookupHelper.UpdateLookup(_tfmDef, utcNow);
 						return;

@@ -108,8 +108,14 @@ namespace Pelrobex.Connectors.Shopify
             if (_hasInsertVariantsRecord)
             {
                 beingComitted.SetFieldValue("product_id", _currentProductId, true);
-                var variantRows = new TransactionIterator(beingComitted.Data, _tfmDef, null); // the new variants take the product's id
-                if (variantRows.MoveChild("Variants")) while (variantRows.Read()) variantRows.Item().SetFieldValue("productId", _currentProductId, true);
+                var variantRows = new TransactionIterator(beingComitted.Data, _tfmDef, null);
+                if (variantRows.MoveChild("Variants"))
+                {
+                    while (variantRows.Read())
+                    {
+                        variantRows.Item().SetFieldValue("productId", _currentProductId, true);
+                    }
+                }
                 CommitWriterForUpdate(_insertVariantsWriter, beingComitted, "insert", "Product Variants");
             }
 
