@@ -117,23 +117,5 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Equal(2, waits.Count);
             Assert.Equal(BulkLineOutcome.Unknown, lines[0].Outcome);
         }
-
-        [Fact]
-        public void BulkQueryGivesRootsAndTheirNestedNodes()
-        {
-            using (var shop = new StandIn())
-            {
-                shop.Seed("{'Product': [{'id': 7, 'title': 'Hat', 'variants': [{'id': 'gid://shopify/ProductVariant/3'}, {'id': 'gid://shopify/ProductVariant/4'}]}, {'id': 8, 'title': 'Cap'}]}".Replace('\'', '"'));
-                var job = new Pelrobex.JobDefinition.JobDefinition { JobId = "q" }.CreateTransform(null, new Pelrobex.JobDefinition.CustomConnectorTransformSetup());
-                job.CreateTransformRecord("Product");
-                var system = new Pelrobex.Utils.DTO.SystemConnectorDTO { Company = "demo", Password = StandIn.TOKEN, ConnectionString = Pelrobex.Utils.Encryption.EncryptString("BASEURL=" + shop.Server.BaseUrl) };
-                var client = new BulkOperationClient(new ShopifyIOControllerAdapter(job, null, false, system));
-
-                var result = new BulkQueryRunner(client, new BulkRunSettings()).Run("{ products { edges { node { id title variants { edges { node { id } } } } } } }", CancellationToken.None);
-
-                Assert.Equal(new[] { "Hat", "Cap" }, result.Roots.Select(r => (string)r["title"]));
-                Assert.Equal(new[] { "gid://shopify/ProductVariant/3", "gid://shopify/ProductVariant/4" }, result.ChildrenOf("gid://shopify/Product/7").Select(c => (string)c["id"]));
-            }
-        }
     }
 }

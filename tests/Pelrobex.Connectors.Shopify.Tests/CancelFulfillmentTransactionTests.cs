@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -85,6 +86,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
         {
             using (var s = Seeded())
             {
+                var requests = new List<string>();
+                s.Server.Log = requests.Add;
                 string output = s.Run(Job("push-fulfillments-bulk")) + s.Run(Job("push-transactions-bulk")) + s.Run(Job("push-order-cancels-bulk"));
 
                 Assert.Contains("Fulfillment: id=2, order_id=1002, message=two parcels", output);
@@ -96,8 +99,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Equal(8, output.Split('\n').Count(l => l.StartsWith("inserted:")));
                 Assert.Equal(2, Order(s, 1002)["fulfillments"].Count());
                 Assert.NotNull(Order(s, 1005)["cancelledAt"]);
-                // 1 bulk query and 1 mutation for fulfillments, one mutation per kind for transactions, 1 for cancels
-                Assert.True(long.Parse(s.Server.Store.NewId("BulkOperation").Split('/').Last()) > 7);
+                // 1 bulk query and 1 mutation for fulfillments, one mutation per kind for transactions, 1 for cancels: each result read
+                Assert.Equal(7, requests.Count(r => r.StartsWith("GET /bulk-results/")));
             }
         }
 

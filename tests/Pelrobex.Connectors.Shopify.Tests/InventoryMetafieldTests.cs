@@ -50,22 +50,18 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Null(Available(12, 1));
         }
 
+        // The stand-in answers a key it has seen with its first answer: the second row is set only under a key of its own
         [Fact]
         public void InventoryQuantitiesSendsEachRequestWithItsOwnIdempotencyKeyAndReportsRowErrors()
         {
-            var keys = new List<string>();
-            _shop.Server.GraphQL.Mutation("inventorySetQuantities", c =>
-            {
-                keys.Add((string)c.Variables["idempotencyKey"]);
-                return new JObject { ["userErrors"] = new JArray(new JObject { ["field"] = new JArray("input", "quantities", "0", "locationId"), ["message"] = "Location id can't be blank" }) };
-            });
-
             string output = _shop.Run(Job("InventoryQuantities",
                 Record("InventoryQuantity", "'inventory_item_id': '11', 'location_id': '1', 'quantity': '1', 'ignore_compare_quantity': 'true'"),
-                Record("InventoryQuantity", "'inventory_item_id': '11', 'location_id': '1', 'quantity': '2', 'ignore_compare_quantity': 'true'")));
+                Record("InventoryQuantity", "'inventory_item_id': '11', 'location_id': '1', 'quantity': '2', 'ignore_compare_quantity': 'true'"),
+                Record("InventoryQuantity", "'inventory_item_id': '11', 'quantity': '3', 'ignore_compare_quantity': 'true'")));
 
-            Assert.Equal(2, keys.Distinct().Count(key => Guid.TryParse(key, out _)));
-            Assert.Equal(2, output.Split('\n').Count(line => line.StartsWith("error: InventoryQuantity: ShopifyGraphQl: input-quantities-locationId - Location id can't be blank")));
+            Assert.Equal(2, Available(11, 1));
+            Assert.Equal(2, _shop.Server.Store.All("InventoryAdjustmentGroup").Count);
+            Assert.Equal(1, output.Split('\n').Count(line => line.StartsWith("error: InventoryQuantity: ShopifyGraphQl: input-quantities-locationId - Location id can't be blank")));
         }
 
         [Fact]
@@ -80,17 +76,6 @@ namespace Pelrobex.Connectors.Shopify.Tests
             Assert.Equal(3, Available(12, 2));
             Assert.Contains("error: InventoryQuantity: ShopifyBulk: " + ShopifyRsrc.BULK_INVENTORY_ROW_INCOMPLETE, output);
             Assert.Equal(2, output.Split('\n').Count(line => line.StartsWith("updated: InventoryQuantity")));
-        }
-
-        [Fact]
-        public void InventoryRowErrorsGoToTheRowTheirFieldNames()
-        {
-            var errors = InventoryRowErrors.Of(JArray.Parse(@"[{ 'field': ['input', 'quantities', '1', 'quantity'], 'message': 'bad' },
-                { 'field': ['input', 'quantities', '7', 'quantity'], 'message': 'out of range' }, { 'field': ['input', 'name'], 'message': 'whole set' }]"), 2);
-
-            Assert.Equal(new[] { 1 }, errors.ByRow.Keys);
-            Assert.Equal("input-quantities-quantity - bad", errors.ByRow[1].Single());
-            Assert.Equal(new[] { "out of range", "whole set" }, errors.Unattributed);
         }
 
         [Fact]

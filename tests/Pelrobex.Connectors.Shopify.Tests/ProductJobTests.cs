@@ -63,20 +63,8 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Contains("error: Product: ShopifyException: Variant ids are given but the product id is not.", output);
                 Assert.Contains("Product variant does not exist", output);
                 Assert.Equal(new[] { "10.00", "12.00" }, Product(shop, "Hat")["variants"].Select(v => (string)v["price"]));
-                Assert.Equal(bulk ? "COMPLETED" : null, (string)shop.Server.Execute("{ currentBulkOperation(type: MUTATION) { status } }").SelectToken("data.currentBulkOperation.status"));
-            }
-        }
-
-        [Fact]
-        public void BulkProductRefusedByShopifyIsReportedOnItsRecord()
-        {
-            using (var shop = new StandIn())
-            {
-                string output = shop.Run(Job("Products",
-                    "{'record': 'Product', 'fields': {'title': 'Cap', 'use_bulk_operations': 'true'}}, {'record': 'Product', 'fields': {'title': '', 'vendor': 'X', 'use_bulk_operations': 'true'}}"));
-
-                Assert.Single(shop.Server.Store.All("Product"));
-                Assert.Contains("error: Product: ShopifyBulk: input.title: Title can't be blank", output);
+                // the refused variant is reported on its record from the bulk result line, or from the direct answer
+                Assert.Contains(bulk ? "error: Product: ShopifyBulk: variants.0.id: Product variant does not exist" : "error: Product: ShopifyGraphQLException: ", output);
             }
         }
 

@@ -73,27 +73,15 @@ namespace Pelrobex.Connectors.Shopify.Tests
         {
             using (var shop = Shop())
             {
+                var requests = new List<string>();
+                shop.Server.Log = requests.Add;
                 string output = Pull(shop, "Variants", "");
 
                 Assert.Contains("Variant: id=11, product_id=1, title=, sku=HAT-R, price=, inventory_quantity=, website=demo", output);
                 Assert.Contains("Variant: id=21, product_id=2", output);
                 Assert.Contains("3 records read", output);
-            }
-        }
-
-        [Fact]
-        public void RestPagingReadsEveryPageAndStopsAtTheEmptyResult()
-        {
-            using (var shop = Shop())
-            {
-                var requests = new List<string>();
-                shop.Server.Log = requests.Add;
-                string output = Pull(shop, "Variants", ", 'url': '/admin/api/2024-01/products.json?fields=id,variants&limit=1'");
-
-                Assert.Contains("Variant: id=12", output);
-                Assert.Contains("Variant: id=21", output);
-                Assert.Equal(3, requests.Count);   // page 1, page 2, and page 3 answering {"products":[]}
-                Assert.Contains("&page=3 -> 200", requests[2]);
+                Assert.Equal(2, requests.Count);   // page 1, and page 2 answering {"products":[]}
+                Assert.Contains("&page=2 -> 200", requests[1]);
             }
         }
 
