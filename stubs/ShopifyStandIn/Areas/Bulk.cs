@@ -2,8 +2,8 @@
 // stagedUploadsCreate hands out a target on this server (POST /staged-uploads/, multipart, no credentials) whose "key"
 // parameter is the stagedUploadPath; bulkOperationRunMutation runs the mutation once per uploaded JSONL line through the
 // same resolvers (the line is the variables) and bulkOperationRunQuery runs the query and writes its connection nodes, a
-// nested connection's nodes carrying __parentId. Both finish at once; bulkOperation(id) / currentBulkOperation report
-// them and the result is downloaded from GET /bulk-results/<n>.jsonl (no credentials).
+// nested connection's nodes carrying __parentId. Both finish at once; bulkOperation(id) reports them and the result
+// is downloaded from GET /bulk-results/<n>.jsonl (no credentials).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,7 +102,6 @@ namespace ShopifyStandIn
                 var mutation = c.Str("mutation"); var path = c.Str("stagedUploadPath");
                 ue.Required(c.Args, "mutation"); ue.Required(c.Args, "stagedUploadPath");
                 if (ue.Any) return Start(ue, null);
-                if (Running(operations, "MUTATION")) return Start(ue.Add("A bulk mutation operation for this app and shop is already in progress.", "OPERATION_IN_PROGRESS"), null);
                 if (!uploads.TryGetValue(path, out var text) || text == null)
                     return Start(ue.Add("The JSONL file could not be found. Try uploading the file again, and check that you've entered the URL correctly for the stagedUploadPath mutation argument.", "NO_SUCH_FILE", "stagedUploadPath"), null);
                 var error = RootFields(mutation, OperationType.Mutation, out var root);
@@ -131,7 +130,6 @@ namespace ShopifyStandIn
                 var query = c.Str("query");
                 ue.Required(c.Args, "query");
                 if (ue.Any) return Start(ue, null);
-                if (Running(operations, "QUERY")) return Start(ue.Add("A bulk query operation for this app and shop is already in progress.", "OPERATION_IN_PROGRESS"), null);
                 var error = RootFields(query, OperationType.Query, out _);
                 var answer = error == null ? g.Execute(query) : null;
                 if (error == null && answer["errors"] is JArray errs && errs.Count > 0) error = string.Join("; ", errs.Select(e => (string)e["message"]));
@@ -142,7 +140,6 @@ namespace ShopifyStandIn
             });
 
             g.Query("bulkOperation", c => operations.FirstOrDefault(o => (string)o["id"] == c.Str("id")));
-            g.Query("currentBulkOperation", c => operations.LastOrDefault(o => (string)o["type"] == (c.Str("type") ?? "QUERY")));
 
             g.Mutation("bulkOperationCancel", c =>
             {
@@ -154,9 +151,6 @@ namespace ShopifyStandIn
                 return ue.Payload(new JObject { ["bulkOperation"] = op?.DeepClone() });
             });
         }
-
-        static bool Running(List<JObject> operations, string type) =>
-            operations.Any(o => (string)o["type"] == type && !Final.Contains((string)o["status"]));
 
         // null when the document holds one operation of the kind with exactly one root field (named in root).
         static string RootFields(string document, OperationType kind, out string root)

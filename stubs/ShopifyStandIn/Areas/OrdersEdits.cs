@@ -2,7 +2,7 @@
 // orderCreate/orderUpdate/order(id) (OrderGraphQlWriter, OrderBulkSetter), the order edit session (OrderEditWriter:
 // orderEditBegin, orderEditAdd*, orderEditCommit); the order's metafields go through metafieldsSet (InventoryMetafields.cs).
 // References to other objects are kept as ids (customerId, variantId, originalOrderId), so the store's index of
-// nested gids keeps pointing at the real objects; field resolvers turn them back into objects.
+// nested gids keeps pointing at the real objects; field resolvers turn the customer and the original order back into objects.
 // RateLimit(server, n): the next n orderCreate calls answer the userError "Too many attempts" (as Shopify does).
 using System.Globalization;
 using System.Linq;
@@ -24,8 +24,6 @@ namespace ShopifyStandIn
             g.Field("Order", "customer", c => Ref(c, "customerId"));
             g.Field("Order", "merchantEditable", c => Json.IsBlank(Json.Get(c.Parent, "cancelledAt")));
             g.Field("Order", "merchantEditableErrors", c => new JArray(Json.IsBlank(Json.Get(c.Parent, "cancelledAt")) ? new string[0] : new[] { "The order is cancelled." }));
-            g.Field("LineItem", "variant", c => Ref(c, "variantId"));
-            g.Field("CalculatedLineItem", "variant", c => Ref(c, "variantId"));
             g.Field("CalculatedOrder", "originalOrder", c => Ref(c, "originalOrderId"));
 
             g.Mutation("orderCreate", c =>

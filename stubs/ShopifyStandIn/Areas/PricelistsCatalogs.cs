@@ -21,7 +21,6 @@ namespace ShopifyStandIn
                 .Where(p => c.Str("originType") == null || (string)p["originType"] == c.Str("originType")), "PriceListPrice"));
             g.Field("PriceListPrice", "variant", c => c.Store.Get((string)c.Parent["variantId"]) ?? new JObject { ["id"] = c.Parent["variantId"] });
             g.Field("CompanyLocationCatalog", "priceList", c => c.Store.Get((string)c.Parent["priceListId"]));
-            g.Field("CompanyLocationCatalog", "publication", c => c.Store.Get((string)c.Parent["publicationId"]));
             g.Field("CompanyLocationCatalog", "companyLocations", c => c.Connection(((c.Parent["companyLocationIds"] as JArray) ?? new JArray())
                 .Select(id => (JToken)c.Store.Get((string)id) ?? new JObject { ["id"] = id }), "CompanyLocation"));
 

@@ -17,7 +17,6 @@ namespace ShopifyStandIn
 
             g.Query("product", c => store.Get(c.Str("id")) is JObject p && ShopifyStore.TypeOf(p["id"]) == "Product" ? p : null);
             g.Query("products", c => c.List("Product"));
-            g.Query("productVariant", c => store.Get(c.Str("id")) is JObject v && ShopifyStore.TypeOf(v["id"]) == "ProductVariant" ? v : null);
 
             g.Mutation("productSet", c =>
             {
