@@ -1,5 +1,5 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (the GraphQL documents in its code and metadata). It is not Shopify: it keeps only what the plug-in relies on.
 //
 // GraphQL execution: the request is parsed with GraphQL-Parser; variables (with defaults and coercion of the
 // strings the plug-in's reader sends), fragments, inline fragments, aliases and @skip/@include are resolved; each root
@@ -8,7 +8,7 @@
 // absent -> null; a list (or {nodes}/{edges}) under a selection asking edges/nodes/pageInfo becomes a connection paged
 // by the field's own first/after/last/before. An object that has only part of the fields but a gid id is completed
 // from the store. Per-type field resolvers ("Order", "transactions") override plain property reads.
-// Every answer carries extensions.cost; "errors" appears only when there is one.
+// "errors" appears only when there is one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,17 +59,10 @@ public sealed class GraphQLEngine
     readonly Dictionary<string, Func<FieldContext, JToken>> _queries = new();
     readonly Dictionary<string, Func<FieldContext, JToken>> _mutations = new();
     readonly Dictionary<string, Func<FieldContext, JToken>> _fields = new();
-    double _available; DateTime _lastRestore = DateTime.UtcNow;
 
     public ShopifyStore Store { get; }
-    /// Interface/union names a fragment may be conditioned on that match any object.
-    public HashSet<string> AbstractTypes { get; } = new HashSet<string> { "Node", "HasMetafields", "HasPublishedTranslations", "Publishable", "Navigable", "CommentEventEmbed", "DiscountApplication" };
-    public int MaximumAvailable { get; set; } = 2000;
-    public double RestoreRate { get; set; } = 100;
-    /// When true a request whose requested cost exceeds the bucket is answered THROTTLED (as Shopify does).
-    public bool EnforceThrottle { get; set; }
 
-    public GraphQLEngine(ShopifyStore store) { Store = store; _available = MaximumAvailable; }
+    public GraphQLEngine(ShopifyStore store) { Store = store; }
 
     public GraphQLEngine Query(string rootField, Func<FieldContext, JToken> resolver) { _queries[rootField] = resolver; return this; }
     public GraphQLEngine Mutation(string rootField, Func<FieldContext, JToken> resolver) { _mutations[rootField] = resolver; return this; }
@@ -82,7 +75,6 @@ public sealed class GraphQLEngine
         public string Source;
         public Dictionary<string, GraphQLFragmentDefinition> Fragments;
         public JObject Vars;
-        public int Objects;
     }
 
     public JObject Execute(string query, JObject variables = null, string operationName = null)
@@ -91,12 +83,12 @@ public sealed class GraphQLEngine
         try { doc = Parser.Parse(query ?? "", new ParserOptions { Ignore = IgnoreOptions.Comments }); }
         catch (GraphQLParserException e)
         {
-            return Answer(null, new JArray(Error(e.Description ?? e.Message, "PARSE_ERROR", new JArray(new JObject { ["line"] = e.Location.Line, ["column"] = e.Location.Column }))), 0, 0);
+            return Answer(null, new JArray(Error(e.Description ?? e.Message, "PARSE_ERROR", new JArray(new JObject { ["line"] = e.Location.Line, ["column"] = e.Location.Column }))));
         }
         var ex = new Exec { Source = query, Fragments = doc.Definitions.OfType<GraphQLFragmentDefinition>().ToDictionary(f => f.FragmentName.Name.StringValue) };
         var ops = doc.Definitions.OfType<GraphQLOperationDefinition>().ToList();
         var op = operationName == null ? ops.FirstOrDefault() : ops.FirstOrDefault(o => o.Name?.StringValue == operationName);
-        if (op == null) return Answer(null, new JArray(Error(operationName == null ? "No operations in the document" : "Unknown operation named \"" + operationName + "\"", "BAD_REQUEST")), 0, 0);
+        if (op == null) return Answer(null, new JArray(Error(operationName == null ? "No operations in the document" : "Unknown operation named \"" + operationName + "\"", "BAD_REQUEST")));
         var mutation = op.Operation == OperationType.Mutation;
         var rootType = mutation ? "Mutation" : "QueryRoot";
         var resolvers = mutation ? _mutations : _queries;
@@ -105,7 +97,7 @@ public sealed class GraphQLEngine
         ex.Vars = Variables(op, variables ?? new JObject(), errors, ex);
         List<(string key, List<GraphQLField> fields)> roots;
         try { roots = Collect(op.SelectionSet, rootType, ex); }
-        catch (GraphQLError e) { return Answer(null, new JArray(Error(e.Message, e.Code)), 0, 0); }
+        catch (GraphQLError e) { return Answer(null, new JArray(Error(e.Message, e.Code))); }
         foreach (var (key, fields) in roots)
             if (fields[0].Name.StringValue != "__typename" && !resolvers.ContainsKey(fields[0].Name.StringValue))
             {
@@ -114,12 +106,7 @@ public sealed class GraphQLEngine
                 ((JObject)err["extensions"]).Add("typeName", rootType); ((JObject)err["extensions"]).Add("fieldName", name);
                 errors.Add(err);
             }
-        if (errors.Count > 0) return Answer(null, errors, 0, 0);
-
-        var requested = Cost(op.SelectionSet, rootType, ex) + (mutation ? 10 * roots.Count : 0);
-        Restore();
-        if (EnforceThrottle && requested > _available)
-            return Answer(null, new JArray(Error("Throttled", "THROTTLED")), requested, null);
+        if (errors.Count > 0) return Answer(null, errors);
 
         var data = new JObject();
         foreach (var (key, fields) in roots)
@@ -138,34 +125,15 @@ public sealed class GraphQLEngine
                 errors.Add(Error(e.Message, e is GraphQLError ge ? ge.Code : "INTERNAL_SERVER_ERROR", Loc(f, ex), new JArray(key)));
             }
         }
-        var actual = Math.Min(requested, Math.Max(1, ex.Objects) + (mutation ? 10 * roots.Count : 0));
-        _available = Math.Max(0, _available - actual);
-        return Answer(data, errors.Count > 0 ? errors : null, requested, actual);
+        return Answer(data, errors.Count > 0 ? errors : null);
     }
 
-    JObject Answer(JObject data, JArray errors, int requested, int? actual)
+    static JObject Answer(JObject data, JArray errors)
     {
         var r = new JObject();
         if (errors != null) r["errors"] = errors;
         if (data != null) r["data"] = data;
-        Restore();
-        r["extensions"] = new JObject
-        {
-            ["cost"] = new JObject
-            {
-                ["requestedQueryCost"] = requested,
-                ["actualQueryCost"] = actual,
-                ["throttleStatus"] = new JObject { ["maximumAvailable"] = (double)MaximumAvailable, ["currentlyAvailable"] = (int)_available, ["restoreRate"] = RestoreRate }
-            }
-        };
         return r;
-    }
-
-    void Restore()
-    {
-        var now = DateTime.UtcNow;
-        _available = Math.Min(MaximumAvailable, _available + (now - _lastRestore).TotalSeconds * RestoreRate);
-        _lastRestore = now;
     }
 
     static JObject Error(string message, string code, JArray locations = null, JArray path = null)
@@ -272,7 +240,8 @@ public sealed class GraphQLEngine
         return true;
     }
 
-    bool Matches(string condition, string typeName) => condition == null || typeName == null || condition == typeName || AbstractTypes.Contains(condition);
+    /// A fragment on the interface Node matches any object.
+    static bool Matches(string condition, string typeName) => condition == null || typeName == null || condition == typeName || condition == "Node";
 
     /// Fields by response key, in document order, for an object of the type (fragments expanded).
     List<(string key, List<GraphQLField> fields)> Collect(GraphQLSelectionSet sel, string typeName, Exec ex)
@@ -346,7 +315,6 @@ public sealed class GraphQLEngine
         if (v is JArray a) return new JArray(a.Select(x => Project(x, sel, hint, ex)));
         if (sel == null) return v.DeepClone();
         if (!(v is JObject o)) return JValue.CreateNull();
-        ex.Objects++;
         var full = ShopifyStore.TypeOf(o["id"]) != null ? Store.Get((string)o["id"]) : null;
         if (full == o) full = null;
         var typeName = (string)o["__typename"] ?? ShopifyStore.TypeOf(o["id"]) ?? (string)full?["__typename"] ?? Json.Pascal(hint);
@@ -363,24 +331,5 @@ public sealed class GraphQLEngine
             result[key] = ProjectField(val, f, Merge(fields), args, ex);
         }
         return result;
-    }
-
-    // ---- cost: an object 1, a connection 2 + first x the cost of one node, scalars and edges/pageInfo 0 ----
-
-    int Cost(GraphQLSelectionSet sel, string typeName, Exec ex, int depth = 0)
-    {
-        if (sel == null || depth > 20) return 0;
-        int total = 0;
-        foreach (var (_, fields) in Collect(sel, null, ex))
-        {
-            var f = fields[0];
-            if (f.SelectionSet == null) continue;
-            var name = f.Name.StringValue;
-            var inner = Cost(Merge(fields), null, ex, depth + 1);
-            var args = Args(f, ex);
-            var n = Json.Int(args["first"]) ?? Json.Int(args["last"]);
-            total += name == "edges" || name == "pageInfo" ? inner : n != null ? 2 + n.Value * Math.Max(1, inner) : 1 + inner;
-        }
-        return total;
     }
 }
