@@ -1,15 +1,14 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (the REST paths in its code and its metadata's url options). It is not Shopify: it keeps only what the plug-in relies on.
 //
 // Generic REST over the store, for any resource:
 //   GET  /admin/api/<v>/<res>.json[?page=N&limit=L&filters]  list (page N, 1-based; past the end an empty list)
-//   GET  /admin/api/<v>/<res>/count.json                     {"count": n}
 //   GET  /admin/api/<v>/<res>/search.json?query=field:value  {"<res>": [...]} the objects the search query matches
 //   POST /admin/api/<v>/<res>.json  {"<singular>": {...}}    create -> 201 {"<singular>": {... "id": n}}
-//   GET|PUT|DELETE /admin/api/<v>/<res>/<id>.json            one object (PUT merges {"<singular>": {...}})
+//   GET|PUT /admin/api/<v>/<res>/<id>.json                   one object (PUT merges {"<singular>": {...}})
 //   GET|POST /admin/api/<v>/<parent>/<id>/<child>.json       children: items of the parent's own list <child>, plus
 //            objects of the child type linked by <parent_singular>_id (metafields: owner_id / owner.id)
-//   GET|PUT|DELETE /admin/api/<v>/<parent>/<id>/<child>/<cid>.json
+//   GET|PUT /admin/api/<v>/<parent>/<id>/<child>/<cid>.json
 //   GET  /admin/api/<v>/shop.json
 // The version segment is optional. REST shows objects snake_cased, with gids in id / *_id turned into numbers and
 // admin_graphql_api_id added. A resource maps to a GraphQL type by TypeNames, else by singular + PascalCase.
@@ -46,7 +45,7 @@ public sealed class RestApi
     };
 
     static readonly Regex PathRx = new Regex(@"^/admin/(?:api/[^/]+/)?(.+)\.json$", RegexOptions.IgnoreCase);
-    static readonly HashSet<string> Paging = new HashSet<string> { "page", "limit", "fields", "order", "page_info", "since_id", "ids" };
+    static readonly HashSet<string> Paging = new HashSet<string> { "page", "limit", "fields", "order", "page_info" };
     readonly ShopifyServer _server;
     ShopifyStore Store => _server.Store;
 
@@ -71,7 +70,7 @@ public sealed class RestApi
         if (!m.Success) return NotFound();
         var seg = m.Groups[1].Value.Split('/');
         var method = req.Method;
-        if (seg.Length == 1 && seg[0] == "shop") return method == "GET" ? Ok(200, new JObject { ["shop"] = View(CoreResolvers.RestShop(Store.Shop)) }) : NotFound();
+        if (seg.Length == 1 && seg[0] == "shop") return method == "GET" ? Reply.Json(200, new JObject { ["shop"] = View(Store.Shop) }) : NotFound();
         switch (seg.Length)
         {
             case 1:
@@ -79,16 +78,13 @@ public sealed class RestApi
                 if (method == "POST") return Create(seg[0], null, null, req);
                 break;
             case 2:
-                if (seg[1] == "count" && method == "GET") return Count(Filter(Store.All(TypeFor(seg[0])), seg[0], req.Query));
-                if (seg[1] == "search" && method == "GET") return Ok(200, new JObject { [seg[0]] = new JArray(SearchQuery.Filter(Store.All(TypeFor(seg[0])), req.Query["query"]).Select(o => View(o))) });
+                if (seg[1] == "search" && method == "GET") return Reply.Json(200, new JObject { [seg[0]] = new JArray(SearchQuery.Filter(Store.All(TypeFor(seg[0])), req.Query["query"]).Select(o => View(o))) });
                 return Item(seg[0], Find(seg[0], seg[1]), req);
             case 3:
             case 4:
                 var parent = Find(seg[0], seg[1]);
                 if (parent == null) return NotFound();
-                if (seg.Length == 4)
-                    return seg[3] == "count" && method == "GET" ? Count(Filter(Children(seg[0], parent, seg[2]), seg[2], req.Query))
-                        : Item(seg[2], Children(seg[0], parent, seg[2]).FirstOrDefault(o => Json.SameId(o["id"], seg[3])), req);
+                if (seg.Length == 4) return Item(seg[2], Children(seg[0], parent, seg[2]).FirstOrDefault(o => Json.SameId(o["id"], seg[3])), req);
                 if (method == "GET") return List(seg[2], seg[0], parent, req);
                 if (method == "POST") return Create(seg[2], seg[0], parent, req);
                 break;
@@ -104,13 +100,12 @@ public sealed class RestApi
         var sing = Singular(res);
         switch (req.Method)
         {
-            case "GET": return Ok(200, new JObject { [sing] = View(obj, req.Query["fields"]) });
-            case "DELETE": Store.Remove((string)obj["id"]); return Ok(200, new JObject());
+            case "GET": return Reply.Json(200, new JObject { [sing] = View(obj, req.Query["fields"]) });
             case "PUT":
                 var body = Body(req, sing, out var bad);
                 if (bad != null) return bad;
                 PrepareNested(body);
-                return Ok(200, new JObject { [sing] = View(Store.Update((string)obj["id"], body)) });
+                return Reply.Json(200, new JObject { [sing] = View(Store.Update((string)obj["id"], body)) });
         }
         return NotFound();
     }
@@ -121,10 +116,8 @@ public sealed class RestApi
         var limit = Math.Max(1, Math.Min(250, Json.Int(req.Query["limit"]) ?? 50));
         var page = Math.Max(1, Json.Int(req.Query["page"]) ?? 1);
         var slice = items.Skip((page - 1) * limit).Take(limit);
-        return Ok(200, new JObject { [res] = new JArray(slice.Select(o => View(o, req.Query["fields"]))) });
+        return Reply.Json(200, new JObject { [res] = new JArray(slice.Select(o => View(o, req.Query["fields"]))) });
     }
-
-    Reply Count(IEnumerable<JObject> items) => Ok(200, new JObject { ["count"] = items.Count() });
 
     Reply Create(string res, string parentRes, JObject parent, HttpRequestData req)
     {
@@ -134,7 +127,7 @@ public sealed class RestApi
         if (Required.TryGetValue(res, out var req_))
         {
             var missing = req_.Where(f => Json.IsBlank(Json.Get(obj, f))).ToList();
-            if (missing.Count > 0) return Ok(422, new JObject { ["errors"] = new JObject(missing.Select(f => new JProperty(f, new JArray("can't be blank")))) });
+            if (missing.Count > 0) return Reply.Json(422, new JObject { ["errors"] = new JObject(missing.Select(f => new JProperty(f, new JArray("can't be blank")))) });
         }
         obj.Remove("id");
         PrepareNested(obj);
@@ -154,7 +147,7 @@ public sealed class RestApi
             stored = obj;
         }
         else stored = Store.Add(type, obj);
-        return Ok(201, new JObject { [sing] = View(stored) });
+        return Reply.Json(201, new JObject { [sing] = View(stored) });
     }
 
     JObject Body(HttpRequestData req, string sing, out Reply bad)
@@ -163,7 +156,7 @@ public sealed class RestApi
         JObject body = null;
         try { body = Json.Parse(req.Text) as JObject; } catch (Exception) { }
         if (body?[sing] is JObject o) return (JObject)o.DeepClone();
-        bad = Ok(400, new JObject { ["errors"] = new JObject { [sing] = "Required parameter missing or invalid" } });
+        bad = Reply.Json(400, new JObject { ["errors"] = new JObject { [sing] = "Required parameter missing or invalid" } });
         return null;
     }
 
@@ -210,8 +203,8 @@ public sealed class RestApi
         return v;
     }
 
-    /// The list filters the plug-in sends: ids, since_id, <date>_min/_max, status / fulfillment_status / financial_status
-    /// (orders' meanings), and any other parameter naming a field the objects have (metafield[owner_id]=5 -> owner_id).
+    /// The list filters the plug-in sends: <date>_min/_max, fulfillment_status (orders' meanings), and any other parameter
+    /// naming a field the objects have (metafield[owner_id]=5 -> owner_id).
     public static IEnumerable<JObject> Filter(IEnumerable<JObject> items, string res, NameValueCollection q)
     {
         var list = items.ToList();
@@ -227,17 +220,7 @@ public sealed class RestApi
                 list = list.Where(o => Json.Date(Json.Get(o, dm.Groups[1].Value)) is DateTime d && (dm.Groups[2].Value == "min" ? d >= limit : d <= limit)).ToList();
                 continue;
             }
-            if (key == "ids") { var ids = val.Split(',').Select(x => x.Trim()).ToList(); list = list.Where(o => ids.Any(i => Json.SameId(o["id"], i))).ToList(); continue; }
-            if (key == "since_id") { var n = Json.IdNumber(val) ?? 0; list = list.Where(o => Json.IdNumber(o["id"]) > n).ToList(); continue; }
             if (Paging.Contains(key)) continue;
-            if (res == "orders" && key == "status")
-            {
-                Func<JObject, string, bool> set = (o, f) => !Json.IsBlank(Json.Get(o, f));
-                if (val == "open") list = list.Where(o => !set(o, "closed_at") && !set(o, "cancelled_at")).ToList();
-                else if (val == "closed") list = list.Where(o => set(o, "closed_at")).ToList();
-                else if (val == "cancelled") list = list.Where(o => set(o, "cancelled_at")).ToList();
-                continue;
-            }
             if (res == "orders" && key == "fulfillment_status")
             {
                 Func<JObject, string> fs = o => ((string)Json.Get(o, "fulfillment_status") ?? "").ToLowerInvariant();
@@ -248,7 +231,6 @@ public sealed class RestApi
                 else list = list.Where(o => fs(o) == val).ToList();
                 continue;
             }
-            if (val == "any" && (key == "status" || key == "financial_status")) continue;
             var bm = Regex.Match(key, @"^\w+\[(\w+)\]$");
             var field = bm.Success ? bm.Groups[1].Value : key;
             if (!list.Any(o => FieldValue(o, field) != null)) continue;   // not a field of these objects: ignored
@@ -297,12 +279,5 @@ public sealed class RestApi
         return t.DeepClone();
     }
 
-    static Reply Ok(int status, JToken body)
-    {
-        var r = Reply.Json(status, body);
-        r.Headers["X-Shopify-Shop-Api-Call-Limit"] = "1/40";
-        return r;
-    }
-
-    static Reply NotFound() => Ok(404, new JObject { ["errors"] = "Not Found" });
+    static Reply NotFound() => Reply.Json(404, new JObject { ["errors"] = "Not Found" });
 }
