@@ -1,5 +1,5 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (the connections, userErrors and search strings its requests rely on). It is not Shopify: it keeps only what the plug-in relies on.
 //
 // Helpers for resolvers: connections (first/after/last/before, opaque cursors), mutation userErrors computed from
 // the input, and Shopify's `query:` search strings.

@@ -1,7 +1,7 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (its GraphQL requests, REST paths, bulk uploads and downloads). It is not Shopify: it keeps only what the plug-in relies on.
 //
-// mono ShopifyStandIn.exe <port> [seed.json] [--token T] [--shop NAME] [--verbose] [--no-stdin]
+// mono ShopifyStandIn.exe <port> [seed.json] [--token T] [--verbose] [--no-stdin]
 // Prints the base URL (http://127.0.0.1:<port>) as its first line, then serves until killed or until standard
 // input is closed (an input that is empty from the start, such as /dev/null, is ignored; so is any with --no-stdin).
 using System;
@@ -14,13 +14,12 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        int? port = null; string seed = null, token = null, shop = "standin";
+        int? port = null; string seed = null, token = null;
         bool verbose = false, noStdin = false;
         for (int i = 0; i < args.Length; i++)
         {
             var a = args[i];
             if (a == "--token" && i + 1 < args.Length) token = args[++i];
-            else if (a == "--shop" && i + 1 < args.Length) shop = args[++i];
             else if (a == "--verbose") verbose = true;
             else if (a == "--no-stdin") noStdin = true;
             else if (port == null && int.TryParse(a, out var p)) port = p;
@@ -29,7 +28,7 @@ public static class Program
         }
         if (port == null) return Usage("a port is required (0 = a free one)");
 
-        var server = new ShopifyServer(token, null, shop);
+        var server = new ShopifyServer(token);
         if (verbose) server.Log = line => Console.Error.WriteLine(line);
         try
         {
@@ -55,7 +54,7 @@ public static class Program
     static int Usage(string why)
     {
         Console.Error.WriteLine("ShopifyStandIn: " + why);
-        Console.Error.WriteLine("usage: ShopifyStandIn.exe <port> [seed.json] [--token T] [--shop NAME] [--verbose] [--no-stdin]");
+        Console.Error.WriteLine("usage: ShopifyStandIn.exe <port> [seed.json] [--token T] [--verbose] [--no-stdin]");
         return 2;
     }
 }

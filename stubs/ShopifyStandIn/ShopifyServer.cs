@@ -1,5 +1,5 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (its GraphQL requests, REST paths, bulk uploads and downloads). It is not Shopify: it keeps only what the plug-in relies on.
 //
 // The HTTP server (System.Net.HttpListener on 127.0.0.1). Tests start it in-process:
 //     using (var shop = new ShopifyServer(token: "secret")) { shop.Start(0); ... shop.BaseUrl ... shop.Store ... }
@@ -39,8 +39,6 @@ public sealed class Reply
     public int Status = 200;
     public string ContentType = "application/json; charset=utf-8";
     public byte[] Body = new byte[0];
-    public NameValueCollection Headers = new NameValueCollection();
-    public string Text => Encoding.UTF8.GetString(Body);
 
     public static Reply Json(int status, JToken body) => Bytes(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(ShopifyStandIn.Json.Text(body)));
     public static Reply Bytes(int status, string contentType, byte[] body) => new Reply { Status = status, ContentType = contentType, Body = body };
@@ -71,7 +69,6 @@ public sealed class ShopifyServer : IDisposable
     public GraphQLEngine GraphQL { get; }
     public RestApi Rest { get; }
     public string Token { get; }
-    public string ShopName { get; }
     public int Port { get; private set; }
     public string BaseUrl => "http://127.0.0.1:" + Port;
     /// The next n requests to the shop are refused with 429 (Shopify's rate limit), e.g. for a client's retry.
@@ -79,14 +76,13 @@ public sealed class ShopifyServer : IDisposable
     /// Receives one line per request when set (the command line sets it with --verbose).
     public Action<string> Log { get; set; }
 
-    public ShopifyServer(string token = null, ShopifyStore store = null, string shopName = "standin")
+    public ShopifyServer(string token = null, ShopifyStore store = null)
     {
         Token = string.IsNullOrEmpty(token) ? null : token;
-        ShopName = shopName;
         Store = store ?? new ShopifyStore();
         GraphQL = new GraphQLEngine(Store);
         Rest = new RestApi(this);
-        if (Store.Shop == null) Store.Add("Shop", CoreResolvers.DefaultShop(shopName));
+        if (Store.Shop == null) Store.Add("Shop", CoreResolvers.DefaultShop());
         foreach (var m in Modules) m(this);
     }
 
@@ -131,12 +127,6 @@ public sealed class ShopifyServer : IDisposable
         _routes.Sort((a, b) => b.prefix.Length.CompareTo(a.prefix.Length));
     }
 
-    /// Runs one GraphQL request in-process (under the store lock), as the HTTP path does.
-    public JObject Execute(string query, JObject variables = null, string operationName = null)
-    {
-        lock (Store.Sync) return GraphQL.Execute(query, variables, operationName);
-    }
-
     void Loop()
     {
         while (_listener != null)
@@ -167,7 +157,6 @@ public sealed class ShopifyServer : IDisposable
             var resp = ctx.Response;
             resp.StatusCode = reply.Status;
             resp.ContentType = reply.ContentType;
-            foreach (string k in reply.Headers) resp.Headers[k] = reply.Headers[k];
             resp.ContentLength64 = reply.Body.Length;
             resp.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             resp.OutputStream.Close();

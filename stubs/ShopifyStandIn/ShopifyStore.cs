@@ -1,5 +1,5 @@
 // Stand-in for the Shopify Admin API, written from what the Pelrobex Shopify connector sends and reads
-// (see shared/notes/shopify-traffic.md). It is not Shopify: it keeps only what the plug-in relies on.
+// (the objects its requests create, change and read back). It is not Shopify: it keeps only what the plug-in relies on.
 //
 // The in-memory store. Objects are JObjects kept by GraphQL type name ("Product", "Order", "ProductVariant" ...),
 // each with "id": "gid://shopify/<Type>/<n>" (n from a per-type counter; REST shows the same n as a number).
@@ -38,8 +38,7 @@ public sealed class ShopifyStore
     readonly Dictionary<string, long> _counters = new();
 
     public object Sync => _sync;
-    public Func<DateTime> Clock { get; set; } = () => DateTime.UtcNow;
-    public string Now => Clock().ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+    public string Now => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
     public static string Gid(string type, long n) => "gid://shopify/" + type + "/" + n;
 

@@ -268,7 +268,7 @@ namespace ShopifyStandIn
                 ["test"] = parent?["test"] ?? false,
                 ["amount"] = Text(amount),
                 ["currency"] = parent?.SelectToken("amountSet.shopMoney.currencyCode") ?? order["currencyCode"],
-                ["createdAt"] = store.Clock().ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
+                ["createdAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
                 ["parentTransactionId"] = parent?["id"],
                 ["paymentDetails"] = parent?["paymentDetails"]?.DeepClone()
             };
