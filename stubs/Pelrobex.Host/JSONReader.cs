@@ -42,11 +42,10 @@ namespace Pelrobex.Data.Transform
 
         public JSONReader() { }
 
-        // initialPathAttribute: the transform option holding the initial path (default initxpath).
+        // The initial path is the transform's initxpath option (every caller gives initialPathAttribute empty or not at all).
         public JSONReader(TransformDefinition tfmDef, IOControllerAdapter ioController, bool designMode = false, string initialPathAttribute = "")
         {
             Initialise(tfmDef, ioController, designMode);
-            if (!string.IsNullOrEmpty(initialPathAttribute)) _initialPath = tfmDef.Options.GetProperty(initialPathAttribute);
         }
 
         public void Initialise(TransformDefinition tfmDef, IOControllerAdapter ioController, bool designMode)

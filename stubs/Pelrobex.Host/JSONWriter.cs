@@ -192,7 +192,6 @@ namespace Pelrobex.Data.Transform
                 model.FieldCacheItems.Add(new FieldWriteModel
                 {
                     FieldName = field.Name,
-                    Path = path,
                     Property = tokens.Last(),
                     PathTokens = tokens.Take(tokens.Count - 1).ToList(),
                     FieldType = field.Type,

@@ -290,13 +290,6 @@ namespace Pelrobex.Utils.Services
 {
     public class ConfigurationServices
     {
-        public ConfigurationServices(Pelrobex.Utils.FileSystem.Model.IFileSystem fileSystem, Pelrobex.Utils.Model.IConfigurationProvider configurationProvider)
-        {
-            FileSystem = fileSystem;
-            ConfigurationProvider = configurationProvider;
-        }
-
-        internal Pelrobex.Utils.FileSystem.Model.IFileSystem FileSystem { get; }
-        internal Pelrobex.Utils.Model.IConfigurationProvider ConfigurationProvider { get; }
+        public ConfigurationServices(Pelrobex.Utils.FileSystem.Model.IFileSystem fileSystem, Pelrobex.Utils.Model.IConfigurationProvider configurationProvider) { }
     }
 }

@@ -98,8 +98,6 @@ namespace Pelrobex.Utils.Xml
 
     public static class JSONConverter
     {
-        // The JSON becomes the element <root> (a top-level array becomes <root><item>..</item></root>); properties
-        // become child elements, arrays repeated elements. XPaths start at the document: /root/product/id.
         public static XmlDocument ConvertJSON(string json)
         {
             // The document element is the answer's first property (its first item when it holds a list):
