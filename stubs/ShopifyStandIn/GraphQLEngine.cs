@@ -8,7 +8,7 @@
 // absent -> null; a list (or {nodes}/{edges}) under a selection asking edges/nodes/pageInfo becomes a connection paged
 // by the field's own first/after/last/before. An object that has only part of the fields but a gid id is completed
 // from the store. Per-type field resolvers ("Order", "transactions") override plain property reads.
-// "errors" appears only when there is one.
+// Every answer carries extensions.cost.throttleStatus; "errors" appears only when there is one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -133,6 +133,8 @@ public sealed class GraphQLEngine
         var r = new JObject();
         if (errors != null) r["errors"] = errors;
         if (data != null) r["data"] = data;
+        // The stand-in never throttles: its bucket is always full.
+        r["extensions"] = new JObject { ["cost"] = new JObject { ["throttleStatus"] = new JObject { ["maximumAvailable"] = 2000.0, ["currentlyAvailable"] = 2000, ["restoreRate"] = 100.0 } } };
         return r;
     }
 
