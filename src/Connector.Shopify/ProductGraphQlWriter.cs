@@ -202,6 +202,7 @@ namespace Pelrobex.Connectors.Shopify
 			if (output.TransactionId == "Product" && !ReferenceEquals(_productRow?.Data, output.Data))
 			{
 				_productRow = output;
+				Array.Clear(_optionValues, 0, _optionValues.Length);
 				_variantRows.Clear();
 				_productMetafieldRows.Clear();
 				_variantMetafieldRows.Clear();
@@ -240,7 +241,7 @@ namespace Pelrobex.Connectors.Shopify
 				throw new ShopifyException(ShopifyRsrc.PRODUCT_MAIN_VARIANT_WITH_VARIANT_ROWS);
 
 			// A variant row writes its accumulated option values as optionValues.
-			if (output.TransactionId == "Variants" && (HasOptions(_productOptions) || (HasVariantId(output) && HasOptions(_variantOptions))))
+			if (output.TransactionId == "Variants" && (HasOptions(_productOptions) || HasOptions(_variantOptions)))
 			{
 				var optionValues = insertPoint["optionValues"] as JArray;
 				if (optionValues == null)
@@ -260,7 +261,8 @@ namespace Pelrobex.Connectors.Shopify
 				Array.Clear(_variantOptions, 0, _variantOptions.Length);
 			}
 			// The product's main-variant options go onto the first variant's optionValues.
-			if (output.TransactionId == "Product" && HasOptions(_productMainVariantOptions))
+			bool hasMainVariantOptions = HasOptions(_productMainVariantOptions);
+			if (output.TransactionId == "Product" && hasMainVariantOptions)
 			{
 				var shortcutVariants = insertPoint["input"]["variants"] as JArray;
 				var firstVariant = shortcutVariants.FirstOrDefault();
@@ -282,11 +284,11 @@ namespace Pelrobex.Connectors.Shopify
 				Array.Clear(_productMainVariantOptions, 0, _productMainVariantOptions.Length);
 			}
 
-			// A product with no own variant rows and no variant id gets the "Title" option with the
-			// "Default Title" value, and its first variant the matching option value.
+			// A product with no own variant rows, no variant id and no main-variant options gets the "Title" option
+			// with the "Default Title" value, and its first variant the matching option value.
 			bool hasOwnVariants = output.ChildCount() > 0;
 			bool hasOwnVariantId = HasVariantId(output);
-			if (output.TransactionId == "Product" && !hasOwnVariants && !hasOwnVariantId)
+			if (output.TransactionId == "Product" && !hasOwnVariants && !hasOwnVariantId && !hasMainVariantOptions)
 			{
 				var variants = insertPoint["input"]["variants"] as JArray;
 				if (variants == null) return;
@@ -436,7 +438,7 @@ namespace Pelrobex.Connectors.Shopify
 					["query"] = GraphQlMutation,
 					["variables"] = variables2
 				};
-				IoController.WriteDataSet(variablesObject.ToString(), beingComitted);
+				GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(variablesObject.ToString(), beingComitted), beingComitted.TransactionId);
 			}
 
 			var variablesObject2 = new JObject()
@@ -530,7 +532,7 @@ namespace Pelrobex.Connectors.Shopify
 			while (hasNextPage && !string.IsNullOrEmpty(endCursor) && pages++ < 1000)
 			{
 				var request = BuildVariantPageRequest(productId, endCursor);
-				var page = JObject.Parse(IoController.WriteDataSet(request, beingComitted)).SelectToken("data.product.variants") as JObject;
+				var page = JObject.Parse(GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(request, beingComitted), beingComitted.TransactionId)).SelectToken("data.product.variants") as JObject;
 				if (page == null)
 					break;
 				var pageNodes = page["nodes"] as JArray;

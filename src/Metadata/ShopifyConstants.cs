@@ -23,7 +23,7 @@ namespace Pelrobex.Connectors.Shopify
         // Access Token
         public const string URL_FMT = "https://{0}.myshopify.com{1}";
         public const string AUTHORISATION_TOKEN_NAME = "X-Shopify-Access-Token";
-        public const string DATE_FORMAT = "yyyy-MM-dd hh:mm:ssZ";
+        public const string DATE_FORMAT = "yyyy-MM-dd HH:mm:ssZ";
 
         // Custom Field
         public const string CONNECTOR_FIELD_WEBSITE = "website";

@@ -130,7 +130,7 @@ namespace Pelrobex.Connectors.Shopify
 					if (Ex.Response != null && ((HttpWebResponse)Ex.Response).StatusCode == (HttpStatusCode)BUCKET_OVERFLOW)
 					{
 						Ex.Response.Close();
-						new ManualResetEvent(false).WaitOne(2000);
+						using (var wait = new ManualResetEvent(false)) wait.WaitOne(2000);
 						bucketOverflowCount++;
 					}
 					else throw;
@@ -146,8 +146,9 @@ namespace Pelrobex.Connectors.Shopify
 			string responseStr = string.Empty;
 			if (Ex.Response != null)
 			{
-				var sr = new StreamReader(Ex.Response.GetResponseStream());
-				responseStr = sr.ReadToEnd();
+				using (Ex.Response)
+				using (var sr = new StreamReader(Ex.Response.GetResponseStream()))
+					responseStr = sr.ReadToEnd();
 			}
 			return new ShopifyException(string.Format(ShopifyRsrc.EXCEPTION_FMT, Ex.Status, Ex.Message, responseStr), Ex);
 		}

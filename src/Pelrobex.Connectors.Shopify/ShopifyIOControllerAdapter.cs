@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
 using MediatR;
+using Newtonsoft.Json.Linq;
 using Pelrobex.Connectors.Common;
 using Pelrobex.Data.Model.WebBehaviours;
 using Pelrobex.Data.Transform;
@@ -418,21 +420,21 @@ namespace Pelrobex.Connectors.Shopify
 							if (!string.IsNullOrWhiteSpace(timeStr)) ordTime = Converter.ConvertTo<DateTime>(timeStr);
 						}
 
-						url = string.Format(url, ordTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+						url = string.Format(url, ordTime.ToString("yyyy-MM-dd HH:mm:ssZ", CultureInfo.InvariantCulture), _orderStatus);
 						break;
 
 					case "Fulfillments":
 						if (_testMode)
 						{
 							var fulTime = utcNow.Subtract(TimeSpanHelper.Parse(_timeSpan));
-							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ", CultureInfo.InvariantCulture), _orderStatus);
 						}
 						else
 						{
 							string timeStr = LookupHelper.ReadLookup(_tfmDef);
 							DateTime fulTime = DateTime.MinValue;
 							if (!string.IsNullOrWhiteSpace(timeStr)) fulTime = Converter.ConvertTo<DateTime>(timeStr);
-							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ"), _orderStatus);
+							url = string.Format(url, fulTime.ToString("yyyy-MM-dd HH:mm:ssZ", CultureInfo.InvariantCulture), _orderStatus);
 						}
 						break;
 
@@ -463,7 +465,7 @@ namespace Pelrobex.Connectors.Shopify
 				jsonResult = _client.ProcessPullRequest( url);
 				Trace.Write("Returned JSON - " + jsonResult, "RetrieveData");
 
-				finished = jsonResult == _eofTest;
+				finished = jsonResult == _eofTest || !JToken.Parse(jsonResult).SelectTokens("*[*]").Any(); // a page without records ends it too
 				if (!finished) _retrievedData.Add(jsonResult);
 			}
 			while (!finished);

@@ -56,7 +56,7 @@ namespace Pelrobex.Connectors.Shopify
             _cancellation = cancellation;
         }
 
-        // Runs the engine. When a round is not sent, every later round is marked not sent.
+        // Runs the engine. When a round is not sent, its pending transactions and every later round are marked not sent.
         internal void Run(IReadOnlyList<HeldTransaction> held)
         {
             _all = held;
@@ -66,7 +66,7 @@ namespace Pelrobex.Connectors.Shopify
             {
                 if (!Send(rounds[i]))
                 {
-                    rounds.Skip(i + 1).SelectMany(round => round)
+                    rounds.Skip(i).SelectMany(round => round)
                           .ToList().ForEach(transaction => transaction.NotSend(StopReason() ?? BULK_LINE_NOT_SENT));
                     break;
                 }

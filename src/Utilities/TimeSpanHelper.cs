@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Pelrobex.Connectors.Shopify
 {
@@ -15,23 +16,23 @@ namespace Pelrobex.Connectors.Shopify
             {
                 case "d":
                 {
-                    return TimeSpan.FromDays(Double.Parse(value));
+                    return TimeSpan.FromDays(Double.Parse(value, CultureInfo.InvariantCulture));
                 }
                 case "h":
                 {
-                    return TimeSpan.FromHours(Double.Parse(value));
+                    return TimeSpan.FromHours(Double.Parse(value, CultureInfo.InvariantCulture));
                 }
                 case "m":
                 {
-                    return TimeSpan.FromMinutes(Double.Parse(value));
+                    return TimeSpan.FromMinutes(Double.Parse(value, CultureInfo.InvariantCulture));
                 }
                 case "s":
                 {
-                    return TimeSpan.FromSeconds(Double.Parse(value));
+                    return TimeSpan.FromSeconds(Double.Parse(value, CultureInfo.InvariantCulture));
                 }
                 case "f":
                 {
-                    return TimeSpan.FromMilliseconds(Double.Parse(value));
+                    return TimeSpan.FromMilliseconds(Double.Parse(value, CultureInfo.InvariantCulture));
                 }
                 case "z":
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -72,7 +73,7 @@ namespace Pelrobex.Connectors.Shopify
 
         private static string FormatTimestamp(DateTime dt)
         {
-            return dt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return dt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
         private static string FormatDate(DateTime dt)

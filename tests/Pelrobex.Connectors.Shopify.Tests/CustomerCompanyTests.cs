@@ -69,6 +69,18 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Equal(new[] { "bulk", "+441" }, new[] { (string)ann["note"], (string)ann["phone"] });
                 Assert.Single(standIn.Server.Store.All("Customer"));
             }
+
+            // Stopping after a refused customer: the customers written in that round are reported with what was applied
+            using (var standIn = new StandIn())
+            {
+                var output = new System.IO.StringWriter();
+                Assert.Throws<ShopifyException>(() => standIn.Run(Job("Customers", "Sync",
+                    @"{'record': 'Customer', 'fields': {'email': 'a@x.com', 'use_bulk_operations': 'true'}, 'children': [{'record': 'Addresses', 'fields': {'address1': '1 Road', 'country_code': 'GB'}}]},
+                      {'record': 'Customer', 'fields': {'email': 'b@x.com', 'use_bulk_operations': 'true'}},
+                      {'record': 'Customer', 'fields': {'id': '99', 'use_bulk_operations': 'true'}}", bulk: true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+
+                Assert.Equal(2, Count(output.ToString(), "Not sent: the bulk run stopped after an earlier record failed. These steps had already been applied in Shopify: customer."));
+            }
         }
 
         [Fact]
@@ -141,6 +153,38 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 var west = standIn.Server.Store.Get("gid://shopify/CompanyLocation/3");
                 Assert.Equal(new[] { "West", "second" }, new[] { (string)west["name"], (string)west["note"] });
                 Assert.Equal(2, standIn.Server.Store.Get("gid://shopify/Company/2")["locations"].Count());
+            }
+        }
+
+        [Fact]
+        public void BulkLocationsCreatedBeforeTheRunStopsAreAppliedAndWrittenBack()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Seed(COMPANIES);
+                var output = new System.IO.StringWriter();
+                Assert.Throws<ShopifyException>(() => standIn.Run(Job("CompanyLocations", "Sync",
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'N', 'location_name': 'North', 'ship_address1': '5 Road', 'ship_country_code': 'GB'}}," +
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '2', 'location_name': 'South', 'ship_address1': 'no country'}}," +
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+
+                Assert.Contains("location_id=gid://shopify/CompanyLocation/3, location_admin_role_id=gid://shopify/CompanyContactRole/1, location_externalId=N,", output.ToString());
+                Assert.Contains("inserted: CompanyLocation", output.ToString());
+                Assert.Contains("error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed.", output.ToString());
+                Assert.Null(standIn.Server.Store.Get("gid://shopify/CompanyLocation/1")["note"]);
+            }
+
+            // Stopping after a location that cannot be planned: the round's create and update are both reported not sent
+            using (var standIn = new StandIn())
+            {
+                standIn.Seed(COMPANIES);
+                var output = new System.IO.StringWriter();
+                Assert.Throws<ShopifyException>(() => standIn.Run(Job("CompanyLocations", "Sync",
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '9', 'location_name': 'Nowhere'}}," +
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'N', 'location_name': 'North'}}," +
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+
+                Assert.Equal(2, Count(output.ToString(), "error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed."));
             }
         }
 

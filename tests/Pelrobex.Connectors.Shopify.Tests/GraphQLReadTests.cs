@@ -95,6 +95,19 @@ namespace Pelrobex.Connectors.Shopify.Tests
                                  "BalanceTransaction: id=gid://shopify/ShopifyPaymentsBalanceTransaction/2, type=CHARGE, amount=, fee=, net=28.00, payout_id=gid://shopify/ShopifyPaymentsPayout/2",
                                  "BalanceTransaction: id=gid://shopify/ShopifyPaymentsBalanceTransaction/3, type=REFUND, amount=, fee=, net=12.00, payout_id=gid://shopify/ShopifyPaymentsPayout/2",
                                  "3 records read" }, lines);
+
+            // the issue time is sent the same under a culture whose time separator is not a colon
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+            try
+            {
+                string since = (int)(DateTime.UtcNow - new DateTime(2026, 12, 8, 23, 59, 0)).TotalSeconds + "s";
+                Assert.Equal("3 records read", Lines(Pull("Payouts", "{ 'TimeSpan': '" + since + "', 'PayoutStatus': 'SCHEDULED' }")).Last());
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -75,9 +75,20 @@ namespace Pelrobex.Connectors.Shopify.Tests
         [Fact]
         public void OrdersJobInBulkModeHoldsTheOrdersAndWritesThemAtTheEnd()
         {
+            string orders = ORDERS.Replace("'fields': { 'email'", "'fields': { 'use_bulk_operations': 'true', 'email'")
+                .Replace("'fields': { 'currency'", "'fields': { 'use_bulk_operations': 'true', 'currency'").Replace("'fields': { 'id'", "'fields': { 'use_bulk_operations': 'true', 'id'");
             using (var s = Seeded())
-                AssertOrdersLanded(s, Push(s, "Orders", ORDERS.Replace("'fields': { 'email'", "'fields': { 'use_bulk_operations': 'true', 'email'")
-                    .Replace("'fields': { 'currency'", "'fields': { 'use_bulk_operations': 'true', 'currency'").Replace("'fields': { 'id'", "'fields': { 'use_bulk_operations': 'true', 'id'"), bulk: true));
+                AssertOrdersLanded(s, Push(s, "Orders", orders, bulk: true));
+
+            // Stopping after the refused create: the orders created in that round are reported with what was applied
+            using (var s = Seeded())
+            {
+                var output = new System.IO.StringWriter();
+                Assert.ThrowsAny<Exception>(() => s.Run("{ 'direction': 'push', 'import': 'Orders', 'updateOperation': 'Sync', 'errorAction': 'Stop', 'testMode': false, 'records': [" + orders + "] }", output));
+                Assert.Contains("Order: id=901, name=#1901", output.ToString());
+                Assert.Equal(2, output.ToString().Split('\n').Count(line => line.StartsWith("error: Order: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed. These steps had already been applied in Shopify: order.")));
+                Assert.Null(Order(s, 900)["note"]);
+            }
         }
 
         [Fact]

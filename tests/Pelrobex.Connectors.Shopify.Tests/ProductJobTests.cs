@@ -47,6 +47,10 @@ namespace Pelrobex.Connectors.Shopify.Tests
                     "{'record': 'Product', 'fields': {'title': 'Sock', 'variant_id': '9'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '99', 'price': '1.00'" + mode + "}}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'variant_id': '4', 'price': '12.00'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'id': '7', 'title': '', 'variant_id': '3', 'price': '2.00'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Scarf', 'option_1': 'Color', 'variant_option1_name': 'Color', 'variant_option1': 'Red'" + mode + "}}," +
+                    "{'record': 'Product', 'fields': {'title': 'Pants'" + mode + "}, 'children': [" +
+                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'L'}}, {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'XL'}}]}," +
                     "{'record': 'Product', 'fields': {'title': 'Shirt', 'option_1': 'Size'" + mode + "}, 'children': [" +
                     "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00'}, 'children': [{'record': 'VariantMetafields', 'fields': {'key': 'chest', 'type': 'number_integer', 'value': '90'}}]}," +
                     "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}",
@@ -63,6 +67,11 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Contains("error: Product: ShopifyException: Variant ids are given but the product id is not.", output);
                 Assert.Contains("Product variant does not exist", output);
                 Assert.Equal(new[] { "10.00", "12.00" }, Product(shop, "Hat")["variants"].Select(v => (string)v["price"]));
+                Assert.Contains("Title can't be blank", output);
+                // main-variant options and variant options without product options are written as given
+                var scarf = Product(shop, "Scarf");
+                Assert.Equal(new[] { "Red" }, scarf["variants"].Select(v => (string)v["title"]).Concat(scarf["options"][0]["values"].Select(v => (string)v)).Distinct());
+                Assert.Equal(new[] { "L", "XL" }, Product(shop, "Pants")["variants"].Select(v => (string)v["title"]));
                 // the refused variant is reported on its record from the bulk result line, or from the direct answer
                 Assert.Contains(bulk ? "error: Product: ShopifyBulk: variants.0.id: Product variant does not exist" : "error: Product: ShopifyGraphQLException: ", output);
             }
@@ -75,13 +84,14 @@ namespace Pelrobex.Connectors.Shopify.Tests
             {
                 shop.Seed(SEED.Replace('\'', '"'));
                 string output = shop.Run(Job("ProductVariants",
-                    "{'record': 'Product', 'fields': {'title': 'Shirt'}, 'children': [{'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00', 'inventory_management': 'shopify'}}, {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00'}}]}," +
+                    "{'record': 'Product', 'fields': {'title': 'Shirt'}, 'children': [{'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'S', 'price': '20.00', 'inventory_management': 'shopify'}}, {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'M', 'price': '21.00', 'inventory_management': 'true'}}," +
+                    "  {'record': 'Variants', 'fields': {'option1_name': 'Size', 'option1': 'L', 'price': '22.00', 'inventory_management': null}}]}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'title': 'Hat'}, 'children': [{'record': 'Variants', 'fields': {'id': '99', 'price': '1.00'}}]}," +
                     "{'record': 'Product', 'fields': {'id': '7', 'title': 'Top hat'}, 'children': [{'record': 'Variants', 'fields': {'id': '3', 'price': '9.50'}}]}"));
 
                 var shirt = Product(shop, "Shirt");
                 Assert.Equal(new[] { "M" }, shirt["variants"].Where(v => (string)v["price"] == "21.00").Select(v => (string)v["title"]));
-                Assert.True((bool)shirt["variants"].Single(v => (string)v["title"] == "S")["inventoryItem"]["tracked"]);
+                Assert.Equal(new[] { true, true, false }, new[] { "S", "M", "L" }.Select(size => (bool)shirt["variants"].Single(v => (string)v["title"] == size)["inventoryItem"]["tracked"]));
                 Assert.Equal("9.50", (string)Product(shop, "Top hat")["variants"][0]["price"]);
                 Assert.Contains("Could not update the Shopify Product Variants", output);
                 Assert.Contains("Product variant does not exist", output);

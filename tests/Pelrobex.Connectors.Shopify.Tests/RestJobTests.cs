@@ -82,6 +82,11 @@ namespace Pelrobex.Connectors.Shopify.Tests
                 Assert.Contains("3 records read", output);
                 Assert.Equal(2, requests.Count);   // page 1, and page 2 answering {"products":[]}
                 Assert.Contains("&page=2 -> 200", requests[1]);
+
+                // without the empty-result marker, the page with no products still ends the paging
+                var unmarked = System.Threading.Tasks.Task.Run(() => Pull(shop, "Variants", ", 'emptyresult': ''"));
+                Assert.True(unmarked.Wait(TimeSpan.FromSeconds(60)), "the paging did not end");
+                Assert.Contains("3 records read", unmarked.Result);
             }
         }
 

@@ -20,12 +20,13 @@ namespace Pelrobex.Connectors.Shopify.Tests
         public void Seed(string json) => Server.Store.LoadSeed(JObject.Parse(json));
 
         // Runs a job (the connector settings are added when missing) and returns what the example program printed
-        public string Run(string jobJson)
+        // (also into output, when given, so that a job that throws still shows it)
+        public string Run(string jobJson, TextWriter output = null)
         {
             JObject job = JObject.Parse(jobJson);
             if (job["connector"] == null)
                 job["connector"] = new JObject { ["company"] = "demo", ["user"] = "key", ["password"] = TOKEN, ["connection"] = "TRACE=false" };
-            var output = new StringWriter();
+            output = output ?? new StringWriter();
             ConnectorRun.Program.Run(job, Server.BaseUrl, output);
             return output.ToString();
         }

@@ -11,8 +11,8 @@ namespace Pelrobex.Connectors.Shopify
     /// Writes the held orders as bulk operations, a round at a time: one file of
     /// orderCreate mutations for new orders, one of orderUpdate for existing ones, then
     /// one of metafieldsSet for the orders that carry metafields. Successive updates of
-    /// the same order go into successive rounds. When a round cannot be sent, the orders
-    /// of the later rounds are marked as not sent; every order is reported at the end.
+    /// the same order go into successive rounds. When a round cannot be sent, its pending orders
+    /// and the orders of the later rounds are marked as not sent; every order is reported at the end.
     /// </summary>
     internal sealed class OrderBulkSetter
     {
@@ -55,7 +55,7 @@ namespace Pelrobex.Connectors.Shopify
             {
                 if (!Send(rounds[i]))
                 {
-                    rounds.Skip(i + 1).SelectMany(round => round)
+                    rounds.Skip(i).SelectMany(round => round)
                         .ToList().ForEach(order => order.NotSend(StopReason() ?? ShopifyRsrc.BULK_LINE_NOT_SENT));
                     break;
                 }

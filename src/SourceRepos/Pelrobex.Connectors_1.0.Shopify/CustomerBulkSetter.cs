@@ -51,10 +51,10 @@ namespace Pelrobex.Connectors.Shopify
 
                 for (int index = 0; index < rounds.Count; index++)
                 {
-                    //A round that stopped leaves every later round unsent.
+                    //A round that stopped leaves its pending customers and every later round unsent.
                     if (!Send(rounds[index]))
                     {
-                        rounds.Skip(index + 1).SelectMany(round => round).ToList()
+                        rounds.Skip(index).SelectMany(round => round).ToList()
                               .ForEach(customer => customer.NotSend(StopReason()));
                         break;
                     }

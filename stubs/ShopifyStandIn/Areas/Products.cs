@@ -1,6 +1,6 @@
 // Stand-in for the Shopify Admin API, written from what the connector sends: the Products root fields.
-// productSet creates or replaces a product (its variants: listed ones with an id are updated, the others created, the
-// missing ones dropped), product/products read them (variants paged), productVariantsBulkCreate/Update add or change
+// productSet creates or replaces a product (a title it is given must not be blank; its variants: listed ones with an id
+// are updated, the others created, the missing ones dropped), product/products read them (variants paged), productVariantsBulkCreate/Update add or change
 // variants (their metafields kept as metafieldsSet keeps them), publications lists the sales channels and publishablePublish
 // publishes a product to them.
 using System.Linq;
@@ -26,7 +26,7 @@ namespace ShopifyStandIn
                 JObject product = null;
                 if (id != null && (product = store.Get(id)) == null || product != null && ShopifyStore.TypeOf(product["id"]) != "Product")
                     ue.Add("Product does not exist", "PRODUCT_DOES_NOT_EXIST", "identifier", "id");
-                if (product == null) ue.Required(c.Args, "input", "title");
+                if (product == null || input["title"] != null) ue.Required(c.Args, "input", "title");
                 var variants = input["variants"] as JArray;
                 for (int i = 0; variants != null && i < variants.Count; i++)
                     if (!Json.IsBlank(variants[i]["id"]) && !(product?["variants"] is JArray own && own.Any(v => Json.SameId(v["id"], variants[i]["id"]))))

@@ -109,8 +109,7 @@ namespace Pelrobex.Connectors.Shopify
                 {
                     outVal = res;
                 }
-
-                if (val.ToString().ToLowerInvariant() == "shopify")
+                else if (val?.ToString().ToLowerInvariant() == "shopify")
                 {
                     outVal = true;
                 }

@@ -115,6 +115,7 @@ namespace Pelrobex.Connectors.Shopify
 
                     if (!Send(round))
                     {
+                        round.ForEach(plan => plan.Held.NotSend(StopReason()));
                         wait.ForEach(location => location.NotSend(StopReason()));
                         break;
                     }
@@ -269,6 +270,13 @@ namespace Pelrobex.Connectors.Shopify
                 plan => _unknownCreates.UnionWith(plan.Keys)))
             {
                 return(false);
+            }
+
+            // A location created here is done, whatever the update steps below do.
+            foreach (LocationPlan plan in round.Where(plan => plan.Existing == null && plan.Held.Outcome == HeldLocationOutcome.Pending))
+            {
+                plan.Held.Apply();
+                _applied[plan.Held] = plan;
             }
 
             List<LocationPlan> updates = round.Where(plan => plan.Existing != null).ToList();

@@ -51,8 +51,8 @@ namespace Pelrobex.Connectors.Shopify
 
 		public GraphQLWriter(string graphQlTemplate)
 		{
-			var stream = ResourceHelper.GetEmbeddedResource(graphQlTemplate, typeof(GraphQLWriter).Assembly);
-			this._graphQLTemplate = Encoding.UTF8.GetString(StreamUtil.ReadAllBytes(stream));
+			using (var stream = ResourceHelper.GetEmbeddedResource(graphQlTemplate, typeof(GraphQLWriter).Assembly))
+				this._graphQLTemplate = Encoding.UTF8.GetString(StreamUtil.ReadAllBytes(stream));
 		}
 
 		#region public methods (IOutputWriter)
