@@ -23,6 +23,14 @@ namespace Pelrobex.Connectors.Shopify.Tests
 
         static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
 
+        // Runs a job with the error action Stop, which ends in the bulk run's failure, and returns what it printed
+        static string RunStopping(StandIn standIn, string job)
+        {
+            var output = new System.IO.StringWriter();
+            Assert.Throws<ShopifyException>(() => standIn.Run(job.Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+            return output.ToString();
+        }
+
         [Fact]
         public void CustomersJobWritesCustomersAddressesConsentInviteAndMetafields()
         {
@@ -73,13 +81,12 @@ namespace Pelrobex.Connectors.Shopify.Tests
             // Stopping after a refused customer: the customers written in that round are reported with what was applied
             using (var standIn = new StandIn())
             {
-                var output = new System.IO.StringWriter();
-                Assert.Throws<ShopifyException>(() => standIn.Run(Job("Customers", "Sync",
+                string output = RunStopping(standIn, Job("Customers", "Sync",
                     @"{'record': 'Customer', 'fields': {'email': 'a@x.com', 'use_bulk_operations': 'true'}, 'children': [{'record': 'Addresses', 'fields': {'address1': '1 Road', 'country_code': 'GB'}}]},
                       {'record': 'Customer', 'fields': {'email': 'b@x.com', 'use_bulk_operations': 'true'}},
-                      {'record': 'Customer', 'fields': {'id': '99', 'use_bulk_operations': 'true'}}", bulk: true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+                      {'record': 'Customer', 'fields': {'id': '99', 'use_bulk_operations': 'true'}}", bulk: true));
 
-                Assert.Equal(2, Count(output.ToString(), "Not sent: the bulk run stopped after an earlier record failed. These steps had already been applied in Shopify: customer."));
+                Assert.Equal(2, Count(output, "Not sent: the bulk run stopped after an earlier record failed. These steps had already been applied in Shopify: customer."));
             }
         }
 
@@ -162,15 +169,14 @@ namespace Pelrobex.Connectors.Shopify.Tests
             using (var standIn = new StandIn())
             {
                 standIn.Seed(COMPANIES);
-                var output = new System.IO.StringWriter();
-                Assert.Throws<ShopifyException>(() => standIn.Run(Job("CompanyLocations", "Sync",
+                string output = RunStopping(standIn, Job("CompanyLocations", "Sync",
                     "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'N', 'location_name': 'North', 'ship_address1': '5 Road', 'ship_country_code': 'GB'}}," +
                     "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '2', 'location_name': 'South', 'ship_address1': 'no country'}}," +
-                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true));
 
-                Assert.Contains("location_id=gid://shopify/CompanyLocation/3, location_admin_role_id=gid://shopify/CompanyContactRole/1, location_externalId=N,", output.ToString());
-                Assert.Contains("inserted: CompanyLocation", output.ToString());
-                Assert.Contains("error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed.", output.ToString());
+                Assert.Contains("location_id=gid://shopify/CompanyLocation/3, location_admin_role_id=gid://shopify/CompanyContactRole/1, location_externalId=N,", output);
+                Assert.Contains("inserted: CompanyLocation", output);
+                Assert.Contains("error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed.", output);
                 Assert.Null(standIn.Server.Store.Get("gid://shopify/CompanyLocation/1")["note"]);
             }
 
@@ -178,13 +184,12 @@ namespace Pelrobex.Connectors.Shopify.Tests
             using (var standIn = new StandIn())
             {
                 standIn.Seed(COMPANIES);
-                var output = new System.IO.StringWriter();
-                Assert.Throws<ShopifyException>(() => standIn.Run(Job("CompanyLocations", "Sync",
+                string output = RunStopping(standIn, Job("CompanyLocations", "Sync",
                     "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '9', 'location_name': 'Nowhere'}}," +
                     "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'N', 'location_name': 'North'}}," +
-                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true).Replace("'updateOperation'", "'errorAction': 'Stop', 'updateOperation'"), output));
+                    "{'record': 'CompanyLocation', 'fields': {'use_bulk_operations': 'true', 'company_id': '1', 'location_externalId': 'HQ', 'location_note': 'found'}}", true));
 
-                Assert.Equal(2, Count(output.ToString(), "error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed."));
+                Assert.Equal(2, Count(output, "error: CompanyLocation: ShopifyBulk: Not sent: the bulk run stopped after an earlier record failed."));
             }
         }
 
