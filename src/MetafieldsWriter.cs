@@ -62,13 +62,13 @@ namespace Pelrobex.Connectors.Shopify
             _batcher = new MetafieldBatcher(_adapter.PostGraphQL, _maxConcurrentRequests, _readIds);
         }
 
-        /// <summary>DataTransferWriter</summary>
+        /// <summary>IOutputWriter</summary>
         public void BeginTransaction()
         {
             _write = null;
         }
 
-        /// <summary>DataTransferWriter</summary>
+        /// <summary>IOutputWriter</summary>
         public void WriteRecord(Transaction output)
         {
             if (output.TransactionId == _tfmDef.TopRecordDefinition.RecordId)
@@ -78,7 +78,7 @@ namespace Pelrobex.Connectors.Shopify
             }
         }
 
-        /// <summary>DataTransferWriter</summary>
+        /// <summary>IOutputWriter</summary>
         public void Commit(Transaction beingComitted, ConfigurationServices configurationServices)
         {
             if (_bulk)
@@ -92,12 +92,12 @@ namespace Pelrobex.Connectors.Shopify
             Report(_batcher.TakeCompleted(), beingComitted);
         }
 
-        /// <summary>DataTransferWriter</summary>
+        /// <summary>IOutputWriter</summary>
         public void WriteCachedRecords()
         {
         }
 
-        /// <summary>DataTransferWriter - writes the held rows as a bulk operation, or waits
+        /// <summary>IDeferredOutputWriter - writes the held rows as a bulk operation, or waits
         /// for the outstanding requests and reports them</summary>
         public void Complete()
         {
@@ -111,7 +111,7 @@ namespace Pelrobex.Connectors.Shopify
             Report(_batcher?.TakeCompleted() ?? new List<MetafieldWrite>(), null);
         }
 
-        /// <summary>DataTransferWriter</summary>
+        /// <summary>IDeferredOutputWriter</summary>
         public void Abandon()
         {
             _batcher?.WaitForRequests();

@@ -178,7 +178,7 @@ namespace Pelrobex.Connectors.Shopify
                 Transaction catalog = this.GetCatalog(catalogName);
                 _pricelistId = catalog.GetValue<String>(PRICELIST_ID_FIELD);
 
-                // 1.2) If price list dosen't exist, create a new one
+                // If price list dosen't exist, create a new one
                 if (String.IsNullOrEmpty(_pricelistId))
                 {
                     this.ProcessPricelist(_insertPricelist, output);
@@ -272,7 +272,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             Dictionary<string, string> pricelistMap = this.GetPricelistMap();
 
-            // 1.1) Check if price list with given name exists, use price list id from it.
+            // Check if price list with given name exists, use price list id from it.
             var catalogName = output.GetValue<String>(CATALOG_NAME_FIELD);
             if (pricelistMap.TryGetValue(catalogName, out var pricelistId))
             {
@@ -364,7 +364,7 @@ namespace Pelrobex.Connectors.Shopify
             }
         }
 
-        // 10.1) Create writer per "importId"
+        // Create writer per "importId"
         private GraphQLWriterV2 CreateWriter(string importId, String fieldPrefix = null)
         {
             TransformDefinition tfmPricelistDef = importId switch
@@ -384,7 +384,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             string title = "title:\"" + catalogTitle?.Replace("\\", "\\\\")?.Replace("\"", "\\\"") + "\"";
 
-            // 1.1) get catalog id from catalog title if exists
+            // get catalog id from catalog title if exists
             var getPricelistIDtfmDef = CreateTransformForQuery("GetPriceListID");
 
             var factory = new TransactionFactory(getPricelistIDtfmDef, new ConfigurationServices(new FileSystem(), null));
@@ -411,13 +411,13 @@ namespace Pelrobex.Connectors.Shopify
             string[] fieldIdArray = tfmRecordDef.FieldIds().ToArray();
             int variantIdOrd = Array.IndexOf(fieldIdArray, "VariantId");
 
-            // 5.1) Get product variants IDs assosiated with pricelist price
-            // 8.2) create GraphQL reader with existing URL query parameter
+            // Get product variants IDs assosiated with pricelist price
+            // create GraphQL reader with existing URL query parameter
             //define reader and execute query
             IBaseReader reader = this.CreateVariantForExistingPricelistReader(pricelistGid, catalogName, pricelistVariantsExistTfm);
 
             bool localHasMoreData = false;
-            // 13.1) Collect ProductVariantIDs from Shopify and remove from new variant list
+            // Collect ProductVariantIDs from Shopify and remove from new variant list
             HashSet<string> currentExistingvariantsOnPricelist = new HashSet<string>();
             try
             {
@@ -593,7 +593,7 @@ namespace Pelrobex.Connectors.Shopify
         // Returns dictonary of price list name as Key and price list map as value
         private Dictionary<string, string> GetPricelistMap()
         {
-            // 2.1) Get Price list ReadDefinition
+            // Get Price list ReadDefinition
             var pricelistsTfm = CreateTransformForQuery("GetPricelists");
 
             TransformRecordDefinition tfmRecordDef = pricelistsTfm.TopRecordDefinition;
@@ -601,7 +601,7 @@ namespace Pelrobex.Connectors.Shopify
             int priceListIDOrd = Array.IndexOf(fieldIdArray, "pricelist_id");
             int pricelistNameOrd = Array.IndexOf(fieldIdArray, "pricelist_name");
 
-            // 2.2) Create reader and execute query/get results.
+            // Create reader and execute query/get results.
             IBaseReader priceListReader = this.CreatePricelistReader(pricelistsTfm);
 
             Dictionary<string, string> pricelistNames = new Dictionary<string, string>();
@@ -631,7 +631,7 @@ namespace Pelrobex.Connectors.Shopify
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
             tfmDef.TransformId = _tfmDef.TransformId;
 
-            // 2.1) Get Price list ReadDefinition
+            // Get Price list ReadDefinition
             var sysimport = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
 
             SystemImport systemImport = sysimport[importId];
