@@ -59,7 +59,7 @@ namespace Pelrobex.Connectors.Shopify
         private List<MetafieldWrite> Send(List<MetafieldWrite> batch)
         {
             var deleting = batch[0].IsDelete;
-            Func<MetafieldWrite, JObject> input = deleting ? (Func<MetafieldWrite, JObject>)MetafieldBatcher.DeleteInput : MetafieldBatcher.SetInput;
+            Func<MetafieldWrite, JObject> input = deleting ? MetafieldBatcher.DeleteInput : MetafieldBatcher.SetInput;
             var lines = ListChunk.Chunk(batch, 25)
                 .Select(chunk => new BulkLine(new JObject { ["metafields"] = new JArray(chunk.Select(input)) }, chunk))
                 .ToList();

@@ -118,13 +118,12 @@ namespace Pelrobex.Connectors.Shopify
 
 		internal virtual BulkOperationStart RunMutation(string mutation, string stagedUploadPath, string clientIdentifier)
 		{
-			JObject reply = Post(RUN_MUTATION, new JObject
+			return Start(Post(RUN_MUTATION, new JObject
 			{
 				["mutation"] = mutation,
 				["stagedUploadPath"] = stagedUploadPath,
 				["clientIdentifier"] = clientIdentifier
-			});
-			return Start(reply, "bulkOperationRunMutation");
+			}), "bulkOperationRunMutation");
 		}
 
 		internal virtual BulkOperationStart RunQuery(string query)

@@ -88,8 +88,7 @@ namespace Pelrobex.Connectors.Shopify
                     componentReferenceList.Add(childVariantId.ToString());
                     componentVariantIds.Add(childVariantId);
 
-                    var quantity = t.GetValue<int>("quantity");
-                    quantitiesList.Add(quantity);
+                    quantitiesList.Add(t.GetValue<int>("quantity"));
                 }
 
                 txnIter.MoveParent();
@@ -161,7 +160,7 @@ namespace Pelrobex.Connectors.Shopify
                     : HttpVerb.PUT;
                 var data = new JObject(new JProperty("metafield", metaFieldItem.Value));
                 
-                var result = _connection.Write(endpoint, _webBehaviour.BehaviourId, httpVerb, data.ToString(),
+                _connection.Write(endpoint, _webBehaviour.BehaviourId, httpVerb, data.ToString(),
                     Encoding.UTF8.WebName, "application/json", "application/json", null, null);
             }
             catch (WebserviceException<string> ex)
@@ -195,7 +194,7 @@ namespace Pelrobex.Connectors.Shopify
             }
 
             var endpoint = $"/admin/api/2024-01/metafields.json?metafield[owner_id]={variantId.Id}&metafield[owner_resource]=variants";
-            var res = (JObject)JObject.Parse(_connection.Get(endpoint, _webBehaviour, Encoding.UTF8.WebName, null, null).Value);
+            var res = JObject.Parse(_connection.Get(endpoint, _webBehaviour, Encoding.UTF8.WebName, null, null).Value);
 
             var metaFieldDictionary = new Dictionary<string, MetaFieldItem>();
             var metaFields = res["metafields"] as JArray;

@@ -211,8 +211,7 @@ namespace Pelrobex.Connectors.Shopify
             customerWriter.TopRecordDefinition.RecordId = _tfmDef.TopRecordDefinition.RecordId;
 
             //Set the hashcode
-            Type type = customerWriter.TopRecordDefinition.GetType();
-            var hashMethod = type.GetProperty("HashCode");
+            var hashMethod = customerWriter.TopRecordDefinition.GetType().GetProperty("HashCode");
             hashMethod.SetValue(customerWriter.TopRecordDefinition, _tfmDef.TopRecordDefinition.HashCode);
 
             return customerWriter;

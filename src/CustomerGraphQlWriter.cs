@@ -305,12 +305,11 @@ namespace Pelrobex.Connectors.Shopify
 				EmailExists
 			);
 
-			JToken customer =
+			JObject result =
 				Post(CustomerSetMutation(readAddresses), CustomerSetVariables(record, identifier), "customerSet", detail =>
 						string.Format(ShopifyRsrc.CUSTOMER_SET_ERROR, Environment.NewLine, detail)
 				) as JObject;
 
-			JObject result = customer as JObject;
 			JToken customerToken = result == null ? null : result["customer"];
 			string customerGid = IsNull(customerToken) ? null : (string)customerToken["id"];
 

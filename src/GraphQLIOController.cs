@@ -181,8 +181,7 @@ namespace Pelrobex.Connectors.Shopify
 
         private string GetParameterisedGraphQlBody()
         {
-            object req = new { query = _readerOptions.GraphQuery, variables = _readerOptions.Parameters };
-            return JsonConvert.SerializeObject(req);
+            return JsonConvert.SerializeObject(new { query = _readerOptions.GraphQuery, variables = _readerOptions.Parameters });
         }
     }
 }

@@ -164,8 +164,7 @@ namespace Pelrobex.Connectors.Shopify
             {
                 followUpVariables.Add("first", options.ChildPageSize.Value);
             }
-            object payload = new { query = followUp.Query, variables = followUpVariables };
-            string followUpBody = JsonConvert.SerializeObject(payload);
+            string followUpBody = JsonConvert.SerializeObject(new { query = followUp.Query, variables = followUpVariables });
 
             JObject result = JObject.Parse(execute(followUpBody));
             JObject connection = result.SelectToken(SelectTokenPath(followUp.ConnectionPath)) as JObject;

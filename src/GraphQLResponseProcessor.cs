@@ -83,8 +83,7 @@ namespace Pelrobex.Connectors.Shopify
 
                 string itemIndexStr = fieldNode?.Count > 3 ? fieldNode[2].ToString() : null;
 
-                bool isValid = int.TryParse(itemIndexStr, out int itemIndex);
-                if (!isValid)
+                if (!int.TryParse(itemIndexStr, out int itemIndex))
                 {
                     throw new ShopifyGraphQLException(String.Format(ShopifyRsrc.GRAPH_QL_BATCH_UNKNOWN_ERR,
                         graphQlId, userErrorNodes));

@@ -121,7 +121,7 @@ namespace Pelrobex.Connectors.Shopify
 					throw new ShopifyException(String.Format(ShopifyRsrc.GQL_CONVERTER_NOT_A_TIMESTAMP, text, LOCAL_TIME));
 				}
 			}
-			return timeZone == null ? (object)timestamp.LocalDateTime : TimeZoneInfo.ConvertTime(timestamp, timeZone).DateTime;
+			return timeZone == null ? timestamp.LocalDateTime : TimeZoneInfo.ConvertTime(timestamp, timeZone).DateTime;
 		}
 
 		/**

@@ -87,9 +87,7 @@ namespace Pelrobex.Connectors.Shopify
 					break;
 				case WriterRewriteType.Sequential:
 					this._textualRewriter = this._textualRewriter ?? new JSONWriterSequentialReplay();
-					var dataStr = this._ioController.WriteDataSet(this._outputBuilder.ToString(), beingComitted);
-
-					this.RewriteValuesOntoTransaction(dataStr, beingComitted, configurationServices);
+					this.RewriteValuesOntoTransaction(this._ioController.WriteDataSet(this._outputBuilder.ToString(), beingComitted), beingComitted, configurationServices);
 					break;
 				default: break;
 			}
@@ -102,7 +100,7 @@ namespace Pelrobex.Connectors.Shopify
 
 		public void WriteRecord(Transaction output)
 		{
-			TransformRecordDefinition transactionGQLDefinition = output.Definition as TransformRecordDefinition;
+			TransformRecordDefinition transactionGQLDefinition = output.Definition;
 
 			foreach (var field in transactionGQLDefinition)
 			{

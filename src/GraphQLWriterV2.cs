@@ -153,16 +153,13 @@ namespace Pelrobex.Connectors.Shopify
 				? ((object)ShopifyId.ConverttoGqlId(id, namespaceObjetc).ToString())
 				: JValue.CreateNull();
 
-			object value = outputValue;
-
-			JProperty jsonElement = new JProperty(fieldModel.Property.Name, value);
+			JProperty jsonElement = new JProperty(fieldModel.Property.Name, outputValue);
 			JSONHelper.InsertNode(fieldNode as JContainer, jsonElement, mergeAction);
 		}
 
 		protected virtual string CommitWrite(Transaction beingComitted)
 		{
-			var req1 = this.BuildRequest();
-			return this.IoController.WriteDataSet(req1.ToString(), beingComitted);
+			return this.IoController.WriteDataSet(this.BuildRequest().ToString(), beingComitted);
 		}
 
 		protected JObject BuildRequest()

@@ -187,7 +187,7 @@ namespace Pelrobex.Connectors.Shopify
 			Set(data, "name", input.Name);
 			Set(data, "reason", input.Reason);
 			Set(data, "referenceDocumentUri", input.ReferenceDocumentUri);
-			data["quantities"] = new JArray(rows.Select(row => (JToken)row.Quantity.DeepClone()));
+			data["quantities"] = new JArray(rows.Select(row => row.Quantity.DeepClone()));
 			return new JObject { ["data"] = data, ["idempotencyKey"] = Guid.NewGuid().ToString() };
 		}
 

@@ -106,7 +106,7 @@ namespace Pelrobex.Connectors.Shopify {
                 }
                 List<KeyValuePair<Transaction, string>> failures= independent.Select((int i) => new KeyValuePair<Transaction, string>(_batch[i].Record, ShopifyRsrc.INVENTORY_COMPARE_REQUIRED)).ToList();
                 foreach (List<int> group in groups) {
-                    JObject groupRequest= ((JObject)((JToken)request).DeepClone());
+                    JObject groupRequest= ((JObject)request.DeepClone());
                     JObject groupData= ((JObject)groupRequest["variables"][DATA_VARIABLE]);
                     _batch[group[0]].ApplyTo(groupData);
                     groupData[QUANTITIES]= new JArray(group.Select((int i) => quantities[i]));

@@ -21,10 +21,9 @@ namespace Pelrobex.Connectors.Shopify {
                             array[i] = e.Current;
                         }
                     } else {
-                        var array1 = array;
-                        Debug.Assert(array1.Length == size);
-                        for (; i < array1.Length && e.MoveNext(); i++) {
-                            array1[i] = e.Current;
+                        Debug.Assert(array.Length == size);
+                        for (; i < array.Length && e.MoveNext(); i++) {
+                            array[i] = e.Current;
                         }
                     }
                     if (i != array.Length) {

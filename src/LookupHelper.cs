@@ -49,8 +49,7 @@ namespace Pelrobex.Connectors.Shopify
 			{
 				var table = new DataTable();
 				new SqlDataAdapter(sqlSelect, sqlConnection).Fill(table);
-				object value = table.Rows[0]["LKUPRESULT"];
-				return value.ToString().Trim();
+				return table.Rows[0]["LKUPRESULT"].ToString().Trim();
 			}
 		}
 
@@ -80,8 +79,7 @@ namespace Pelrobex.Connectors.Shopify
 		public static string LookupKey( TransformDefinition transformDef )
 		{
 			string importType = transformDef.Options.GetProperty( GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT );
-			string hashcode = transformDef.HashCode;
-			return string.Format( "{0}-{1}", hashcode, importType );
+			return string.Format( "{0}-{1}", transformDef.HashCode, importType );
 		}
 
 		private static string SqlText( string value )

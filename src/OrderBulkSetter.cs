@@ -264,7 +264,7 @@ namespace Pelrobex.Connectors.Shopify
             {
                 return ShopifyRsrc.BULK_LINE_CANCELLED;
             }
-            return _settings.StopAfterFailure && _all.Any(order => order.Outcome == HeldOrderOutcome.Failed) ? ShopifyRsrc.BULK_LINE_NOT_SENT : (string)null;
+            return _settings.StopAfterFailure && _all.Any(order => order.Outcome == HeldOrderOutcome.Failed) ? ShopifyRsrc.BULK_LINE_NOT_SENT : null;
         }
 
         private void Report(HeldOrder order)
@@ -296,7 +296,7 @@ namespace Pelrobex.Connectors.Shopify
             OrderId = record.OrderId;
             OrderGid = record.OrderGid;
             IsUpdate = record.IsUpdate;
-            Variables = (record.IsUpdate ? (JToken)OrderGraphQlWriter.UpdateVariables(record) : OrderGraphQlWriter.CreateVariables(record)).ToString(Newtonsoft.Json.Formatting.None);
+            Variables = (record.IsUpdate ? OrderGraphQlWriter.UpdateVariables(record) : OrderGraphQlWriter.CreateVariables(record)).ToString(Newtonsoft.Json.Formatting.None);
         }
 
         internal Transaction Transaction { get; }

@@ -144,8 +144,7 @@ namespace Pelrobex.Connectors.Shopify
                 StopAfterFailure = _tfmDef.AuditDefinition.ErrorAction == eTransformErrorAction.STOP,
                 Progress = new BulkProgressLog(_tfmDef, _auditController).Write
             };
-            var setter = new OrderBulkSetter(new BulkOperationClient(_adapter), settings, new BulkRecordReporter(_tfmDef, _auditController), LineItems, _cancellation);
-            setter.Run(_held);
+            new OrderBulkSetter(new BulkOperationClient(_adapter), settings, new BulkRecordReporter(_tfmDef, _auditController), LineItems, _cancellation).Run(_held);
         }
 
         public void Abandon()

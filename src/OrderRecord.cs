@@ -271,7 +271,7 @@ namespace Pelrobex.Connectors.Shopify {
 
             // The values choose the discount type, when the column is left out.
             var type = Choice(_order, "discount_code_type", "Discount Code Type", DISCOUNT_TYPES)
-                ?? (percentage.HasValue ? PERCENTAGE_DISCOUNT : amount.HasValue ? FIXED_DISCOUNT : (string)null);
+                ?? (percentage.HasValue ? PERCENTAGE_DISCOUNT : amount.HasValue ? FIXED_DISCOUNT : null);
 
             if (code == null) {
                 if (type != null) {

@@ -111,8 +111,7 @@ namespace Pelrobex.Connectors.Shopify
                 payouts.Add(payout);
             }
 
-            JObject document = new JObject { [PAYOUTS_ROOT] = payouts };
-            return document.ToString(Formatting.None);
+            return new JObject { [PAYOUTS_ROOT] = payouts }.ToString(Formatting.None);
         }
 
         /// <summary>

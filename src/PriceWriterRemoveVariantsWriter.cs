@@ -18,9 +18,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             try
             {
-                string gqlJson = CommitWrite(beingComitted);
-
-                GraphQLResponseProcessor.ProcessGraphQL(gqlJson, GRAPH_QL_ID);
+                GraphQLResponseProcessor.ProcessGraphQL(CommitWrite(beingComitted), GRAPH_QL_ID);
             }
             finally
             {

@@ -403,9 +403,7 @@ namespace Pelrobex.Connectors.Shopify
 
         protected virtual HashSet<string> GetExistingVariants(string pricelistGid, string catalogName)
         {
-            string importId = this.ExistingVariantsImportId;
-
-            var pricelistVariantsExistTfm = CreateTransformForQuery(importId);
+            var pricelistVariantsExistTfm = CreateTransformForQuery(this.ExistingVariantsImportId);
 
             TransformRecordDefinition tfmRecordDef = pricelistVariantsExistTfm.TopRecordDefinition;
             string[] fieldIdArray = tfmRecordDef.FieldIds().ToArray();
@@ -651,9 +649,8 @@ namespace Pelrobex.Connectors.Shopify
                 Parameters = new Dictionary<string, string> { }
             };
 
-            var readerTfmDef = tfmDef;
-            var ioController = (_ioController as ShopifyIOControllerAdapter).CreateGraphQLController(readerTfmDef, options);
-            return new JSONReader(readerTfmDef, ioController);
+            var ioController = (_ioController as ShopifyIOControllerAdapter).CreateGraphQLController(tfmDef, options);
+            return new JSONReader(tfmDef, ioController);
         }
         #endregion
         #endregion

@@ -383,8 +383,7 @@ namespace Pelrobex.Connectors.Shopify
 			if (HasOptions(_productOptions))
 			{
 				JToken variables = OuterToken["input"];
-				var productOptionsToken = variables["productOptions"];
-				var productOptions = productOptionsToken as JArray;
+				var productOptions = variables["productOptions"] as JArray;
 				productOptions.Clear();
 				for (int i = 0; i < _productOptions.Length; i++)
 				{
@@ -400,8 +399,7 @@ namespace Pelrobex.Connectors.Shopify
 							}
 							_productOptions[i].Add(new JProperty("values", productOptionValues));
 						}
-						var jObject = _productOptions[i];
-						productOptions.Add(jObject);
+						productOptions.Add(_productOptions[i]);
 					}
 				}
 				Array.Clear(_productOptions, 0, _productOptions.Length);

@@ -100,8 +100,6 @@ namespace Pelrobex.Connectors.Shopify
                 _currentProductId = beingComitted.GetValue<string>("id");
             }
 
-            var hasId = beingComitted.HasField("variant_id") && beingComitted.IsFieldSet("variant_id");
-
             if (!_hasInsertVariantsRecord && !_hasUpdateVariantsRecord)
             {
             }

@@ -68,7 +68,7 @@ namespace Pelrobex.Connectors.Shopify
 				Parameters = Json<Dictionary<string, string>>(transformDef, "gqlvariables") ?? new Dictionary<string, string>(),
 				Url = transformDef.Options.GetProperty("gqlurl"),
 				FollowUpQueries = Json<Dictionary<string, GraphQLFollowUpQuery>>(transformDef, "gqlfollowups"),
-				ChildPageSize = string.IsNullOrEmpty(childPageSize) ? (int?)null : int.Parse(childPageSize),
+				ChildPageSize = string.IsNullOrEmpty(childPageSize) ? null : int.Parse(childPageSize),
 				Projections = Json<Dictionary<string, Dictionary<string, string>>>(transformDef, "gqlprojections"),
 				Timestamps = ShopifyReaderOptions.Timestamps(transformDef.Options.GetProperty("Timestamps")),
 				ShopTimeZone = new ShopTimeZone(() => ShopTimeZone.IanaIdFromShopDocument(new ShopifyClient(system, testMode).ProcessPullRequest(SHOP_URL)))

@@ -23,8 +23,7 @@ namespace Pelrobex.Connectors.Shopify
 		{
 			get
 			{
-				var bitMap = new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, GetType().Assembly));
-				return bitMap;
+				return new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, GetType().Assembly));
 			}
 		}
 

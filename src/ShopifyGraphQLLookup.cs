@@ -113,9 +113,7 @@ namespace Pelrobex.Connectors.Shopify
             bool algorithmComplete = false;
 
             GraphQLPagingHandler pagingHandler = new GraphQLPagingHandler(pageInfoPath);
-            IPagingHandler webserviceHanlder = PagingFactory.Get(_webBehaviour);
-
-            pagingHandler.NextHandler = webserviceHanlder;
+            pagingHandler.NextHandler = PagingFactory.Get(_webBehaviour);
 
             PageRequestHandler<string> requestHandler =
                 (string requestUrl, string requestBody, Dictionary<string, string> headers) =>

@@ -491,38 +491,32 @@ namespace Pelrobex.Connectors.Shopify
 
 		private WebserviceLookupEntity CreateEntity(string url, string returnPath)
 		{
-			var entity = new WebserviceLookupEntity
+			return new WebserviceLookupEntity
 			{
 				ContentType = HttpContentType.Json,
 				QueryUrl = url, 
 				ReturnPath = returnPath,
 				WebserviceBehaviour = GetWebserviceBehaviour()
 			};
-
-			return entity;
 		}
 
 		private Pelrobex.Utils.Entities.WebserviceBehaviour GetWebserviceBehaviour()
 		{
-			var behaviour = new WebserviceBehaviour
+			return new WebserviceBehaviour
 			{
 				AuthenticationObject = GetHttpAuthorisation(),
 				AuthenticationType = HttpAuthenticationType.Basic, 
 				Trace = true
 			};
-
-			return behaviour;
 		}
 
 		private Pelrobex.Utils.Entities.BasicHttpAuth GetHttpAuthorisation()
 		{
-			var authObj = new BasicHttpAuth
+			return new BasicHttpAuth
 			{
 				UserId = _system.UserId,
 				Password = Encryption.EncryptString(_system.Password)
 			};
-
-			return authObj;
 		}
 	}
 }

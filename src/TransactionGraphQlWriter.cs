@@ -43,7 +43,7 @@ namespace Pelrobex.Connectors.Shopify
         public void InitClass(TransformDefinition tfmDefinition, IOControllerAdapter ioController, List<string> transactionExportSequence, WriteRecordCache wrcRecordCache, ITransformAuditController auditController)
         {
             _tfmDef = tfmDefinition;
-            _adapter = (ShopifyIOControllerAdapter)(object)ioController;
+            _adapter = (ShopifyIOControllerAdapter)ioController;
             _auditController = auditController;
         }
 

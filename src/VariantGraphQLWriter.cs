@@ -23,7 +23,6 @@ namespace Pelrobex.Connectors.Shopify
 
         public override void Commit(Transaction beingComitted, ConfigurationServices configurationServices)
         {
-            var id = "";
             base.Commit(beingComitted, configurationServices);
         }
         /// <summary>

@@ -44,8 +44,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             get
             {
-                Bitmap bmp = new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, this.GetType().Assembly));
-                return bmp;
+                return new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, this.GetType().Assembly));
             }
         }
 
