@@ -60,7 +60,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             var deleting = batch[0].IsDelete;
             Func<MetafieldWrite, JObject> input = deleting ? MetafieldBatcher.DeleteInput : MetafieldBatcher.SetInput;
-            var lines = ListChunk.Chunk(batch, 25)
+            var lines = ListChunk.Chunk(batch, MetafieldBatcher.BATCH_SIZE)
                 .Select(chunk => new BulkLine(new JObject { ["metafields"] = new JArray(chunk.Select(input)) }, chunk))
                 .ToList();
             _settings.MaxFileLines = Math.Max(1, (lines.Count + _settings.MaxOperations - 1) / _settings.MaxOperations);

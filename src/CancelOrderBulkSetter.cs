@@ -110,7 +110,7 @@ namespace Pelrobex.Connectors.Shopify
         {
             var waiting = cancelled.GroupBy(cancel => cancel.Record.OrderGid)
                 .ToDictionary(group => group.Key, group => group.ToList());
-            for (var attempt = 0; waiting.Count > 0 && attempt < 30 && !_cancellation.IsCancellationRequested; attempt++)
+            for (var attempt = 0; waiting.Count > 0 && attempt < CancelOrderWriter.JOB_POLLS && !_cancellation.IsCancellationRequested; attempt++)
             {
                 var ids = waiting.Keys.Select((id, n) => (id, n))
                     .GroupBy(item => item.n / ORDERS_A_READ, item => item.id)

@@ -32,10 +32,10 @@ namespace Pelrobex.Connectors.Shopify
 		private readonly CancellationToken _cancellation;
 		private readonly string _setMutation;
 		private Transaction _productRow;
-		private List<string>[] _optionValues = new List<string>[3];
-		private JObject[] _productOptions = new JObject[3];
-		private JObject[] _productMainVariantOptions = new JObject[3];
-		private JObject[] _variantOptions = new JObject[3];
+		private List<string>[] _optionValues = new List<string>[VariantGraphQLWriter.MAX_OPTIONS];
+		private JObject[] _productOptions = new JObject[VariantGraphQLWriter.MAX_OPTIONS];
+		private JObject[] _productMainVariantOptions = new JObject[VariantGraphQLWriter.MAX_OPTIONS];
+		private JObject[] _variantOptions = new JObject[VariantGraphQLWriter.MAX_OPTIONS];
 
 		// Per-product rows observed by WriteTransaction: the variant rows and the product/variant metafield rows.
 		private readonly List<Transaction> _variantRows = new List<Transaction>();

@@ -130,7 +130,7 @@ namespace Pelrobex.Connectors.Shopify
 					if (Ex.Response != null && ((HttpWebResponse)Ex.Response).StatusCode == (HttpStatusCode)BUCKET_OVERFLOW)
 					{
 						Ex.Response.Close();
-						using (var wait = new ManualResetEvent(false)) wait.WaitOne(2000);
+						using (var wait = new ManualResetEvent(false)) wait.WaitOne(BUCKET_OVERFLOW_WAIT_SECONDS * 1000);
 						bucketOverflowCount++;
 					}
 					else throw;

@@ -14,7 +14,7 @@ namespace Pelrobex.Connectors.Shopify
     /// </summary>
     class VariantGraphQLWriter : GraphQLWriterV2
     {
-        const int MAX_OPTIONS = 3;
+        internal const int MAX_OPTIONS = 3;
 
         public VariantGraphQLWriter(TransformDefinition tfmDef) : base(tfmDef)
         {
