@@ -27,16 +27,16 @@ namespace Pelrobex.Connectors.Shopify
                 return false;
             }
             bool value;
-            bool set = bool.TryParse(RecordFieldValue.Read(record, _tfmDef, FIELD)?.Trim(), out value) && value;
+            bool bulk = bool.TryParse(RecordFieldValue.Read(record, _tfmDef, FIELD)?.Trim(), out value) && value;
             if (!_mode.HasValue)
             {
-                _mode = set;
+                _mode = bulk;
             }
-            else if (_mode.Value != set)
+            else if (_mode.Value != bulk)
             {
-                throw new ShopifyException(string.Format(ShopifyRsrc.BULK_MODE_MIXED, set, _mode.Value));
+                throw new ShopifyException(string.Format(ShopifyRsrc.BULK_MODE_MIXED, bulk, _mode.Value));
             }
-            return set;
+            return bulk;
         }
     }
 }

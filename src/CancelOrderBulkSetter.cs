@@ -112,10 +112,10 @@ namespace Pelrobex.Connectors.Shopify
                 .ToDictionary(group => group.Key, group => group.ToList());
             for (var attempt = 0; waiting.Count > 0 && attempt < CancelOrderWriter.JOB_POLLS && !_cancellation.IsCancellationRequested; attempt++)
             {
-                var ids = waiting.Keys.Select((id, n) => (id, n))
+                var pages = waiting.Keys.Select((id, n) => (id, n))
                     .GroupBy(item => item.n / ORDERS_A_READ, item => item.id)
                     .Select(group => group.ToList()).ToList();
-                foreach (var page in ids)
+                foreach (var page in pages)
                 {
                     foreach (var order in Read(page))
                     {

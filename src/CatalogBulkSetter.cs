@@ -128,15 +128,15 @@ namespace Pelrobex.Connectors.Shopify {
     // Entries rejected while their catalog is locked are resent after the next delay, until the
     // delays run out.
     private void Stage(List<ContextEntry> entries,string property) {
-      int step = 0;
+      int lockedDelay = 0;
       while (entries.Count > 0) {
         string stop = StopReason();
         if (stop != null) {
           entries.ForEach(entry => entry.NotSend(stop));
           return;
         }
-        entries = Send(entries,property,step < CatalogUpdateWriter.LOCKED_DELAYS.Length,out bool locked);
-        if (locked && entries.Count > 0) CatalogUpdateWriter.WaitOutLock(CatalogUpdateWriter.LOCKED_DELAYS[step++],_cancellation);
+        entries = Send(entries,property,lockedDelay < CatalogUpdateWriter.LOCKED_DELAYS.Length,out bool locked);
+        if (locked && entries.Count > 0) CatalogUpdateWriter.WaitOutLock(CatalogUpdateWriter.LOCKED_DELAYS[lockedDelay++],_cancellation);
       }
     }
 

@@ -231,10 +231,10 @@ namespace Pelrobex.Connectors.Shopify
         /// back to the record.</summary>
         private static void AddressWritten(HeldCustomer customer, int slot, AddressRequest request, JObject payload)
         {
-            var field = customer.Record.Addresses[slot];
-            var addressGid = customer.Addresses.Written(field, request, payload);
+            var address = customer.Record.Addresses[slot];
+            var addressGid = customer.Addresses.Written(address, request, payload);
 
-            if (field.IsDefaultAddress)
+            if (address.IsDefaultAddress)
                 CustomerGraphQlWriter.WriteBack(customer.Record.Transaction, "def_addressid", CustomerGraphQlWriter.NumericId(addressGid));
         }
 

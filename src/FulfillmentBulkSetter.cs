@@ -93,12 +93,12 @@ namespace Pelrobex.Connectors.Shopify {
     // The nth fulfillment of an order goes into the nth round, so a round holds at most one
     // fulfillment of any order.
     private static List<List<HeldFulfillment>> Rounds(IEnumerable<HeldFulfillment> fulfillments) {
-      Dictionary<string, int> sent = new Dictionary<string, int>();
+      Dictionary<string, int> nextRound = new Dictionary<string, int>();
       List<List<HeldFulfillment>> rounds = new List<List<HeldFulfillment>>();
       foreach (HeldFulfillment fulfillment in fulfillments) {
         int round;
-        sent.TryGetValue(fulfillment.Record.OrderGid, out round);
-        sent[fulfillment.Record.OrderGid] = round + 1;
+        nextRound.TryGetValue(fulfillment.Record.OrderGid, out round);
+        nextRound[fulfillment.Record.OrderGid] = round + 1;
         if (round == rounds.Count) {
           rounds.Add(new List<HeldFulfillment>());
         }

@@ -80,10 +80,10 @@ namespace Pelrobex.Connectors.Shopify
 					}
 					break;
 				}
-				var settled = Send(rounds[r]);
-				if (settled.Count > 0)
+				var resend = Send(rounds[r]);
+				if (resend.Count > 0)
 				{
-					rounds.Insert(r + 1, settled);
+					rounds.Insert(r + 1, resend);
 				}
 			}
 			foreach (var row in rows)
@@ -99,7 +99,7 @@ namespace Pelrobex.Connectors.Shopify
 			var lines = rows.GroupBy(row => (row.Name, row.Reason, row.ReferenceDocumentUri)).SelectMany(group => ListChunk.Chunk(group, MAX_ROWS_PER_LINE)).Select(chunk => new BulkLine(Variables(chunk), chunk)).ToList();
 			_settings.MaxFileLines = Math.Max(1, (lines.Count + _settings.MaxOperations - 1) / _settings.MaxOperations);
 			_runner.Run(_mutation, lines, _cancellation);
-			var settled = new List<InventoryRow>();
+			var resend = new List<InventoryRow>();
 			foreach (var line in lines)
 			{
 				var settling = (InventoryRow[])line.Owner;
@@ -128,7 +128,7 @@ namespace Pelrobex.Connectors.Shopify
 						}
 						else
 						{
-							settled.Add(settling[i]);
+							resend.Add(settling[i]);
 						}
 					}
 				}
@@ -138,7 +138,7 @@ namespace Pelrobex.Connectors.Shopify
 					Array.ForEach(settling, row => row.Fail(line.Message));
 				}
 			}
-			return settled;
+			return resend;
 		}
 
 		string StopReason(IReadOnlyList<InventoryRow> rows)
@@ -163,18 +163,18 @@ namespace Pelrobex.Connectors.Shopify
 		/** Splits the rows into rounds holding at most one row per item and location, in arrival order. */
 		static List<List<InventoryRow>> Rounds(IEnumerable<InventoryRow> rows)
 		{
-			var bandAt = new Dictionary<string, int>();
+			var nextRound = new Dictionary<string, int>();
 			var rounds = new List<List<InventoryRow>>();
 			foreach (var row in rows)
 			{
-				var location = (string)row.Quantity[INVENTORY_ITEM_ID] + "@" + (string)row.Quantity[LOCATION_ID];
-				bandAt.TryGetValue(location, out var band);
-				bandAt[location] = band + 1;
-				if (band == rounds.Count)
+				var itemLocation = (string)row.Quantity[INVENTORY_ITEM_ID] + "@" + (string)row.Quantity[LOCATION_ID];
+				nextRound.TryGetValue(itemLocation, out var round);
+				nextRound[itemLocation] = round + 1;
+				if (round == rounds.Count)
 				{
 					rounds.Add(new List<InventoryRow>());
 				}
-				rounds[band].Add(row);
+				rounds[round].Add(row);
 			}
 			return rounds;
 		}

@@ -73,7 +73,7 @@ namespace Pelrobex.Connectors.Shopify {
 
         internal List<string> Unattributed { get; } = new List<string>();
 
-        internal static InventoryRowErrors Of(JArray userErrors, int rows) {
+        internal static InventoryRowErrors Of(JArray userErrors, int rowCount) {
             InventoryRowErrors result= new InventoryRowErrors();
             foreach (JObject userError in userErrors.OfType<JObject>()) {
                 JArray field= (userError["field"] as JArray);
@@ -83,7 +83,7 @@ namespace Pelrobex.Connectors.Shopify {
                             && ((field.Count > 2) 
                             && (int.TryParse(((string)field[2]), out index) 
                             && ((index >= 0) 
-                            && (index < rows)))))) {
+                            && (index < rowCount)))))) {
                     if (!result.ByRow.ContainsKey(index)) {
                         result.ByRow[index]= new List<string>();
                     }

@@ -20,11 +20,11 @@ namespace Pelrobex.Connectors.Shopify {
     }
 
     public void Report(System.Collections.Generic.IEnumerable<MetafieldWrite> writes, Transaction committing) {
-      Exception first = null;
+      Exception committingFailure = null;
       foreach (var failure in writes.Where(write => write.Error != null).GroupBy(write => (Transaction)write.Owner, RecordComparer.Instance)) {
         var ex = new ShopifyGraphQLException(string.Join(Environment.NewLine, failure.Select(_describeFailure)));
         if (committing != null && failure.Key.Data == committing.Data) {
-          first = ex;
+          committingFailure = ex;
         } else if (_tfmDef.AuditDefinition.ErrorAction == Resources.eTransformErrorAction.Fail) {
           throw ex;
         } else {
@@ -34,8 +34,8 @@ namespace Pelrobex.Connectors.Shopify {
           }}, failure.Key);
         }
       }
-      if (first != null) {
-        throw first;
+      if (committingFailure != null) {
+        throw committingFailure;
       }
     }
 

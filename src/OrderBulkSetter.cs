@@ -74,15 +74,15 @@ namespace Pelrobex.Connectors.Shopify
         /// round after the previous update of the same order</summary>
         private static List<List<HeldOrder>> Rounds(IEnumerable<HeldOrder> orders)
         {
-            var applied = new Dictionary<string, int>();
+            var nextRound = new Dictionary<string, int>();
             var rounds = new List<List<HeldOrder>>();
             foreach (HeldOrder order in orders)
             {
                 int round = 0;
                 if (order.IsUpdate)
                 {
-                    applied.TryGetValue(order.OrderGid, out round);
-                    applied[order.OrderGid] = round + 1;
+                    nextRound.TryGetValue(order.OrderGid, out round);
+                    nextRound[order.OrderGid] = round + 1;
                 }
                 if (round == rounds.Count)
                 {

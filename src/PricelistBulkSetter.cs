@@ -51,10 +51,10 @@ namespace Pelrobex.Connectors.Shopify
             // Stage one: the removals that must precede the rows.
             Stage(new List<List<PriceEntry>> { removals.Where(removal => removal.BeforeAdds).Cast<PriceEntry>().ToList() }, _removalsProperty, all);
             var blocked = removals.Where(removal => removal.BeforeAdds && removal.Outcome == PriceEntryOutcome.Failed)
-                .GroupBy(removal => Replaced(removal.Header, removal.VariantId))
+                .GroupBy(removal => ReplacementKey(removal.Header, removal.VariantId))
                 .ToDictionary(group => group.Key, group => group.First());
             foreach (var row in rows.Where(row => row.Outcome == PriceEntryOutcome.Pending))
-                if (blocked.TryGetValue(Replaced(row.Header, row.VariantId), out var removal))
+                if (blocked.TryGetValue(ReplacementKey(row.Header, row.VariantId), out var removal))
                     row.Fail(string.Format(ShopifyRsrc.PRICELIST_BULK_BREAKS_NOT_DELETED, removal.Message));
 
             // Stage two: the source's rows.
@@ -144,10 +144,10 @@ namespace Pelrobex.Connectors.Shopify
                 else
                     unattributed.Add(message);
             }
-            for (var entry = 0; entry < entries.Length; entry++)
+            for (var index = 0; index < entries.Length; index++)
             {
-                if (rejected.TryGetValue(entry, out var messages)) entries[entry].Fail(string.Join("; ", messages));
-                else if (unattributed.Count > 0) entries[entry].Fail(string.Join("; ", unattributed));
+                if (rejected.TryGetValue(index, out var messages)) entries[index].Fail(string.Join("; ", messages));
+                else if (unattributed.Count > 0) entries[index].Fail(string.Join("; ", unattributed));
             }
             return unattributed.Count > 0
                 ? Enumerable.Empty<PriceEntry>()
@@ -173,13 +173,13 @@ namespace Pelrobex.Connectors.Shopify
         /// <summary>Puts repeated occurrences of one key within one pricelist into successive rounds, so no round holds a key twice and the last occurrence goes out last.</summary>
         private List<List<PriceEntry>> Rounds(IEnumerable<PriceRow> rows)
         {
-            var count = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var occurrences = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var rounds = new List<List<PriceEntry>>();
             foreach (var row in rows)
             {
                 var key = row.PriceListId + "|" + row.Key;
-                count.TryGetValue(key, out var occurrence);
-                count[key] = occurrence + 1;
+                occurrences.TryGetValue(key, out var occurrence);
+                occurrences[key] = occurrence + 1;
                 if (occurrence == rounds.Count) rounds.Add(new List<PriceEntry>());
                 rounds[occurrence].Add(row);
             }
@@ -196,11 +196,11 @@ namespace Pelrobex.Connectors.Shopify
                     writer.WritePropertyName("priceListId"); writer.WriteValue(priceListId);
                     writer.WritePropertyName("input");
                     writer.WriteStartObject();
-                    foreach (var array in INPUT_ARRAYS)
+                    foreach (var arrayName in INPUT_ARRAYS)
                     {
-                        writer.WritePropertyName(array);
+                        writer.WritePropertyName(arrayName);
                         writer.WriteStartArray();
-                        foreach (var entry in array == property ? entries : Enumerable.Empty<PriceEntry>())
+                        foreach (var entry in arrayName == property ? entries : Enumerable.Empty<PriceEntry>())
                             writer.WriteRawValue(entry.Json);
                         writer.WriteEndArray();
                     }
@@ -211,6 +211,6 @@ namespace Pelrobex.Connectors.Shopify
             }
         }
 
-        private static string Replaced(Transaction header, string variantId) => header.Data.GetHashCode() + "|" + variantId;
+        private static string ReplacementKey(Transaction header, string variantId) => header.Data.GetHashCode() + "|" + variantId;
     }
 }

@@ -142,13 +142,13 @@ namespace Pelrobex.Connectors.Shopify
                     ( product.MainVariantSlots, variantIds.ElementAtOrDefault( 0 ) )
                 };
                 owners.AddRange( product.VariantSlots.Select( ( slots, index ) => ( slots, variantIds.ElementAtOrDefault( index ) ) ) );
-                if ( owners.Any( owner => owner.Item1.Count > 0 && string.IsNullOrEmpty( owner.Item2 ) ) )
+                if ( owners.Any( owner => owner.slots.Count > 0 && string.IsNullOrEmpty( owner.ownerId ) ) )
                 {
                     product.Fail( string.Format( ShopifyRsrc.METAFIELD_SLOT_NO_OWNER_ID, "product" ) );
                     continue;
                 }
                 foreach ( var owner in owners )
-                    product.Metafields.AddRange( owner.Item1.Select( slot => new MetafieldWrite( owner.Item2, slot.Namespace, slot.Key, slot.Type, slot.Value, product ) ) );
+                    product.Metafields.AddRange( owner.slots.Select( slot => new MetafieldWrite( owner.ownerId, slot.Namespace, slot.Key, slot.Type, slot.Value, product ) ) );
                 owned.AddRange( product.Metafields );
             }
             if ( owned.Count == 0 ) return;

@@ -129,7 +129,7 @@ namespace Pelrobex.Connectors.Shopify
         private Dictionary<string, JObject> ReadOrders(List<TransactionRecord> records)
         {
             var result = new Dictionary<string, JObject>();
-            var orderIds = records.Select(@record => @record.OrderGid).Distinct().ToList();
+            var orderIds = records.Select(record => record.OrderGid).Distinct().ToList();
             for (var start = 0; start < orderIds.Count; start += ORDERS_A_READ)
             {
                 var batch = orderIds.Skip(start).Take(ORDERS_A_READ).ToList();
