@@ -82,13 +82,13 @@ namespace Pelrobex.Connectors.Shopify
             {
                 while (txnIter.Read())
                 {
-                    var t = txnIter.Item();
-                    var childVariantId = ShopifyId.ConverttoGqlId(t.GetValue<string>("child_variant_id"), "ProductVariant");
+                    var component = txnIter.Item();
+                    var childVariantId = ShopifyId.ConverttoGqlId(component.GetValue<string>("child_variant_id"), "ProductVariant");
                     
                     componentReferenceList.Add(childVariantId.ToString());
                     componentVariantIds.Add(childVariantId);
 
-                    quantitiesList.Add(t.GetValue<int>("quantity"));
+                    quantitiesList.Add(component.GetValue<int>("quantity"));
                 }
 
                 txnIter.MoveParent();
@@ -101,9 +101,9 @@ namespace Pelrobex.Connectors.Shopify
             
             SetMetaField(variantId, UpdateType.Replace, "component_reference", componentReferenceList);
             SetMetaField(variantId, UpdateType.Replace , "component_quantities", quantitiesList);
-            foreach (var kv in componentVariantIds)
+            foreach (var componentVariantId in componentVariantIds)
             {
-                SetMetaField(kv, UpdateType.Append, "component_parents", new JArray(cPar));
+                SetMetaField(componentVariantId, UpdateType.Append, "component_parents", new JArray(cPar));
             }
 
             CommitChangesToShopify(output);

@@ -168,10 +168,10 @@ namespace Pelrobex.Connectors.Shopify
 
         private GraphQLWriterV2 CreateWriter(string importId, string fieldPrefix = null)
         {
-            var customWriter = CreateTransform(importId, fieldPrefix);
-            if (!ShouldProcess(customWriter, importId)) return null;
-            var writer = CreateGraphQLWriter(importId, customWriter);
-            writer.InitClass(customWriter, _ioController, _transactionExportSequence, _wrcRecordCache, _auditController);
+            var tfmDef = CreateTransform(importId, fieldPrefix);
+            if (!ShouldProcess(tfmDef, importId)) return null;
+            var writer = CreateGraphQLWriter(importId, tfmDef);
+            writer.InitClass(tfmDef, _ioController, _transactionExportSequence, _wrcRecordCache, _auditController);
             return writer;
         }
 
@@ -180,12 +180,12 @@ namespace Pelrobex.Connectors.Shopify
             var jobDef = new JobDefinition.JobDefinition();
             jobDef.JobId = importId;
 
-            var customerWriter = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
+            var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
 
-            var metawrap = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
-            var systemImport = metawrap[importId];
+            var importMeta = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
+            var systemImport = importMeta[importId];
 
-            customerWriter.TransposeSystemImport(systemImport, TranspositionOptions.CreateFieldDefinitions);
+            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.CreateFieldDefinitions);
 
             var importKeys = systemImport.First();
 
@@ -198,23 +198,23 @@ namespace Pelrobex.Connectors.Shopify
                 if (!importKeys.Contains(fd.Name))
                     continue;
 
-                var dfd = customerWriter.TopRecordDefinition.CreateField(fd.Name, fd.HashCode);
+                var field = tfmDef.TopRecordDefinition.CreateField(fd.Name, fd.HashCode);
 
-                dfd.Type = fd.Type;
+                field.Type = fd.Type;
             }
 
-            customerWriter.TransposeSystemImport(systemImport, TranspositionOptions.CreateMapping | TranspositionOptions.CreateXPath | TranspositionOptions.CreateDefaults);
+            tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.CreateMapping | TranspositionOptions.CreateXPath | TranspositionOptions.CreateDefaults);
 
-            customerWriter.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, importId, false);
-            customerWriter.Options.SetProperty(GlobalResources.XML_ATTR_WRITER_COMMIT_OPT, _tfmDef.TopRecordDefinition.RecordId, false);
-            customerWriter.TransformType = TransformTypes.DataExport;
-            customerWriter.TopRecordDefinition.RecordId = _tfmDef.TopRecordDefinition.RecordId;
+            tfmDef.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, importId, false);
+            tfmDef.Options.SetProperty(GlobalResources.XML_ATTR_WRITER_COMMIT_OPT, _tfmDef.TopRecordDefinition.RecordId, false);
+            tfmDef.TransformType = TransformTypes.DataExport;
+            tfmDef.TopRecordDefinition.RecordId = _tfmDef.TopRecordDefinition.RecordId;
 
             //Set the hashcode
-            var hashMethod = customerWriter.TopRecordDefinition.GetType().GetProperty("HashCode");
-            hashMethod.SetValue(customerWriter.TopRecordDefinition, _tfmDef.TopRecordDefinition.HashCode);
+            var hashCodeProperty = tfmDef.TopRecordDefinition.GetType().GetProperty("HashCode");
+            hashCodeProperty.SetValue(tfmDef.TopRecordDefinition, _tfmDef.TopRecordDefinition.HashCode);
 
-            return customerWriter;
+            return tfmDef;
         }
 
         private bool ShouldProcess(TransformDefinition tfmDef, string importId)

@@ -590,11 +590,11 @@ namespace Pelrobex.Connectors.Shopify
 			}
 
 			JToken value = response.SelectToken("data." + field);
-			JArray customerErrors = (value as JObject)?["userErrors"] as JArray;
+			JArray userErrors = (value as JObject)?["userErrors"] as JArray;
 
-			if (customerErrors != null && customerErrors.Count > 0)
+			if (userErrors != null && userErrors.Count > 0)
 			{
-				throw new ShopifyGraphQLException(describe(Describe(customerErrors)));
+				throw new ShopifyGraphQLException(describe(Describe(userErrors)));
 			}
 
 			return value;

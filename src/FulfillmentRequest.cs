@@ -55,7 +55,7 @@ namespace Pelrobex.Connectors.Shopify
                 Dictionary<JObject, List<JObject>> existing = new Dictionary<JObject, List<JObject>>();
                 Dictionary<string, int> taken = new Dictionary<string, int>();
 
-                foreach ((string lineGid, string sku, int? quantity) in record.Lines)
+                foreach ((string lineGid, string lineId, int? quantity) in record.Lines)
                 {
                     List<(JObject order, JToken line, int left)> matches = restricted
                         .SelectMany(order => order.SelectTokens("lineItems.nodes[*]")
@@ -65,11 +65,11 @@ namespace Pelrobex.Connectors.Shopify
                         .ToList();
                     int left = matches.Sum(item => item.left);
                     if (left == 0)
-                        throw new ShopifyException(string.Format(ShopifyRsrc.FULFILLMENT_LINE_NOT_OPEN, record.OrderId, sku, where));
+                        throw new ShopifyException(string.Format(ShopifyRsrc.FULFILLMENT_LINE_NOT_OPEN, record.OrderId, lineId, where));
 
                     int remaining = quantity ?? left;
                     if (remaining > left)
-                        throw new ShopifyException(string.Format(ShopifyRsrc.FULFILLMENT_LINE_SHORT, record.OrderId, sku, left, where, remaining));
+                        throw new ShopifyException(string.Format(ShopifyRsrc.FULFILLMENT_LINE_SHORT, record.OrderId, lineId, left, where, remaining));
 
                     foreach ((JObject order, JToken line, int matched) in matches)
                     {

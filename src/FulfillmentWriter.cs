@@ -123,13 +123,13 @@ namespace Pelrobex.Connectors.Shopify
 				cursor = ( (bool?)page.SelectToken( "pageInfo.hasNextPage" ) ).GetValueOrDefault() ? (string)page.SelectToken( "pageInfo.endCursor" ) : null;
 			} while ( cursor != null );
 
-			foreach ( JObject fx in result )
+			foreach ( JObject fulfillmentOrder in result )
 			{
-				JArray lines = (JArray)fx.SelectToken( "lineItems.nodes" );
-				string next = NextPage( fx[ "lineItems" ] );
+				JArray lines = (JArray)fulfillmentOrder.SelectToken( "lineItems.nodes" );
+				string next = NextPage( fulfillmentOrder[ "lineItems" ] );
 				while ( next != null )
 				{
-					JObject variables = new JObject { { "id", fx[ "id" ] }, { "after", next } };
+					JObject variables = new JObject { { "id", fulfillmentOrder[ "id" ] }, { "after", next } };
 					JObject page = Send( FULFILLMENT_ORDER_LINES, variables, "fulfillmentOrder.lineItems", format );
 					foreach ( JToken line in page?[ "nodes" ] ?? new JArray() ) { lines.Add( line ); }
 					next = NextPage( page );

@@ -73,7 +73,7 @@ namespace Pelrobex.Connectors.Shopify
             JArray userErrorNodes = GetUsersErrorNode(resultContainer);
             if(userErrorNodes == null) return;
 
-            var graphReaderErrors = new SortedDictionary<int, List<ErrorEntry>>();
+            var errorsByItem = new SortedDictionary<int, List<ErrorEntry>>();
 
             foreach (JObject node in userErrorNodes)
             {
@@ -89,9 +89,9 @@ namespace Pelrobex.Connectors.Shopify
                         graphQlId, userErrorNodes));
                 }
 
-                if (!graphReaderErrors.TryGetValue(itemIndex, out var currentErrors))
+                if (!errorsByItem.TryGetValue(itemIndex, out var currentErrors))
                 {
-                    graphReaderErrors.Add(itemIndex, currentErrors = new List<ErrorEntry>());
+                    errorsByItem.Add(itemIndex, currentErrors = new List<ErrorEntry>());
                 }
 
                 currentErrors.Add(new ErrorEntry
@@ -103,7 +103,7 @@ namespace Pelrobex.Connectors.Shopify
 
             int lastReadOkItem = 0;
 
-            foreach (var entry in graphReaderErrors)
+            foreach (var entry in errorsByItem)
             {
                 for (int okReaderIndex = lastReadOkItem; okReaderIndex < entry.Key; okReaderIndex++)
                 {

@@ -118,10 +118,10 @@ namespace Pelrobex.Connectors.Shopify
 
 				if (output.HasField(fieldName) && output.IsFieldSet(fieldName))
 				{
-					bool sethasText;
-					bool.TryParse(field.AttributeByName(FLD_ATTRIB_TXT), out sethasText);
+					bool isText;
+					bool.TryParse(field.AttributeByName(FLD_ATTRIB_TXT), out isText);
 					var graphQlId = field.AttributeByName(FLD_GRAPH_QL_ID);
-					var fieldValue = sethasText ? $"\\\"{EscapeText(output.GetValue(fieldName))}\\\"" : output.GetValue<string>(fieldName);
+					var fieldValue = isText ? $"\\\"{EscapeText(output.GetValue(fieldName))}\\\"" : output.GetValue<string>(fieldName);
 					var outputValue = graphQlId + " : " + fieldValue + ",";
 					this._outputBuilder.Replace("{" + fieldName + "}", outputValue);
 				}

@@ -139,8 +139,8 @@ namespace Pelrobex.Connectors.Shopify
 		protected override void WriteValueToNode(Transaction transaction, FieldWriteModel fieldModel, bool fieldSet, object fieldNode, MergeNodeAction mergeAction)
 		{
 			string fieldName = fieldModel.FieldName;
-			string namespaceObjetc = this._tfmDefinition.RecordDefById(transaction.TransactionId).FieldByName(fieldName).AttributeByName("gqlnmspc");
-			if (String.IsNullOrEmpty(namespaceObjetc))
+			string gidNamespace = this._tfmDefinition.RecordDefById(transaction.TransactionId).FieldByName(fieldName).AttributeByName("gqlnmspc");
+			if (String.IsNullOrEmpty(gidNamespace))
 			{
 				base.WriteValueToNode(transaction, fieldModel, fieldSet, fieldNode, mergeAction);
 				return;
@@ -150,7 +150,7 @@ namespace Pelrobex.Connectors.Shopify
 
 			var outputValue =
 				!String.IsNullOrEmpty(id)
-				? ((object)ShopifyId.ConverttoGqlId(id, namespaceObjetc).ToString())
+				? ((object)ShopifyId.ConverttoGqlId(id, gidNamespace).ToString())
 				: JValue.CreateNull();
 
 			JProperty jsonElement = new JProperty(fieldModel.Property.Name, outputValue);
@@ -179,16 +179,16 @@ namespace Pelrobex.Connectors.Shopify
 
 		protected void PopAndMoveToTop()
 		{
-			MethodInfo updateMethod = typeof(JSONWriter).GetMethod("PopAndMoveToTop", BindingFlags.Instance | BindingFlags.NonPublic);
-			updateMethod.Invoke(this, new object[] { });
+			MethodInfo popAndMoveToTopMethod = typeof(JSONWriter).GetMethod("PopAndMoveToTop", BindingFlags.Instance | BindingFlags.NonPublic);
+			popAndMoveToTopMethod.Invoke(this, new object[] { });
 		}
 
 		protected virtual void GenerateAndResetNonRelativeFields(JToken outerToken)
 		{
 			FieldInfo fieldCacheInfo = typeof(JSONWriter).GetField("_recordCache", BindingFlags.Instance | BindingFlags.NonPublic);
-			Dictionary<string, RecordWriteModel> _recordCache = fieldCacheInfo.GetValue(this) as Dictionary<string, RecordWriteModel>;
+			Dictionary<string, RecordWriteModel> recordCache = fieldCacheInfo.GetValue(this) as Dictionary<string, RecordWriteModel>;
 
-			foreach (var recordModel in _recordCache.Values)
+			foreach (var recordModel in recordCache.Values)
 			{
 				var firstGroup = true;
 				foreach (var fieldWriteModel in recordModel.FieldCacheItems)

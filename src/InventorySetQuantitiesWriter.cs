@@ -88,23 +88,23 @@ namespace Pelrobex.Connectors.Shopify {
                             ? null
                             : RecordValues.Of(data));
                 data?.Remove(IGNORE_COMPARE_QUANTITY);
-                for (int by= 0; by < quantities.Count; by++) {
-                    TranslateCompareQuantity(quantities[by], (perRecord ? _batch[by] : shared).IgnoreCompare);
+                for (int i= 0; i < quantities.Count; i++) {
+                    TranslateCompareQuantity(quantities[i], (perRecord ? _batch[i] : shared).IgnoreCompare);
                 }
                 if (_bulk) {
                     _held.AddRange(_batch.Select((RecordValues record, int i) => record.Row(perRecord ? quantities[i] : null)));
                     return ACCEPTED;
                 }
-                List<int> independent= (perRecord ? Enumerable.Range(0, _batch.Count).Where((int i) => (quantities[i].Property(CHANGE_FROM_QUANTITY) == null)).ToList() : new List<int>());
-                List<List<int>> groups= (perRecord ? Runs(Enumerable.Range(0, _batch.Count).Except(independent).ToList()) : new List<List<int>>());
-                if (((independent.Count == 0) 
+                List<int> withoutCompare= (perRecord ? Enumerable.Range(0, _batch.Count).Where((int i) => (quantities[i].Property(CHANGE_FROM_QUANTITY) == null)).ToList() : new List<int>());
+                List<List<int>> groups= (perRecord ? Runs(Enumerable.Range(0, _batch.Count).Except(withoutCompare).ToList()) : new List<List<int>>());
+                if (((withoutCompare.Count == 0) 
                             && (groups.Count <= 1))) {
                     if ((groups.Count == 1)) {
                         _batch[0].ApplyTo(data);
                     }
                     return Post(request, beingComitted);
                 }
-                List<KeyValuePair<Transaction, string>> failures= independent.Select((int i) => new KeyValuePair<Transaction, string>(_batch[i].Record, ShopifyRsrc.INVENTORY_COMPARE_REQUIRED)).ToList();
+                List<KeyValuePair<Transaction, string>> failures= withoutCompare.Select((int i) => new KeyValuePair<Transaction, string>(_batch[i].Record, ShopifyRsrc.INVENTORY_COMPARE_REQUIRED)).ToList();
                 foreach (List<int> group in groups) {
                     JObject groupRequest= ((JObject)request.DeepClone());
                     JObject groupData= ((JObject)groupRequest["variables"][DATA_VARIABLE]);

@@ -367,16 +367,16 @@ namespace Pelrobex.Connectors.Shopify
         // Create writer per "importId"
         private GraphQLWriterV2 CreateWriter(string importId, String fieldPrefix = null)
         {
-            TransformDefinition tfmPricelistDef = importId switch
+            TransformDefinition tfmDef = importId switch
             {
                 "Pricelist" or "PriceListRemove" => CreateTransformForPricelist("Pricelist"),
                 "CatalogCreate" => this.CreatePublicationTransform(importId),
                 "PublicationCreate" => this.CreatePublicationTransform(importId),
                 _ => this.CreatePublicationTransform(importId),
             };
-            var insertPricelistWriter = CreateGraphQLWriter(importId, tfmPricelistDef);
-            insertPricelistWriter.InitClass(tfmPricelistDef, _ioController, _transactionExportSequence, _wrcRecordCache, _auditController);
-            return insertPricelistWriter;
+            var writer = CreateGraphQLWriter(importId, tfmDef);
+            writer.InitClass(tfmDef, _ioController, _transactionExportSequence, _wrcRecordCache, _auditController);
+            return writer;
         }
 
         //returns blank transaction if catalog doesn't exist
@@ -457,32 +457,32 @@ namespace Pelrobex.Connectors.Shopify
             jobDef.JobId = importId;
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
 
-            var sysimport = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
-            SystemImport systemImport = sysimport[importId];
+            var importMeta = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
+            SystemImport systemImport = importMeta[importId];
             tfmDef.TransposeSystemImport(systemImport);     //does not know to pick up Custom Connector Descriptions
 
-            RecordAttributes importIdRecords = systemImport.First();
+            RecordAttributes templateRecord = systemImport.First();
 
             foreach (var field in _tfmDef.TopRecordDefinition)
             {
-                if (importIdRecords.Contains(field.Name) == false)
+                if (templateRecord.Contains(field.Name) == false)
                     continue;
 
-                var existing = tfmDef.TopRecordDefinition.CreateField(field.Name, field.HashCode);
-                existing.Type = field.Type;
-                var importEquivalentAttr = importIdRecords[field.Name];
-                existing.Attributes.CopyAttributesOntoNode(importEquivalentAttr.Attributes, true);
+                var copiedField = tfmDef.TopRecordDefinition.CreateField(field.Name, field.HashCode);
+                copiedField.Type = field.Type;
+                var importEquivalentAttr = templateRecord[field.Name];
+                copiedField.Attributes.CopyAttributesOntoNode(importEquivalentAttr.Attributes, true);
             }
 
             // Transpose any remaining header fields
-            foreach (var file in importIdRecords.Fields)
+            foreach (var templateField in templateRecord.Fields)
             {
-                if (tfmDef.TopRecordDefinition.HasField(file.Id) == true)
+                if (tfmDef.TopRecordDefinition.HasField(templateField.Id) == true)
                     continue;
 
-                var newfield = tfmDef.TopRecordDefinition.CreateField(file.Id);
-                newfield.Type = file.FieldType;
-                newfield.Attributes.CopyAttributesOntoNode(file.Attributes, true);
+                var newfield = tfmDef.TopRecordDefinition.CreateField(templateField.Id);
+                newfield.Type = templateField.FieldType;
+                newfield.Attributes.CopyAttributesOntoNode(templateField.Attributes, true);
             }
 
             tfmDef.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, importId);
@@ -503,8 +503,8 @@ namespace Pelrobex.Connectors.Shopify
             jobDef.JobId = importId;
             var tfmDef = jobDef.CreateTransform(null, new CustomConnectorTransformSetup());
 
-            var sysimport = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
-            SystemImport systemImport = sysimport[importId];
+            var importMeta = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
+            SystemImport systemImport = importMeta[importId];
 
             tfmDef.TransposeSystemImport(systemImport);     //does not know to pick up Custom Connector Descriptions
 
@@ -520,15 +520,15 @@ namespace Pelrobex.Connectors.Shopify
                     if (HeaderDeleteFieldsToCopy.Contains(field.Name))  //ignore these
                         continue;
 
-                    var existing = childTfmDef.CreateField(field.Name, field.HashCode);
+                    var copiedField = childTfmDef.CreateField(field.Name, field.HashCode);
                     var importEquivalentAttr = templateRecord[field.Name];
-                    if (importEquivalentAttr.Attributes.TryGetValue("gqlnmspc", out var fgl))   //gets narrower json string path to apply
+                    if (importEquivalentAttr.Attributes.TryGetValue("gqlnmspc", out var gqlNamespace))   //gets narrower json string path to apply
                     {
-                        existing.SetAttribute("gqlnmspc", fgl);  //re-add in the pricelistrecord to ensure it gets this attribute.            
+                        copiedField.SetAttribute("gqlnmspc", gqlNamespace);  //re-add in the pricelistrecord to ensure it gets this attribute.            
                     }
 
-                    existing.Type = field.Type;
-                    existing.Attributes.CopyAttributesOntoNode(importEquivalentAttr.Attributes, true);
+                    copiedField.Type = field.Type;
+                    copiedField.Attributes.CopyAttributesOntoNode(importEquivalentAttr.Attributes, true);
                 }
             }
 
@@ -602,7 +602,7 @@ namespace Pelrobex.Connectors.Shopify
             // Create reader and execute query/get results.
             IBaseReader priceListReader = this.CreatePricelistReader(pricelistsTfm);
 
-            Dictionary<string, string> pricelistNames = new Dictionary<string, string>();
+            Dictionary<string, string> pricelistMap = new Dictionary<string, string>();
 
             try
             {
@@ -611,10 +611,10 @@ namespace Pelrobex.Connectors.Shopify
                 {
                     object[] rawValues = new object[fieldIdArray.Length];
                     priceListReader.GetValues(tfmRecordDef, fieldIdArray, rawValues);
-                    pricelistNames.Add(rawValues[pricelistNameOrd].ToString(), rawValues[priceListIDOrd].ToString());
+                    pricelistMap.Add(rawValues[pricelistNameOrd].ToString(), rawValues[priceListIDOrd].ToString());
                 }
 
-                return pricelistNames;
+                return pricelistMap;
             }
             catch (Exception ex)
             {
@@ -630,9 +630,9 @@ namespace Pelrobex.Connectors.Shopify
             tfmDef.TransformId = _tfmDef.TransformId;
 
             // Get Price list ReadDefinition
-            var sysimport = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
+            var importMeta = new MetaDataDocument(ResourceHelper.GetEmbeddedResource("GraphQLPushMeta.xml", typeof(PaymentReader).Assembly));
 
-            SystemImport systemImport = sysimport[importId];
+            SystemImport systemImport = importMeta[importId];
 
             tfmDef.TransposeSystemImport(systemImport, TranspositionOptions.RecordAttributes | TranspositionOptions.TransformAttributes);
             tfmDef.TransformType = TransformTypes.Connector;

@@ -126,15 +126,15 @@ namespace Pelrobex.Connectors.Shopify
 
 			JObject variables = OuterToken;
 			GenerateAndResetNonRelativeFields(variables);
-			string fixedId = ((string)variables.SelectToken("identifier.id")) is var fid && !string.IsNullOrEmpty(fid) ? fid : null;
+			string productId = ((string)variables.SelectToken("identifier.id")) is var id && !string.IsNullOrEmpty(id) ? id : null;
 
-			var (variables2, origVariables) = Requests(variables);
-			var reconciled = (JObject)variables2?.DeepClone();
+			var (setVariables, variantsVariables) = Requests(variables);
+			var reconciled = (JObject)setVariables?.DeepClone();
 			var node = reconciled?["identifier"];
 			if (node != null && !HasData(node))
 				reconciled.Remove("identifier"); // an all-empty identifier is dropped
 
-			return new HeldProduct(beingComitted, fixedId, reconciled, (JObject)origVariables?.DeepClone(),
+			return new HeldProduct(beingComitted, productId, reconciled, (JObject)variantsVariables?.DeepClone(),
 				metafields, mainVariantMetafields, variantMetafields);
 		}
 
@@ -229,10 +229,10 @@ namespace Pelrobex.Connectors.Shopify
 			TrackRow(output);
 			base.WriteTransaction(output);
 
-			object objectWriter = typeof(JSONWriter).GetField("_context", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(this);
-			var insertPoint = objectWriter.GetType()
+			object context = typeof(JSONWriter).GetField("_context", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(this);
+			var insertPoint = context.GetType()
 				.GetProperty("NestedObjectInsertPoint", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!
-				.GetValue(objectWriter) as JObject;
+				.GetValue(context) as JObject;
 
 			// A product with its own variant rows must not also carry variants in its input.
 			JToken input = insertPoint["input"];
@@ -313,8 +313,8 @@ namespace Pelrobex.Connectors.Shopify
 		{
 			if (transaction.TransactionId == "Product" && fieldModel.FieldName.StartsWith("option_"))
 			{
-				int optionName = int.Parse(fieldModel.FieldName.Substring(7, 1));
-				_productOptions[optionName - 1] = new JObject(new JProperty("name", fieldSet ? transaction.GetValue(fieldModel.FieldName) : null), new JProperty("position", optionName));
+				int optionPosition = int.Parse(fieldModel.FieldName.Substring(7, 1));
+				_productOptions[optionPosition - 1] = new JObject(new JProperty("name", fieldSet ? transaction.GetValue(fieldModel.FieldName) : null), new JProperty("position", optionPosition));
 			}
 			else if (transaction.TransactionId == "Product" && fieldModel.FieldName.StartsWith("variant_option"))
 			{
@@ -368,8 +368,8 @@ namespace Pelrobex.Connectors.Shopify
 			{
 				// inventory_management is written as a boolean: a parsable boolean as is, otherwise "shopify" means true.
 				var raw = transaction.GetValue(fieldModel.FieldName)?.ToString();
-				bool flag = bool.TryParse(raw, out bool b) ? b : string.Equals(raw, "shopify", StringComparison.OrdinalIgnoreCase);
-				var property = new JProperty(fieldModel.Property.Name, flag);
+				bool inventoryManaged = bool.TryParse(raw, out bool parsed) ? parsed : string.Equals(raw, "shopify", StringComparison.OrdinalIgnoreCase);
+				var property = new JProperty(fieldModel.Property.Name, inventoryManaged);
 				JSONHelper.InsertNode(fieldNode as JContainer, property, mergeAction, false);
 			}
 			else
@@ -382,8 +382,8 @@ namespace Pelrobex.Connectors.Shopify
 		{
 			if (HasOptions(_productOptions))
 			{
-				JToken variables = OuterToken["input"];
-				var productOptions = variables["productOptions"] as JArray;
+				JToken input = OuterToken["input"];
+				var productOptions = input["productOptions"] as JArray;
 				productOptions.Clear();
 				for (int i = 0; i < _productOptions.Length; i++)
 				{
@@ -410,8 +410,8 @@ namespace Pelrobex.Connectors.Shopify
 		private void ManageMutation(Transaction beingComitted)
 		{
 			// A set, non-empty id uses the configured productSet mutation; otherwise the product is created.
-			bool pin = beingComitted.HasField("id") && beingComitted.IsFieldSet("id") && !string.IsNullOrWhiteSpace(beingComitted.GetValue<string>("id"));
-			GraphQlMutation = pin ? _setMutation : "mutation createProductAsynchronous($input: ProductSetInput!, $synchronous: Boolean!) { productSet(synchronous: $synchronous, input: $input) { product { id variants(first: 250) { nodes { id inventoryItem { id } } pageInfo { hasNextPage endCursor } } } userErrors { field message } } }";
+			bool hasId = beingComitted.HasField("id") && beingComitted.IsFieldSet("id") && !string.IsNullOrWhiteSpace(beingComitted.GetValue<string>("id"));
+			GraphQlMutation = hasId ? _setMutation : "mutation createProductAsynchronous($input: ProductSetInput!, $synchronous: Boolean!) { productSet(synchronous: $synchronous, input: $input) { product { id variants(first: 250) { nodes { id inventoryItem { id } } pageInfo { hasNextPage endCursor } } } userErrors { field message } } }";
 		}
 
 		protected override string CommitWrite(Transaction beingComitted)
@@ -424,35 +424,35 @@ namespace Pelrobex.Connectors.Shopify
 		{
 			JObject variables = OuterToken;
 			GenerateAndResetNonRelativeFields(variables);
-			var (variables2, origVariables) = Requests(variables);
+			var (setVariables, variantsVariables) = Requests(variables);
 
-			if (origVariables is null)
+			if (variantsVariables is null)
 				return SetProduct(beingComitted);
 
-			if (variables2 is not null)
+			if (setVariables is not null)
 			{
-				var variablesObject = new JObject()
+				var setRequest = new JObject()
 				{
 					["query"] = GraphQlMutation,
-					["variables"] = variables2
+					["variables"] = setVariables
 				};
-				GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(variablesObject.ToString(), beingComitted), beingComitted.TransactionId);
+				GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(setRequest.ToString(), beingComitted), beingComitted.TransactionId);
 			}
 
-			var variablesObject2 = new JObject()
+			var variantsRequest = new JObject()
 			{
 				["query"] = VARIANTS_UPDATE_MUTATION,
-				["variables"] = origVariables
+				["variables"] = variantsVariables
 			};
-			string response = GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(variablesObject2.ToString(), beingComitted), beingComitted.TransactionId);
+			string response = GraphQLResponseProcessor.ProcessGraphQL(IoController.WriteDataSet(variantsRequest.ToString(), beingComitted), beingComitted.TransactionId);
 
 			// The bulk update's response is returned in the productSet shape.
 			JToken assembled = JObject.Parse(response).SelectToken("data.productVariantsBulkUpdate.productVariants");
-			return ShapedAsProductSet((string)origVariables["productId"], assembled).ToString();
+			return ShapedAsProductSet((string)variantsVariables["productId"], assembled).ToString();
 		}
 
 		// Splits a product write into the productSet variables and, when the variants carry ids, the bulk variant update variables.
-		private static (JObject variables, JObject origVariables) Requests(JObject variables)
+		private static (JObject setVariables, JObject variantsVariables) Requests(JObject variables)
 		{
 			var variantsArray = variables.SelectToken("input.variants") as JArray;
 			if (variantsArray == null)
@@ -482,13 +482,13 @@ namespace Pelrobex.Connectors.Shopify
 			input.Remove("variants");
 			input.Remove("productOptions");
 
-			var origVariables = new JObject()
+			var variantsVariables = new JObject()
 			{
 				["productId"] = productId,
 				["variants"] = variants,
 				["allowPartialUpdates"] = false
 			};
-			return (HasData(input) ? variables : null, origVariables);
+			return (HasData(input) ? variables : null, variantsVariables);
 		}
 
 		// The bulk-mutation response reassembled as its productSet equivalent (variants only).
@@ -537,9 +537,9 @@ namespace Pelrobex.Connectors.Shopify
 				if (pageNodes != null)
 					foreach (var node in pageNodes)
 						nodes.Add(node);
-				var pageInfo2 = page["pageInfo"] as JObject;
-				hasNextPage = pageInfo2?.Value<bool?>("hasNextPage") ?? false;
-				endCursor = pageInfo2?.Value<string>("endCursor");
+				var nextPageInfo = page["pageInfo"] as JObject;
+				hasNextPage = nextPageInfo?.Value<bool?>("hasNextPage") ?? false;
+				endCursor = nextPageInfo?.Value<string>("endCursor");
 			}
 
 			return responseObject.ToString();

@@ -159,10 +159,10 @@ namespace Pelrobex.Connectors.Shopify
             }
             else if (output.TransactionId == "Variants")
             {
-                var variantHasValue = output.HasField("id") && output.IsFieldSet("id");
-                var variantHasId = variantHasValue && (_updateOperation & eERPUpdateOperation.updateExported) == eERPUpdateOperation.updateExported;
+                var variantHasId = output.HasField("id") && output.IsFieldSet("id");
+                var variantIsUpdate = variantHasId && (_updateOperation & eERPUpdateOperation.updateExported) == eERPUpdateOperation.updateExported;
                 var variantIsInsert = (_updateOperation & eERPUpdateOperation.addNew) == eERPUpdateOperation.addNew;
-                if (variantHasId)
+                if (variantIsUpdate)
                 {
                     if (!_hasUpdateVariantsRecord)
                     {
@@ -277,9 +277,8 @@ namespace Pelrobex.Connectors.Shopify
             tfmDef.TransformType = TransformTypes.Installer;
             tfmDef.TransformId = _tfmDef.TransformId;
             tfmDef.TopRecordDefinition.RecordId = _tfmDef.TopRecordDefinition.RecordId;
-            var type = tfmDef.TopRecordDefinition.GetType();
-            var field = type.GetProperty("HashCode");
-            field.SetValue(tfmDef.TopRecordDefinition, _tfmDef.TopRecordDefinition.HashCode);
+            var hashCodeProperty = tfmDef.TopRecordDefinition.GetType().GetProperty("HashCode");
+            hashCodeProperty.SetValue(tfmDef.TopRecordDefinition, _tfmDef.TopRecordDefinition.HashCode);
             return tfmDef;
 
         }

@@ -29,7 +29,7 @@ namespace Pelrobex.Connectors.Shopify
         private List<string> _transactionExportSequence;
         private WriteRecordCache _wrcRecordCache;
         private ITransformAuditController _auditController;
-        private GraphQLWriterV2 _publicationGrahQlWriter;
+        private GraphQLWriterV2 _publicationGraphQlWriter;
         private Transaction _publicationTransaction;
 
         private Dictionary<string, string> _publicationMap;
@@ -120,7 +120,7 @@ namespace Pelrobex.Connectors.Shopify
 
         private void PublishProduct(string productId, string[] publicationIds)
         {
-            if (_publicationGrahQlWriter == null)
+            if (_publicationGraphQlWriter == null)
             {
                 InitialisePublicationWriter();
             }
@@ -132,9 +132,9 @@ namespace Pelrobex.Connectors.Shopify
                     _publicationTransaction.SetFieldValue(PUBLICATION_ID_FLD, publicationId, true);
                     _publicationTransaction.SetFieldValue(PUBLICATION_PRODUCT_ID_FLD, productId, true);
 
-                    _publicationGrahQlWriter.BeginTransaction();
-                    _publicationGrahQlWriter.WriteRecord(_publicationTransaction);
-                    _publicationGrahQlWriter.Commit(_publicationTransaction, null);
+                    _publicationGraphQlWriter.BeginTransaction();
+                    _publicationGraphQlWriter.WriteRecord(_publicationTransaction);
+                    _publicationGraphQlWriter.Commit(_publicationTransaction, null);
                 }
                 catch (Exception e)
                 {
@@ -157,8 +157,8 @@ namespace Pelrobex.Connectors.Shopify
 
             _publicationTransaction = new TransactionFactory(publicationTfmDef, null).CreateNewTransaction(publicationTfmDef.TopRecordDefinition, true);
 
-            _publicationGrahQlWriter = new GraphQLWriterV2(publicationTfmDef);
-            _publicationGrahQlWriter.InitClass(publicationTfmDef, publicationController, _transactionExportSequence, _wrcRecordCache, _auditController);
+            _publicationGraphQlWriter = new GraphQLWriterV2(publicationTfmDef);
+            _publicationGraphQlWriter.InitClass(publicationTfmDef, publicationController, _transactionExportSequence, _wrcRecordCache, _auditController);
         }
 
  

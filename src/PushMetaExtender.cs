@@ -103,9 +103,9 @@ namespace Pelrobex.Connectors.Shopify
 			return ShopifyRsrc.CONNECTOR_NAME;
 		}
 
-		private void Trace(string p1)
+		private void Trace(string message)
 		{
-			Pelrobex.Log.TraceUtility.WriteToTrace("Shopify.txt", p1);
+			Pelrobex.Log.TraceUtility.WriteToTrace("Shopify.txt", message);
 		}
 	}
 }

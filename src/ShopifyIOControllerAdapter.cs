@@ -329,7 +329,7 @@ namespace Pelrobex.Connectors.Shopify
 		 * ***************************************************************************************************/
 		public override string WriteDataSet(string text, Transaction transaction)
 		{
-			string result = string.Empty;
+			string updateId = string.Empty;
 			Trace.Write(text, "WriteDataSet");
 
 			if (ShopifyReaderOptions.Api(_tfmDef.Options.GetProperty<string>(API_OPTION)) == ShopifyApi.GraphQL)
@@ -341,16 +341,16 @@ namespace Pelrobex.Connectors.Shopify
 
 			if ((_updateOp & eERPUpdateOperation.UpdateIfMatched) == eERPUpdateOperation.UpdateIfMatched)
 			{
-				result = transaction.GetValueNullReturn(_updateField) as string;
-				if (string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(_updateQuery))
+				updateId = transaction.GetValueNullReturn(_updateField) as string;
+				if (string.IsNullOrEmpty(updateId) && !string.IsNullOrEmpty(_updateQuery))
 				{
 					object lookupRslt = Lookup(_updateQuery, _updateQueryPath, transaction);
-					result = lookupRslt != null ? lookupRslt.ToString() : string.Empty;
+					updateId = lookupRslt != null ? lookupRslt.ToString() : string.Empty;
 				}
 
-				if (!string.IsNullOrEmpty(result))
+				if (!string.IsNullOrEmpty(updateId))
 				{
-					transaction.SetFieldValue(_updateField, result, true);
+					transaction.SetFieldValue(_updateField, updateId, true);
 					string url = TransformTaskListGenerator.TransformString(_updateUrl, transaction);
 					string json = _client.Update(url, text);
 					ReplayValuesOntoTransaction(json, transaction);

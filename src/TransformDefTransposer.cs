@@ -9,9 +9,9 @@ namespace Pelrobex.Connectors.Shopify
 {
   internal class TransformDefTransposer
   {
-    public static TransformDefinition TransposeRead(TransformDefinition transformDef, string metatDataDocument, List<string> connectorFields)
+    public static TransformDefinition TransposeRead(TransformDefinition transformDef, string metaDataResourceName, List<string> connectorFields)
     {
-      MetaDataDocument mdd = new MetaDataDocument(ResourceHelper.GetEmbeddedResource(metatDataDocument, typeof(PullDataInterop).Assembly));
+      MetaDataDocument mdd = new MetaDataDocument(ResourceHelper.GetEmbeddedResource(metaDataResourceName, typeof(PullDataInterop).Assembly));
       string sysImportDefName = transformDef.Options.GetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT);
       if (mdd.Contains(sysImportDefName))
       {
